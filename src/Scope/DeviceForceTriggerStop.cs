@@ -1,0 +1,57 @@
+using ArchitectureLayer.Architecture;
+using ArchitectureLayer.Architecture.Attributes;
+using ArchitectureLayer.Services;
+using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties;
+using DD.Com.Drivers.Architecture;
+using DD.FM.Architecture;
+using DD.FM.Architecture.Attributes;
+using DD.SysDev.Architecture;
+using DD.SysDev.Architecture.Attributes;
+using ParametersManager.Architecture;
+using ParametersManager.Valorizations.Attributes;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
+using DD.Protocols.Architecture;
+using DefaultServicesModbus.Tools.Parameters;
+using DD.Protocols.Architecture.Attributes;
+using ArchitectureLayer.Exceptions;
+using ProtocolsManager.Tools.Parameters;
+using ParametersManager.Valorizations.Parameters;
+using ArchitectureLayer.Architecture.Querying;
+
+namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
+{
+    /// <summary>
+    /// Scope trigger-stop service that does nothing and always reports success.
+    /// </summary>
+    class DeviceForceTriggerStop : SynchronousService
+    {
+        #region Constantes
+        protected new const string SERVICE_ID = "DeviceForceTriggerStop";
+        #endregion
+
+        public DeviceForceTriggerStop(DD.SysDev.Architecture.IDeviceBrick serviceOwner) :
+            base(SERVICE_ID, serviceOwner)
+        {
+        }
+        /// <summary>
+        /// No preconditions: execution is always allowed.
+        /// </summary>
+        public override bool BeforeExecute()
+        {
+            bool result = true;
+
+            return result;
+        }
+        protected override object[] DoExecute(params object[] arguments)
+        {
+            // Returns success with an empty message; callers get the same two-element shape as a
+            // real trigger stop.
+            return new object[] { true, string.Empty };
+
+        }
+
+        public override void EndExecute()
+        {
+        }
+    }
+}
