@@ -1,14 +1,9 @@
 using System;
-using ParametersManager.Descriptors;
 using ParametersManager.Descriptors.DataTypes;
 using ParametersManager.Descriptors.DataTypes.Enums;
-using ParametersManager.Descriptors.Functions;
-using ParametersManager.Services.Mode;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
-using SystemDevice.ErrorTable;
 using DD.ProtMgr.Architecture;
-using DD.ProtMgr.Services;
 using ParametersManager.Descriptors.DataTypes.Mixed;
 using log4net;
 

@@ -1,0 +1,81 @@
+using System;
+using System.Globalization;
+using global::ParametersManager.Architecture;
+using global::ParametersManager.Descriptors.DataTypes;
+using global::ParametersManager.Valorizations.Attributes;
+using global::ParametersManager.Valorizations.Parameters;
+
+namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
+{
+    /// <summary>
+    /// Reads what the drive's parameter model says of a parameter: its default "Value" attribute and
+    /// the function and function index that address it on the drive.
+    /// </summary>
+    public class ParametersManagerTools
+    {
+        public const string _ValueAttributeId = "Value";
+        public const string _FunctionAttributeId = "Function";
+        public const string _FunctionIndexAttributeId = "FunctionIndex";
+
+        private readonly IParametersManagerPort parametersManager;
+
+        public ParametersManagerTools(IParametersManagerPort parametersManager)
+        {
+            this.parametersManager = parametersManager;
+        }
+
+        /// <summary>The parameter at this full path of the model, or null.</summary>
+        public IParameter GetParameter(string path)
+        {
+            return parametersManager == null ? null : parametersManager.GetElement(path) as IParameter;
+        }
+
+        public static ushort _GetAttributeUShortValue(IAttribute attribute)
+        {
+            return Convert.ToUInt16(Convert.ToInt64(attribute.AsObject(), CultureInfo.InvariantCulture) & 0xFFFF);
+        }
+
+        public static ushort _GetParameterFunction(IParameter parameter)
+        {
+            return _GetAttributeUShortValue(parameter.GetAttribute(_FunctionAttributeId));
+        }
+
+        public static ushort _GetParameterFunctionIndex(IParameter parameter)
+        {
+            return _GetAttributeUShortValue(parameter.GetAttribute(_FunctionIndexAttributeId));
+        }
+
+        /// <summary>The value of the parameter's default attribute as one word (signed values in two's complement).</summary>
+        public static ushort _GetParameterDefaultUShortValue(IParameter parameter)
+        {
+            return _GetAttributeUShortValue(parameter._GetParameterDefaultValueAttribute());
+        }
+
+        /// <summary>Words a value of this type takes on the drive.</summary>
+        public static int _GetDataWordSize(IDataType dataType)
+        {
+            switch (dataType == null ? null : dataType.Id)
+            {
+                case "Int32":
+                case "UInt32":
+                case "Single":
+                    return 2;
+                case "Int64":
+                case "UInt64":
+                case "Double":
+                    return 4;
+                default:
+                    return 1;
+            }
+        }
+    }
+
+    public static class ParametersManagerToolsExtensions
+    {
+        /// <summary>The parameter's default attribute, "Value".</summary>
+        public static IAttribute _GetParameterDefaultValueAttribute(this IParameter parameter)
+        {
+            return parameter.GetAttribute(ParametersManagerTools._ValueAttributeId);
+        }
+    }
+}

@@ -1,0 +1,64 @@
+// Stand-in for the host frame's device library (DD.SysDev.Architecture): the drive's device object,
+// which holds its services by id, and the system device that is its parent.
+using System.Collections.Generic;
+using ArchitectureLayer.Architecture;
+using ArchitectureLayer.Services;
+
+namespace DD.SysDev.Architecture
+{
+    /// <summary>A device of the project, owner of services.</summary>
+    public partial interface IDeviceBrick : IServiceOwner
+    {
+        string DeviceId { get; }
+        IDeviceBrick ParentDevice { get; }
+        object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments);
+        bool SynchronousServiceExists(string serviceId);
+    }
+
+    public partial class DeviceBrick : IDeviceBrick
+    {
+        private readonly Dictionary<string, SynchronousService> synchronousServices = new Dictionary<string, SynchronousService>();
+
+        public DeviceBrick(string id, IKernel kernel, IDeviceBrick parentDevice)
+        {
+            Id = id;
+            DeviceId = id;
+            Kernel = kernel;
+            ParentDevice = parentDevice;
+        }
+
+        public string Id { get; private set; }
+        public string DeviceId { get; private set; }
+        public IKernel Kernel { get; private set; }
+        public IDeviceBrick ParentDevice { get; private set; }
+
+        public void AddSynchronousService(SynchronousService service)
+        {
+            synchronousServices[service.Id] = service;
+        }
+
+        public bool SynchronousServiceExists(string serviceId)
+        {
+            return serviceId != null && synchronousServices.ContainsKey(serviceId);
+        }
+
+        public object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments)
+        {
+            SynchronousService service;
+            if (serviceId == null || !synchronousServices.TryGetValue(serviceId, out service))
+            {
+                return null;
+            }
+            return service.Execute(arguments);
+        }
+    }
+
+    /// <summary>The system device, parent of the drive's device object.</summary>
+    public partial class SystemDeviceBrick : DeviceBrick
+    {
+        public SystemDeviceBrick(string id, IKernel kernel)
+            : base(id, kernel, null)
+        {
+        }
+    }
+}
