@@ -5,6 +5,10 @@ using System.Reflection;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 using DD.SysDev.Architecture;
+using ParametersManager.Architecture;
+using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Parameters;
+using Ps2ParametersManager;
 
 namespace Example
 {
@@ -24,12 +28,40 @@ namespace Example
             Device = new DeviceBrick("DEV#Drive", Kernel, SystemDevice);
             Kernel.ElementsProvider.Register(SystemDevice.Id, SystemDevice);
             Kernel.ElementsProvider.Register(Device.Id, Device);
+            DriveParametersManager = new Ps2ParametersManagerBrick(DomainId + "#DEV#Drive#DeviceModule.CD.ParameterModel");
+            EnvironmentParametersManager = new ParametersManagerBrick(DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel");
+            foreach (ParametersManagerBrick pm in ParametersManagers)
+            {
+                Kernel.ElementsProvider.Register(pm.PMId, pm);
+            }
+            ParametersModelLoader.Load(DriveParametersManager, DataFile("DeviceParameters.txt"));
+            ParametersModelLoader.Load(EnvironmentParametersManager, DataFile("Environment.txt"));
+            Device.ParametersManager = DriveParametersManager;
+            SystemDevice.ExtraDataParametersManager = EnvironmentParametersManager;
             RegisterServices();
         }
 
         public Kernel Kernel { get; private set; }
         public SystemDeviceBrick SystemDevice { get; private set; }
         public DeviceBrick Device { get; private set; }
+        public Ps2ParametersManagerBrick DriveParametersManager { get; private set; }
+        public ParametersManagerBrick EnvironmentParametersManager { get; private set; }
+
+        private IEnumerable<ParametersManagerBrick> ParametersManagers
+        {
+            get { return new[] { DriveParametersManager, EnvironmentParametersManager }; }
+        }
+
+        private static string DataFile(string name)
+        {
+            return System.IO.Path.Combine(AppContext.BaseDirectory, "Data", name);
+        }
+
+        /// <summary>The model element at this path, in whichever parameters manager holds it.</summary>
+        public object GetElement(string path)
+        {
+            return ParametersManagers.Select(pm => pm.GetElement(path)).FirstOrDefault(e => e != null);
+        }
 
         private void RegisterServices()
         {
@@ -53,6 +85,14 @@ namespace Example
             {
                 return string.Empty;
             }
+            switch (words[0])
+            {
+                case "get":
+                    return Attribute(words[1]).AsString();
+                case "set":
+                    Attribute(words[1]).ChangeFrom(this, string.Join(" ", words.Skip(2)));
+                    return Attribute(words[1]).AsString();
+            }
             if (!Device.SynchronousServiceExists(words[0]))
             {
                 return "unknown command: " + words[0];
@@ -61,9 +101,25 @@ namespace Example
             return result == null ? "null" : string.Join(" ", result.Select(r => Convert.ToString(r)));
         }
 
+        private IAttribute Attribute(string path)
+        {
+            IAttribute attribute = GetElement(path) as IAttribute;
+            if (attribute == null)
+            {
+                throw new ArgumentException("no attribute at " + path);
+            }
+            return attribute;
+        }
+
+        /// <summary>A parameter's path becomes that IParameter, paths joined by commas a List of them.</summary>
         private object ToArgument(string word)
         {
-            return word;
+            List<IParameter> parameters = word.Split(',').Select(GetElement).OfType<IParameter>().ToList();
+            if (parameters.Count == 0 || parameters.Count != word.Split(',').Length)
+            {
+                return word;
+            }
+            return word.Contains(',') ? (object)parameters : parameters[0];
         }
     }
 }

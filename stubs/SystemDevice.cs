@@ -3,6 +3,8 @@
 using System.Collections.Generic;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
+using DD.ProtMgr.Architecture;
+using ParametersManager.Architecture;
 
 namespace DD.SysDev.Architecture
 {
@@ -11,6 +13,8 @@ namespace DD.SysDev.Architecture
     {
         string DeviceId { get; }
         IDeviceBrick ParentDevice { get; }
+        IParametersManagerPort ParametersManager { get; }
+        IProtocolsManagerPort ProtocolsManager { get; }
         object[] ExecuteSynchronousDeviceService(string serviceId, params object[] arguments);
         bool SynchronousServiceExists(string serviceId);
     }
@@ -31,6 +35,8 @@ namespace DD.SysDev.Architecture
         public string DeviceId { get; private set; }
         public IKernel Kernel { get; private set; }
         public IDeviceBrick ParentDevice { get; private set; }
+        public IParametersManagerPort ParametersManager { get; set; }
+        public IProtocolsManagerPort ProtocolsManager { get; set; }
 
         public void AddSynchronousService(SynchronousService service)
         {
@@ -60,5 +66,8 @@ namespace DD.SysDev.Architecture
             : base(id, kernel, null)
         {
         }
+
+        /// <summary>The port of the environment's parameters manager (MDL#Environment, ...).</summary>
+        public IParametersManagerPort ExtraDataParametersManager { get; set; }
     }
 }
