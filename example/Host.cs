@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using DD.SysDev.Architecture;
+using DriveSimulator;
 using ParametersManager.Architecture;
+using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
 using Ps2ParametersManager;
@@ -38,6 +42,9 @@ namespace Example
             ParametersModelLoader.Load(EnvironmentParametersManager, DataFile("Environment.txt"));
             Device.ParametersManager = DriveParametersManager;
             SystemDevice.ExtraDataParametersManager = EnvironmentParametersManager;
+            Drive = new SimulatedDrive();
+            MapDriveFunctions(DriveParametersManager.GetModels().Cast<PmElement>());
+            Device.ProtocolsManager = new SimulatedProtocolsManager(Drive, LoadConnectionSettings());
             RegisterServices();
         }
 
@@ -46,6 +53,7 @@ namespace Example
         public DeviceBrick Device { get; private set; }
         public Ps2ParametersManagerBrick DriveParametersManager { get; private set; }
         public ParametersManagerBrick EnvironmentParametersManager { get; private set; }
+        public SimulatedDrive Drive { get; private set; }
 
         private IEnumerable<ParametersManagerBrick> ParametersManagers
         {
@@ -55,6 +63,39 @@ namespace Example
         private static string DataFile(string name)
         {
             return System.IO.Path.Combine(AppContext.BaseDirectory, "Data", name);
+        }
+
+        /// <summary>Settings from host.settings (key=value lines), each overridable by HOST_&lt;KEY&gt;.</summary>
+        private static DriveConnectionSettings LoadConnectionSettings()
+        {
+            Dictionary<string, string> values = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "host.settings"))
+                .Where(l => l.Contains('=') && !l.TrimStart().StartsWith("#", StringComparison.Ordinal))
+                .ToDictionary(l => l.Substring(0, l.IndexOf('=')).Trim(), l => l.Substring(l.IndexOf('=') + 1).Trim());
+            Func<string, string> get = key => Environment.GetEnvironmentVariable("HOST_" + key.ToUpperInvariant()) ?? values[key];
+            return new DriveConnectionSettings
+            {
+                Protocol = get("protocol"),
+                SlaveAddress = byte.Parse(get("slave"), CultureInfo.InvariantCulture),
+                TcpAddress = get("tcpAddress"),
+                TcpPort = ushort.Parse(get("tcpPort"), CultureInfo.InvariantCulture),
+            };
+        }
+
+        /// <summary>Gives the drive the (function, function index) of each model parameter with a Modbus address.</summary>
+        private void MapDriveFunctions(IEnumerable<PmElement> elements)
+        {
+            foreach (PmElement element in elements)
+            {
+                IAttribute address = element.GetAttribute("mbAddress");
+                IAttribute function = element.GetAttribute(ParametersManagerTools._FunctionAttributeId);
+                IAttribute index = element.GetAttribute(ParametersManagerTools._FunctionIndexAttributeId);
+                if (element is IParameter && address != null && function != null && index != null)
+                {
+                    Drive.MapFunction(ParametersManagerTools._GetAttributeUShortValue(function),
+                        ParametersManagerTools._GetAttributeUShortValue(index), ParametersManagerTools._GetAttributeUShortValue(address));
+                }
+                MapDriveFunctions(element.Children<PmElement>());
+            }
         }
 
         /// <summary>The model element at this path, in whichever parameters manager holds it.</summary>
@@ -92,6 +133,8 @@ namespace Example
                 case "set":
                     Attribute(words[1]).ChangeFrom(this, string.Join(" ", words.Skip(2)));
                     return Attribute(words[1]).AsString();
+                case "reg":
+                    return Register(words);
             }
             if (!Device.SynchronousServiceExists(words[0]))
             {
@@ -99,6 +142,20 @@ namespace Example
             }
             object[] result = Device.ExecuteSynchronousDeviceService(words[0], words.Skip(1).Select(ToArgument).ToArray());
             return result == null ? "null" : string.Join(" ", result.Select(r => Convert.ToString(r)));
+        }
+
+        /// <summary>reg &lt;address&gt; [&lt;value&gt;]: reads or sets a drive register (decimal address, value decimal or 0x hex).</summary>
+        private string Register(string[] words)
+        {
+            ushort address = ushort.Parse(words[1], CultureInfo.InvariantCulture);
+            if (words.Length > 2)
+            {
+                string value = words[2];
+                Drive.SetRegister(address, value.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                    ? ushort.Parse(value.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture)
+                    : ushort.Parse(value, CultureInfo.InvariantCulture));
+            }
+            return Drive.GetRegister(address).ToString(CultureInfo.InvariantCulture);
         }
 
         private IAttribute Attribute(string path)
