@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using ArchitectureLayer.Architecture;
 using global::ParametersManager.Architecture;
 using global::ParametersManager.Descriptors.DataTypes;
 using global::ParametersManager.Valorizations.Attributes;
@@ -24,9 +25,19 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager
             this.parametersManager = parametersManager;
         }
 
-        /// <summary>The parameter at this full path of the model, or null.</summary>
+        /// <summary>The attribute at this full path (parameters manager id first), or null.</summary>
+        public static IAttribute _GetExistingAttribute(IKernel kernel, string fullPath)
+        {
+            return global::ParametersManager.Valorizations.ElementPath.GetExistingAttribute(fullPath, kernel);
+        }
+
+        /// <summary>The parameter at this path of the model (or full path, the manager's id first), or null.</summary>
         public IParameter GetParameter(string path)
         {
+            if (parametersManager != null && path.StartsWith(parametersManager.PMId + "|", StringComparison.Ordinal))
+            {
+                path = path.Substring(parametersManager.PMId.Length + 1);
+            }
             return parametersManager == null ? null : parametersManager.GetElement(path) as IParameter;
         }
 
