@@ -12,16 +12,14 @@ using DD.SysDev.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 using ATV71Dtm.Services.Common.Common.DtmStorage;
-using ATV71Dtm.Services.Common.Common.DataStorageTools;
+using static ATV71Dtm.Services.Common.Common.DataStorageTools;
 
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Model;
-using ParametersManager.Valorizations.Units;
 using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Parameters;
 using ParametersManager.Descriptors.DataTypes;
 
-using DefaultServices.Modbus.Modbus;
 using ParametersManager.Valorizations.Attributes;
 using Ps2ParametersManager;
 

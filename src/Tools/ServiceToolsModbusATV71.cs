@@ -3,33 +3,11 @@
 using System;
 using System.Globalization;
 using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Architecture.Querying;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ATV71Kernel;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-using DD.EM.Architecture;
-using DD.EM.Scan.Architecture;
 using DD.SysDev.Architecture;
-using DD.SysDev.Identification.Architecture;
-using DD.SysDev.Services.Architecture;
-using DefaultServicesModbus.Tools.ManualTopologyValidation;
-using DefaultServicesModbus.Tools.Parameters;
-using DD.Protocols.Architecture;
-using DD.Protocols.Architecture.Attributes;
-using ProtocolsFormatters.Architecture;
-using ProtocolsFormatters.Object.Parameters;
-using ProtocolsManager.Tools.Parameters.EthernetIP;
-using ProtocolsManager.Tools.Parameters;
 using ParametersManager.Valorizations.Parameters;
 using ParametersManager.Valorizations;
-using ParametersManager.Exceptions;
-using ParametersManager.Services.Communication;
-using ProtocolsManager.Communication;
-using ProtocolsManager.Communication.ADU;
-using ArchitectureLayer.Exceptions;
-using ProtocolsManager.Communication.Exceptions;
-using ParametersManager.Valorizations.IO.Data;
 using System.Linq.Expressions;
-using ArchitectureLayer.Architecture.Events;
 
 #endregion declaration
 
