@@ -348,11 +348,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             return value.ChangeFrom(this, _ConvertHexadecimalToDecimalValueString(hex, value.DataType));
         }
 
-        /// <summary>Writes the parameter's "Value" to its register.</summary>
+        /// <summary>Writes the parameter's "Value" (its code, for named values) to its register.</summary>
         public bool DownloadParameter(IParameter parameter)
         {
             IAttribute value = parameter.GetAttribute(_ValueAttributeId);
-            return value != null && DownloadParameterValue(parameter, value.AsString(), value.DataType);
+            return value != null && DownloadParameterValue(parameter, Convert.ToString(value.AsObject(), CultureInfo.InvariantCulture), value.DataType);
         }
 
         protected ushort GetModbusAddress(IParameter parameter)
