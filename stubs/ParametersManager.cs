@@ -380,18 +380,19 @@ namespace ParametersManager.Valorizations.Attributes.Enum
         private readonly List<string> names;
 
         public EnumAttribute(string id, PmElement parent, IEnumerable<string> names, string initialValue)
-            : base(id, parent, typeof(T).Name, names.ToList().IndexOf(initialValue).ToString(CultureInfo.InvariantCulture))
+            : base(id, parent, "Enum", names.ToList().IndexOf(initialValue).ToString(CultureInfo.InvariantCulture))
         {
             this.names = names.ToList();
         }
 
+        /// <summary>A name of the list becomes its code; the code is held as a T.</summary>
         protected override object Convert(object source)
         {
             if (source is string && names != null && names.Contains((string)source))
             {
                 source = names.IndexOf((string)source);
             }
-            return base.Convert(source);
+            return source == null ? null : System.Convert.ChangeType(source is string ? decimal.Parse((string)source, CultureInfo.InvariantCulture) : source, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public override string AsString()
