@@ -32,6 +32,7 @@ namespace Example
             Device = new DeviceBrick("DEV#Drive", Kernel, SystemDevice);
             Kernel.ElementsProvider.Register(SystemDevice.Id, SystemDevice);
             Kernel.ElementsProvider.Register(Device.Id, Device);
+            Kernel.ElementsProvider.Register(DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions", new DD.FM.Architecture.FunctionsManagerBrick());
             DriveParametersManager = new Ps2ParametersManagerBrick(DomainId + "#DEV#Drive#DeviceModule.CD.ParameterModel");
             EnvironmentParametersManager = new ParametersManagerBrick(DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel");
             foreach (ParametersManagerBrick pm in ParametersManagers)

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using ATV71Dtm.Drive.DeviceServices.Common.Communication;
+using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
+using DD.SysDev.Architecture;
+using ParametersManager.Valorizations.Configurations;
+using ParametersManager.Valorizations.Model;
+using ParametersManager.Valorizations.Parameters;
+using Ps2ParametersManager;
+
+namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
+{
+    /// <summary>
+    /// Transfer service of the basic mode: the same sequence as <see cref="TransferService"/>, but
+    /// the parameters of TransferGroupId go in blocks of consecutive Modbus addresses, those of
+    /// OBTransferGroupId one by one, and each configuration ends with the fault history.
+    /// </summary>
+    public abstract class TransferServiceInBasicMode : TransferService
+    {
+        protected TransferServiceInBasicMode(string serviceId, IDeviceBrick serviceOwner)
+            : base(serviceId, serviceOwner)
+        {
+        }
+
+        protected string OBTransferGroupId { get; set; }
+
+        protected override bool RunPreUploadParameters()
+        {
+            return PreUploadParameters();
+        }
+
+        protected new virtual bool PreUploadParameters()
+        {
+            return true;
+        }
+
+        protected override bool TransferParameters()
+        {
+            List<List<IParameter>> blocks = ServiceToolsModbus._CreateBlocksOfParameters(GetTransferGroupParameters(TransferGroupId));
+            // Like UnLockDisableConsistency, the block transfer's false does not fail the run
+            // (the subclasses return false or the last block's result).
+            TransferListOfParameters(blocks);
+            bool result = true;
+            foreach (IParameter parameter in GetTransferGroupParameters(OBTransferGroupId))
+            {
+                result = TransferParameter(parameter) && result;
+            }
+            return UploadFaultHistory() && result;
+        }
+
+        protected virtual bool TransferListOfParameters(List<List<IParameter>> blocks)
+        {
+            return true;
+        }
+
+        protected virtual bool UploadFaultHistory()
+        {
+            return true;
+        }
+
+        protected static ushort _GetMBAddress(IParameter parameter)
+        {
+            return ServiceToolsModbus._GetMBAddress(parameter);
+        }
+
+        /// <summary>Copies the values of the model's active configuration into RAM.</summary>
+        protected void UpdateActiveConfGpToRAM()
+        {
+            IModel model = Device.ParametersManager.GetModel("DeviceParameters");
+            IConfiguration active = model.GetConfiguration(Ps2ParametersManager.ActiveGPId.ToString());
+            IConfiguration ram = model.GetConfiguration("RAM");
+            if (active == null || ram == null)
+            {
+                return;
+            }
+            foreach (IParameter parameter in active.GetParameters())
+            {
+                IParameter ramParameter = ram.GetParameter(parameter.Id);
+                if (ramParameter != null && ramParameter.GetAttribute("Value") != null && parameter.GetAttribute("Value") != null)
+                {
+                    ramParameter.GetAttribute("Value").ChangeFrom(this, parameter.GetAttribute("Value").AsObject());
+                }
+            }
+        }
+    }
+}
