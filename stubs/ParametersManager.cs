@@ -159,7 +159,7 @@ namespace ParametersManager.Valorizations.Model
         IGroup GetGroup(string id);
         IConfiguration GetConfiguration(string id);
         byte[] GetFileContent(string fileName, string version);
-        void SetFileContent(string fileName, string version, byte[] content);
+        bool SetFileContent(string fileName, string version, byte[] content);
     }
 
     public partial class PmModel : PmElement, IModel
@@ -188,9 +188,10 @@ namespace ParametersManager.Valorizations.Model
             return content;
         }
 
-        public void SetFileContent(string fileName, string version, byte[] content)
+        public bool SetFileContent(string fileName, string version, byte[] content)
         {
             files[fileName + "/" + version] = content;
+            return true;
         }
     }
 }

@@ -19,8 +19,8 @@ using log4net;
 using System.Globalization;
 using ATV71Dtm.Drive.DeviceServices.Common.src.Communication;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
 using eConfId = Ps2ParametersManager.Ps2ParametersManagerBrick.eConfId;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ScopeGUI;
@@ -515,7 +515,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
 
             // Each block is read with one multi-register request.
             foreach (List<IParameter> block in blocks) {
-                UploadOneBlockOfParameters(block);
+                opSucceeded = UploadOneBlockOfParameters(block);
             }
             
             return opSucceeded;

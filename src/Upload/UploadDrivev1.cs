@@ -12,8 +12,8 @@ using DD.SysDev.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Communication;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
 
 using log4net;
 
@@ -1630,7 +1630,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       protected override bool CheckConnectionClosed()
       {
          bool checkConnectionClosed = false;
-         ConnectionToolsModbus connectionToolModbus = ServiceTools._GetDtmData(kernel, _ConnectionToolMainDataName) as ConnectionToolsModbus;
+         ConnectionToolsModbus connectionToolModbus = ServiceTools._GetDtmData(kernel, ServiceToolsModbus._DriveConnectionToolsId) as ConnectionToolsModbus;
          if (connectionToolModbus != null)
          {
             checkConnectionClosed = connectionToolModbus.CheckConnectionClosed();

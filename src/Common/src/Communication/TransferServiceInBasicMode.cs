@@ -36,10 +36,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
         protected override bool TransferParameters()
         {
             List<List<IParameter>> blocks = ServiceToolsModbus._CreateBlocksOfParameters(GetTransferGroupParameters(TransferGroupId));
-            // Like UnLockDisableConsistency, the block transfer's false does not fail the run
-            // (the subclasses return false or the last block's result).
-            TransferListOfParameters(blocks);
-            bool result = true;
+            bool result = TransferListOfParameters(blocks);
             foreach (IParameter parameter in GetTransferGroupParameters(OBTransferGroupId))
             {
                 result = TransferParameter(parameter) && result;
