@@ -35,6 +35,28 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             MotorConsts = 5,
         }
 
+        /// <summary>How the drive uses its configurations.</summary>
+        public enum ConfigurationMode
+        {
+            /// <summary>One configuration.</summary>
+            Standard,
+            /// <summary>Only the current configuration.</summary>
+            Curent,
+            /// <summary>The configurations are switched by an assigned input (CNF1 set): all three count.</summary>
+            MultiConfiguration,
+        }
+
+        /// <summary>The drive parameter assigning the switch to configuration 1 (0 = none).</summary>
+        public const string _Cnf1ParameterPath = "MDL#DeviceParameters|CFG#RAM|PRM#CNF1";
+
+        /// <summary>MultiConfiguration when the drive's CNF1 is assigned, otherwise Standard (read without lock).</summary>
+        public static ConfigurationMode _GetDriveConfigurationMode(ServiceTools serviceTools, IParametersManagerPort parametersManager)
+        {
+            IParameter cnf1 = parametersManager == null ? null : parametersManager.GetElement(_Cnf1ParameterPath) as IParameter;
+            object value = cnf1 == null ? null : serviceTools.UploadParameterValueAsObject(cnf1);
+            return value != null && Convert.ToUInt32(value, CultureInfo.InvariantCulture) != 0 ? ConfigurationMode.MultiConfiguration : ConfigurationMode.Standard;
+        }
+
         /// <summary>The drive parameter giving the active configuration: 0, 1 or 2 for CNF0..CNF2.</summary>
         public const string _ActiveConfigurationParameterPath = "MDL#DeviceParameters|CFG#RAM|PRM#CNFS";
 
