@@ -108,13 +108,18 @@ namespace Example
         private void RegisterServices()
         {
             Assembly services = typeof(ATV71Dtm.Drive.DeviceServices.Common.Modbus.Identification.DeepIdentifyService).Assembly;
-            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract && typeof(SynchronousService).IsAssignableFrom(t)))
+            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract && (typeof(SynchronousService).IsAssignableFrom(t) || typeof(CyclicService).IsAssignableFrom(t))))
             {
                 ConstructorInfo constructor = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1
                     && c.GetParameters()[0].ParameterType.IsAssignableFrom(typeof(DeviceBrick)));
-                if (constructor != null)
+                object service = constructor == null ? null : constructor.Invoke(new object[] { Device });
+                if (service is CyclicService)
                 {
-                    Device.AddSynchronousService((SynchronousService)constructor.Invoke(new object[] { Device }));
+                    Device.AddCyclicService((CyclicService)service);
+                }
+                else if (service != null)
+                {
+                    Device.AddSynchronousService((SynchronousService)service);
                 }
             }
         }
@@ -136,6 +141,8 @@ namespace Example
                     return Attribute(words[1]).AsString();
                 case "reg":
                     return Register(words);
+                case "step":
+                    return Device.CyclicServiceExists(words[1]) ? Device.StepCyclicService(words[1]).ToString() : "unknown service: " + words[1];
             }
             if (!Device.SynchronousServiceExists(words[0]))
             {

@@ -718,9 +718,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.StatesSynchro
                 success = _StateAttributeForcedLocal.ChangeFrom(this, _StateAttributeLocalModeForced.AsObject());
                 successAll = successAll && success;
 
-                // Because && short-circuits, checkCFIFault runs only if everything before it
-                // succeeded. Its result is false unless it actually sets the fault state.
-                successAll = successAll && checkCFIFault();
+                // checkCFIFault runs on every cycle; its result (false unless it sets the fault
+                // state) does not count against the cycle.
+                checkCFIFault();
 
                 // In fault, the current fault shows the LFT text. Otherwise it is reset to "NOF".
                 // The result of this change is not added to successAll.
