@@ -1,26 +1,18 @@
 using System;
-using ArchitectureLayer.Buses;
 using ArchitectureLayer.Services;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
 using DD.ProtMgr.Architecture;
 using log4net;
-using ArchitectureLayer.Buses.Configurable;
 using ParametersManager.Valorizations.Parameters;
-using DD.ProtMgr.Addressbooks.Models;
 using ParametersManager.Valorizations.Attributes;
 
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
-using System.Windows.Forms;
-using zalrivo.NataTools.Tools.Common;
-using GlobalData.Architecture;
 
-using ArchitectureLayer.Architecture.Point;
 
 #region
 
 using ParametersManager.Valorizations.Attributes.Enum;
-using zalrivo.NataTools.Tools.Modbus;
 
 
 #endregion

@@ -5,10 +5,7 @@ using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
-using ParametersManager.Services.Project;
 using ParametersManager.Valorizations.Attributes;
-using ParametersManager.Services.Privileges;
-using ParametersManager.Services.Events;
 
 using log4net;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ParametersManager.Valorizations.Parameters;
 using DD.SysDev.Architecture;
 using DD.ProtMgr.Architecture;
-using DD.ProtMgr.Addressbooks.Models;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
 {

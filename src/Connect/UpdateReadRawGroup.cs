@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using DD.ProtMgr.Architecture;
-using DD.ProtMgr.Services;
 using DD.SysDev.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
