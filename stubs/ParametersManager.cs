@@ -527,6 +527,10 @@ namespace ParametersManager.Architecture
             {
                 return new EnumAttribute<uint>(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
             }
+            if (type == "UInt16")
+            {
+                return new UInt16Attribute(id, parent, value);
+            }
             return new PmAttribute(id, parent, type, value);
         }
     }
