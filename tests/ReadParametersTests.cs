@@ -14,8 +14,8 @@ namespace Tests
         public void ReadsTheDriveValuesOnlyWhenSynchronized()
         {
             Host host = new Host();
-            host.Run("reg 9001 55");
-            host.Run("reg 9002 77");
+            host.Run("reg 9200 55");
+            host.Run("reg 9201 77");
             Assert.Equal("False", host.Run("ReadSynchronizedParameter " + Ram + "ACC " + Ram + "DEC"));
             Assert.Equal("30", host.Run("get " + Ram + "ACC|ATB#Value"));
 
@@ -51,11 +51,11 @@ namespace Tests
         public void DecodesEachWordOfAReadParameterReply()
         {
             Host host = new Host();
-            host.Run("reg 9001 0xFFF6");
-            host.Run("reg 9002 258");
+            host.Run("reg 9200 0xFFF6");
+            host.Run("reg 9201 258");
             ServiceToolsModbusATV71 tools = new ServiceToolsModbusATV71("reader", host.Device);
             tools.Connect();
-            Assert.Equal(new ushort[] { 0xFFF6, 258 }, tools.ReadMultipleParameters(9001, 2));
+            Assert.Equal(new ushort[] { 0xFFF6, 258 }, tools.ReadMultipleParameters(9200, 2));
             tools.Disconnect();
         }
 
@@ -64,7 +64,7 @@ namespace Tests
         {
             Host host = new Host();
             host.Run("set " + Synchronized + " YES");
-            host.Run("reg 9001 55");
+            host.Run("reg 9200 55");
             host.Drive.Unreachable = true;
             Assert.Equal("False", host.Run("ReadSynchronizedParameter " + Ram + "ACC"));
             Assert.Equal("30", host.Run("get " + Ram + "ACC|ATB#Value"));
