@@ -124,7 +124,7 @@ namespace DriveSimulator
 
         private bool CanWrite(IEnumerable<ushort> addresses)
         {
-            return !addresses.Any(readOnlyRegisters.Contains);
+            return !addresses.Any(a => readOnlyRegisters.Contains(a) || IsStatusRegister(a));
         }
 
         /// <summary>
@@ -260,6 +260,7 @@ namespace DriveSimulator
                 if (addresses[i].HasValue)
                 {
                     SetRegister(addresses[i].Value, values[i]);
+                    ReactToWrite(addresses[i].Value, values[i]);
                 }
             }
             return new object[] { true };

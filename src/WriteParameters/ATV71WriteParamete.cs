@@ -8,16 +8,13 @@ using DD.SysDev.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ParametersManager.Valorizations.Parameters;
 
-using Protocol.Umas.UmasModbus.Modbus;
 using ParametersManager.Valorizations.Model;
 using ParametersManager.Valorizations.Groups;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.RegistersTools.Common;
 using ParametersManager.Valorizations.Attributes;
 
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.RegistersTools.Modbus;
 using ArchitectureLayer.Architecture.Attributes;
 using Ps2ParametersManager;
-using DD.DefaultServicesModbus.Common;
 
 using ArchitectureLayer.Services;
 #endregion
