@@ -407,7 +407,7 @@ namespace ParametersManager.Architecture
     /// <summary>The port of a parameters manager: its models and any element by path.</summary>
     public partial interface IParametersManagerPort
     {
-        IEnumerable<IModel> GetModels();
+        IList<IModel> GetModels();
         IModel GetModel(string id);
         object GetElement(string path);
         IAttribute GetAttribute(string path);
@@ -427,9 +427,9 @@ namespace ParametersManager.Architecture
         public string PMId { get; private set; }
         public IParametersManagerPort parameterManagerPort { get; private set; }
 
-        public IEnumerable<IModel> GetModels()
+        public IList<IModel> GetModels()
         {
-            return models.ToList();
+            return models.Cast<IModel>().ToList();
         }
 
         public IModel GetModel(string id)

@@ -12,7 +12,5 @@ namespace Ps2ParametersManager
 
     public partial class Ps2ParametersManagerBrick : Ps2ParametersManagerPort
     {
-        /// <summary>The configuration the model's values belong to (CONF0 until switched).</summary>
-        public eConfId ActiveGPId { get; set; }
     }
 }

@@ -38,6 +38,9 @@ namespace DD.SysDev.Architecture
         public IParametersManagerPort ParametersManager { get; set; }
         public IProtocolsManagerPort ProtocolsManager { get; set; }
 
+        /// <summary>The port of the environment's parameters manager (MDL#Environment, ...).</summary>
+        public IParametersManagerPort ExtraDataParametersManager { get; set; }
+
         public void AddSynchronousService(SynchronousService service)
         {
             synchronousServices[service.Id] = service;
@@ -66,8 +69,5 @@ namespace DD.SysDev.Architecture
             : base(id, kernel, null)
         {
         }
-
-        /// <summary>The port of the environment's parameters manager (MDL#Environment, ...).</summary>
-        public IParametersManagerPort ExtraDataParametersManager { get; set; }
     }
 }

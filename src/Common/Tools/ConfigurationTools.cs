@@ -10,7 +10,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
     /// The drive's configurations (parameter sets) as the services name them, their lock numbers
     /// and the local parameters manager's ids, and the drive's active configuration.
     /// </summary>
-    public class ConfigurationTools
+    public partial class ConfigurationTools
     {
         /// <summary>A configuration of the drive. Values above zero are the drive's sets.</summary>
         public enum ConfigurationId
