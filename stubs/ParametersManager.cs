@@ -159,7 +159,7 @@ namespace ParametersManager.Valorizations.Model
         IGroup GetGroup(string id);
         IConfiguration GetConfiguration(string id);
         byte[] GetFileContent(string fileName, string version);
-        void SetFileContent(string fileName, string version, byte[] content);
+        bool SetFileContent(string fileName, string version, byte[] content);
     }
 
     public partial class PmModel : PmElement, IModel
@@ -188,9 +188,10 @@ namespace ParametersManager.Valorizations.Model
             return content;
         }
 
-        public void SetFileContent(string fileName, string version, byte[] content)
+        public bool SetFileContent(string fileName, string version, byte[] content)
         {
             files[fileName + "/" + version] = content;
+            return true;
         }
     }
 }
@@ -380,18 +381,19 @@ namespace ParametersManager.Valorizations.Attributes.Enum
         private readonly List<string> names;
 
         public EnumAttribute(string id, PmElement parent, IEnumerable<string> names, string initialValue)
-            : base(id, parent, typeof(T).Name, names.ToList().IndexOf(initialValue).ToString(CultureInfo.InvariantCulture))
+            : base(id, parent, "Enum", names.ToList().IndexOf(initialValue).ToString(CultureInfo.InvariantCulture))
         {
             this.names = names.ToList();
         }
 
+        /// <summary>A name of the list becomes its code; the code is held as a T.</summary>
         protected override object Convert(object source)
         {
             if (source is string && names != null && names.Contains((string)source))
             {
                 source = names.IndexOf((string)source);
             }
-            return base.Convert(source);
+            return source == null ? null : System.Convert.ChangeType(source is string ? decimal.Parse((string)source, CultureInfo.InvariantCulture) : source, typeof(T), CultureInfo.InvariantCulture);
         }
 
         public override string AsString()
