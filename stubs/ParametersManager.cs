@@ -409,7 +409,7 @@ namespace ParametersManager.Architecture
     /// <summary>The port of a parameters manager: its models and any element by path.</summary>
     public partial interface IParametersManagerPort
     {
-        IEnumerable<IModel> GetModels();
+        IList<IModel> GetModels();
         IModel GetModel(string id);
         object GetElement(string path);
         IAttribute GetAttribute(string path);
@@ -429,9 +429,9 @@ namespace ParametersManager.Architecture
         public string PMId { get; private set; }
         public IParametersManagerPort parameterManagerPort { get; private set; }
 
-        public IEnumerable<IModel> GetModels()
+        public IList<IModel> GetModels()
         {
-            return models.ToList();
+            return models.Cast<IModel>().ToList();
         }
 
         public IModel GetModel(string id)
@@ -471,12 +471,13 @@ namespace ParametersManager.Architecture
     /// <summary>
     /// Loads a data file into a parameters manager. Each line is an element path from its model,
     /// then its attributes as id:type=value (type Enum(A,B,...) for named codes), and, for a group,
-    /// the paths of its parameters from the model.
+    /// the paths of its parameters (from the model, or full), resolved once every line is loaded.
     /// </summary>
     public static class ParametersModelLoader
     {
         public static void Load(ParametersManagerBrick pm, string file)
         {
+            List<Action> members = new List<Action>();
             foreach (string rawLine in File.ReadAllLines(file))
             {
                 string line = rawLine.Trim();
@@ -497,7 +498,9 @@ namespace ParametersManager.Architecture
                     int colon = word.IndexOf(':');
                     if (colon < 0)
                     {
-                        ((PmGroup)element).AddParameter((IParameter)model.Resolve(word));
+                        PmGroup group = (PmGroup)element;
+                        string member = word.StartsWith(model.Node + ElementPath._NodeSeparator, StringComparison.Ordinal) ? word.Substring(model.Node.Length + 1) : word;
+                        members.Add(() => group.AddParameter((IParameter)model.Resolve(member)));
                         continue;
                     }
                     int equal = word.IndexOf('=', colon);
@@ -505,6 +508,7 @@ namespace ParametersManager.Architecture
                     element.AddChild(CreateAttribute(word.Substring(0, colon), element, type, word.Substring(equal + 1)));
                 }
             }
+            members.ForEach(add => add());
         }
 
         private static PmElement Add(PmElement parent, string node)
