@@ -45,6 +45,7 @@ namespace Example
             Drive = new SimulatedDrive();
             MapDriveFunctions(DriveParametersManager.GetModels().Cast<PmElement>());
             Device.ProtocolsManager = new SimulatedProtocolsManager(Drive, LoadConnectionSettings());
+            Kernel.ElementsProvider.Register(DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions", new DD.FM.Architecture.FunctionsManagerBrick());
             RegisterServices();
         }
 

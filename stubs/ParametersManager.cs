@@ -527,7 +527,7 @@ namespace ParametersManager.Architecture
             {
                 return new EnumAttribute<uint>(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
             }
-            return new PmAttribute(id, parent, type, value);
+            return type == "Boolean" ? new BooleanAttribute(id, parent, value) : new PmAttribute(id, parent, type, value);
         }
     }
 }

@@ -49,6 +49,7 @@ namespace DriveSimulator
 
         public ushort GetRegister(ushort address)
         {
+            ReactToCommandRead(address);
             ushort value;
             registers.TryGetValue(address, out value);
             return value;
@@ -58,6 +59,7 @@ namespace DriveSimulator
         public void SetRegister(ushort address, ushort value)
         {
             registers[address] = value;
+            ReactToCommandWrite(address, value);
         }
 
         /// <summary>The drive refuses writes to this register from now on.</summary>

@@ -1,11 +1,7 @@
 using System;
 using ArchitectureLayer.Services;
 using DD.SysDev.Architecture;
-using HMI.UI.Contrainer.Architecture;
-using ArchitectureLayer.Buses.Configurable;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
-using zalrivo.NataTools.Communication.Architecture;
-using zalrivo.NataTools.Tools;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using Linker;

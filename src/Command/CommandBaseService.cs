@@ -15,11 +15,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
     using ParametersManager.Valorizations.Attributes;
     using ParametersManager.Valorizations.Parameters;
     using ParametersManager.Architecture;
-    using ParametersManager.Buses.Modbus.Module.Parameters;
 
     using ATV71Dtm.Drive.DeviceServices.Common.Connect;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-    using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+    using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
     using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
     using ATV71Dtm.Services.Common.Common;
@@ -435,7 +434,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             if (systemDevice != null)
             {
                 //Recuperation du parametre CMD à reception du processus de controle.
-                ParametersManager.Valorizations.Attributes.IAttribute cmdAttribute = systemDevice.extraDataParametersManager.GetAttribute(COMMAND_VALUE); ;
+                ParametersManager.Valorizations.Attributes.IAttribute cmdAttribute = systemDevice.ExtraDataParametersManager.GetAttribute(COMMAND_VALUE); ;
 
                 if (cmdAttribute != null)
                 {

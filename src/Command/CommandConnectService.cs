@@ -1,24 +1,15 @@
 using ArchitectureLayer.Architecture;
-using ArchitectureLayer.Bus.Ports.DistributionBus;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using ATV71Dtm.Services.Common.Common;
 using DD.SysDev.Architecture;
-using ModbusProtocol;
-using ModbusProtocol.PhysicalDevices;
-using ModbusProtocol.Protocol;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
-using ProtocolsManager.Enumerations;
-using ProtocolsManager.Errors;
 using System;
 using System.IO;
 using System.Threading;
-using DriveEngineAPI;
-using Zallanex.ATVLIFT.Services.Device.Arguments;
 using ATV71Dtm.Drive.DeviceServices.Common.Device.Generated.Actions.ViewDtm;
-using ProtocolsManager.Protocols.Actions.Expertise;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 {
@@ -84,7 +75,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     }
                     else
                     {
-                        OwnerDevice.NonFatalErrors.Add(OwnerDevice.NonFatalErrorsFactory.Create(DriveErrors._ATV71DtmError_53006.Replace(_ERRORCODE, "53006"), ErrorLevel.MESSAGE, DriveErrors._ATV71DtmError_53006.Replace(_ERRORCODE, "53006")));
+                        OwnerDevice.NonFatalErrors.Add(OwnerDevice.NonFatalErrorsFactory.Create(DriveErrors._ATV71DtmError_53006.Replace(DriveErrors._ERRORCODE, "53006"), ErrorLevel.MESSAGE, DriveErrors._ATV71DtmError_53006.Replace(DriveErrors._ERRORCODE, "53006")));
                     }
 
                     // Covers both failure paths: the MotorConsts case never tries to lock, and a

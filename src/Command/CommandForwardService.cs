@@ -8,7 +8,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
     using DD.SysDev.Architecture;
     using ParametersManager.Architecture;
     using ParametersManager.Valorizations.Attributes;
-    using ParametersManager.Valorizations.ExtendedParameters;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 
@@ -115,7 +114,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // DeviceControledByPS3 can be null here.
                 if (!this.DeviceControledByPS3.AsBoolean())
                 {
-                    IFunctionsProvider myFunctionsProvider = this.systemDevice.functionManager;
+                    IFunctionsProvider myFunctionsProvider = this.functionManager;
                     myFunctionsProvider.DisplayMessageDialogBox(
                         new MsgConf(MsgIco.Info, MsgStyle.OK, MsgBt.Default, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
                         new List<string> { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG }

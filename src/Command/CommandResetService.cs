@@ -62,7 +62,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             this.m_DeviceBrick = (IDeviceBrick)serviceOwner;
 
             // With no device brick, systemDevice and functionManager stay null, and a failed reset
-            // would then fail on systemDevice when showing the dialog.
+            // would then fail on functionManager when showing the dialog.
             if (this.m_DeviceBrick != null)
             {
                 // Get the Root device
@@ -170,7 +170,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // value left from an earlier call is used.
                 if (DeviceControledByPS3.AsBoolean() == false)
                 {
-                    this.systemDevice.functionManager.DisplayMessageDialogBox(new MsgConf(MsgIco.ICO_INFORMATION, MsgStyle.TYPE_OK, MsgBt.BT_OK, global::ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
+                    this.functionManager.DisplayMessageDialogBox(new MsgConf(MsgIco.ICO_INFORMATION, MsgStyle.TYPE_OK, MsgBt.BT_OK, global::ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
                                                new List<string>() { global::ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
                     if (this.envPmBrick != null)
                     {

@@ -4,22 +4,13 @@ using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties;
-using DD.Com.Drivers.Architecture;
 using DD.FM;
 using DD.FM.Architecture;
-using DD.FM.Architecture.Attributes;
 using DD.SysDev.Architecture;
-using DD.SysDev.Architecture.Attributes;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-using DD.Protocols.Architecture;
-using DefaultServicesModbus.Tools.Parameters;
-using DD.Protocols.Architecture.Attributes;
-using ArchitectureLayer.Exceptions;
-using ProtocolsManager.Tools.Parameters;
 using ParametersManager.Valorizations.Parameters;
-using ArchitectureLayer.Architecture.Querying;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 {
@@ -138,7 +129,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 {
                     // Tells the user another channel controls the drive, then sets the panel's
                     // disconnect command so the panel drops its connection.
-                    this.systemDevice.functionManager.DisplayMessageDialogBox(
+                    this.functionManager.DisplayMessageDialogBox(
                            new MsgConf(MsgIco.NoIco, MsgStyle.LeftAlign, MsgBt.Ok, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
                            lines = new List<string>() { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
 

@@ -176,7 +176,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     if (!DeviceControledByPS3.AsBoolean())
                     {
                         // load the function manager provider of drive system device
-                        DD.FM.Architecture.IFunctionsProvider provider = systemDevice.functionManager;
+                        DD.FM.Architecture.IFunctionsProvider provider = functionManager;
                         var headerText = new DD.FM.MsgConf(DD.FM.MsgIco.Warning,
                             DD.FM.MsgStyle.Warning,
                             DD.FM.MsgBt.OK,

@@ -3,9 +3,6 @@ using System.Globalization;
 using ArchitectureLayer.Architecture;
 
 using DD.SysDev.Architecture;
-using DDFunctionsManager.Functions;
-using DefaultServicesModbusSDK.Tools;
-using DefaultServicesModbusSDK.Tools.ReadWrite;
 
 using ParametersManager;
 using ParametersManager.Valorizations.Parameters;

@@ -1,0 +1,90 @@
+// Stand-in for the host frame's device library (DD.SysDev.Architecture) and architecture library
+// (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, their
+// levels, and the kernel a service works in.
+using System.Collections.Generic;
+using ArchitectureLayer.Architecture;
+using ArchitectureLayer.Services;
+
+namespace ArchitectureLayer.Services
+{
+    /// <summary>How grave a reported error is.</summary>
+    public enum ErrorLevel
+    {
+        MESSAGE,
+        Blocking,
+        Critical,
+        FATAL,
+    }
+
+    public abstract partial class SynchronousService
+    {
+        private IKernel serviceKernel;
+
+        /// <summary>The kernel the service works in: its owner's, unless set.</summary>
+        protected IKernel kernel
+        {
+            get { return serviceKernel ?? (ServiceOwner == null ? null : ServiceOwner.Kernel); }
+            set { serviceKernel = value; }
+        }
+    }
+}
+
+namespace DD.SysDev.Architecture
+{
+    /// <summary>An error a device reports without stopping: message, level and details.</summary>
+    public partial class NonFatalError
+    {
+        public NonFatalError(string message, ErrorLevel level, string details)
+        {
+            Message = message;
+            Level = level;
+            Details = details;
+        }
+
+        public string Message { get; private set; }
+        public ErrorLevel Level { get; private set; }
+        public string Details { get; private set; }
+    }
+
+    /// <summary>Makes the non-fatal errors of a device.</summary>
+    public partial class NonFatalErrorsFactory
+    {
+        public NonFatalError Create(string message, ErrorLevel level, string details)
+        {
+            return new NonFatalError(message, level, details);
+        }
+    }
+
+    public partial interface IDeviceBrick
+    {
+        IList<NonFatalError> NonFatalErrors { get; }
+        NonFatalErrorsFactory NonFatalErrorsFactory { get; }
+    }
+
+    public partial class DeviceBrick
+    {
+        private readonly List<NonFatalError> nonFatalErrors = new List<NonFatalError>();
+        private readonly NonFatalErrorsFactory nonFatalErrorsFactory = new NonFatalErrorsFactory();
+
+        /// <summary>The errors reported so far, for the host to show.</summary>
+        public IList<NonFatalError> NonFatalErrors
+        {
+            get { return nonFatalErrors; }
+        }
+
+        public NonFatalErrorsFactory NonFatalErrorsFactory
+        {
+            get { return nonFatalErrorsFactory; }
+        }
+    }
+}
+
+namespace Ps2ParametersManager
+{
+    /// <summary>A service that tells whether its changes of parameters must not update the general parameters.</summary>
+    public partial interface IGPInhibateGPUpdate
+    {
+        bool InhibateGPUpdate { get; }
+        Ps2ParametersManagerBrick.eConfId? ConfId { get; }
+    }
+}
