@@ -16,7 +16,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
     using ParametersManager.Valorizations.Parameters;
     using ParametersManager.Architecture;
 
-    using ATV71Dtm.Drive.DeviceServices.Common.Connect;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
     using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;

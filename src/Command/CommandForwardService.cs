@@ -92,9 +92,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             bool writeSuccess = this.ServiceTools.WriteFunction(this.ParameterPS2K, modifiedPS2K);
             result &= writeSuccess;
             // The local value is updated only after a successful write, because the
-            // short-circuited &= skips the call otherwise, so the tool never shows a value that
+            // short-circuited && skips the call otherwise, so the tool never shows a value that
             // the drive did not accept.
-            writeSuccess &= this.AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
+            writeSuccess = writeSuccess && this.AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
             result &= writeSuccess;
               
             
