@@ -9,7 +9,7 @@ namespace DriveSimulator
     {
         public const ushort PS2KAddress = 7101;
         public const ushort LFRAddress = 7102;
-        public const ushort ETIAddress = 7103;
+        public const ushort ETIAddress = 9103;
         public const ushort LRS5Address = 7105;
         public const ushort RRSAddress = 7106;
         /// <summary>The fault code; 0 when the drive is not in fault.</summary>

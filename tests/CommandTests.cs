@@ -42,7 +42,7 @@ namespace Tests
         {
             Host host = Connected();
             Assert.Equal("True", host.Run("RunCommandService"));
-            Assert.Equal("16", host.Run("reg 7103"));
+            Assert.Equal("16", host.Run("reg 9103"));
             Assert.Equal("8192", host.Run("reg 7105"));
             Assert.Equal("1", host.Run("get " + PS2K));
         }
@@ -63,7 +63,9 @@ namespace Tests
             Host host = Connected("set " + Value + " 1500", "CommandBackgroundService", "reg 7102 0");
             Assert.Equal("True", host.Run("CommandBackgroundService"));
             Assert.Equal("1500", host.Run("reg 7102"));
-            host.Run("set MDL#DeviceParameters|CFG#RAM|PRM#RRS|ATB#Value 0");
+            host.Run("reg 7106 0");
+            host.Run("set MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value YES");
+            Assert.Equal("True", host.Run("ReadSynchronizedParameter MDL#DeviceParameters|CFG#RAM|PRM#RRS"));
             Assert.Equal("False", host.Run("get " + States + "ReverseAllowed|ATB#command.state"));
             Assert.Equal("True", host.Run("get " + States + "ForwardState|ATB#command.state"));
         }
@@ -74,7 +76,7 @@ namespace Tests
             Host host = Connected("RunCommandService");
             Assert.Equal("True", host.Run("StopCommandService"));
             Assert.Equal("0", host.Run("reg 7101"));
-            Assert.Equal("0", host.Run("reg 7103"));
+            Assert.Equal("0", host.Run("reg 9103"));
         }
 
         [Fact]
