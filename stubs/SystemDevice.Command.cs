@@ -1,8 +1,7 @@
 // Stand-in for the host frame's device library (DD.SysDev.Architecture) and architecture library
-// (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, their
-// levels, and the kernel a service works in.
+// (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, and their
+// levels.
 using System.Collections.Generic;
-using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 
 namespace ArchitectureLayer.Services
@@ -14,18 +13,6 @@ namespace ArchitectureLayer.Services
         Blocking,
         Critical,
         FATAL,
-    }
-
-    public abstract partial class SynchronousService
-    {
-        private IKernel serviceKernel;
-
-        /// <summary>The kernel the service works in: its owner's, unless set.</summary>
-        protected IKernel kernel
-        {
-            get { return serviceKernel ?? (ServiceOwner == null ? null : ServiceOwner.Kernel); }
-            set { serviceKernel = value; }
-        }
     }
 }
 

@@ -107,7 +107,7 @@ namespace Tests
         [Fact]
         public void RefusedForwardKeepsModelWithoutWarningWhenControlledByPS3()
         {
-            Host host = Connected("RunCommandService", "ReverseCommandService", "reg 7108 1");
+            Host host = Connected("RunCommandService", "ReverseCommandService", "reg 7108 1", "set " + ByPS3 + " true");
             Assert.Equal("False", host.Run("ForwardCommandService"));
             Assert.Equal("5", host.Run("get " + PS2K));
             Assert.Equal("False", host.Run("get " + Disconnect));
