@@ -126,7 +126,7 @@ namespace DriveSimulator
 
         private bool CanWrite(IEnumerable<ushort> addresses)
         {
-            return !addresses.Any(readOnlyRegisters.Contains);
+            return !addresses.Any(a => readOnlyRegisters.Contains(a) || IsStatusRegister(a));
         }
 
         /// <summary>
@@ -262,6 +262,7 @@ namespace DriveSimulator
                 if (addresses[i].HasValue)
                 {
                     SetRegister(addresses[i].Value, values[i]);
+                    ReactToWrite(addresses[i].Value, values[i]);
                 }
             }
             return new object[] { true };
