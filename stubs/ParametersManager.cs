@@ -537,7 +537,7 @@ namespace ParametersManager.Architecture
             {
                 return new UInt16Attribute(id, parent, value);
             }
-            return new PmAttribute(id, parent, type, value);
+            return type == "Boolean" ? new BooleanAttribute(id, parent, value) : new PmAttribute(id, parent, type, value);
         }
     }
 }
