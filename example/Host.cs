@@ -45,6 +45,8 @@ namespace Example
             Drive = new SimulatedDrive();
             MapDriveFunctions(DriveParametersManager.GetModels().Cast<PmElement>());
             Device.ProtocolsManager = new SimulatedProtocolsManager(Drive, LoadConnectionSettings());
+            Scope = new ScopeGUI.ScopeGUIBrick("ScopeGUI", ScopeWindow.Create());
+            Kernel.ElementsProvider.Register(Scope.Id, Scope);
             RegisterServices();
         }
 
@@ -54,6 +56,7 @@ namespace Example
         public Ps2ParametersManagerBrick DriveParametersManager { get; private set; }
         public ParametersManagerBrick EnvironmentParametersManager { get; private set; }
         public SimulatedDrive Drive { get; private set; }
+        public ScopeGUI.ScopeGUIBrick Scope { get; private set; }
 
         private IEnumerable<ParametersManagerBrick> ParametersManagers
         {
@@ -140,7 +143,11 @@ namespace Example
             {
                 return "unknown command: " + words[0];
             }
-            object[] result = Device.ExecuteSynchronousDeviceService(words[0], words.Skip(1).Select(ToArgument).ToArray());
+            // key=value words set the scope window, whose settings then come first.
+            string[] settings = words.Skip(1).Where(w => w.Contains('=')).ToArray();
+            Array.ForEach(settings, w => ScopeWindow.Set(Scope.Attributes, w, Device.DeviceId));
+            object[] window = settings.Length > 0 ? new object[] { Scope.Attributes } : new object[0];
+            object[] result = Device.ExecuteSynchronousDeviceService(words[0], window.Concat(words.Skip(1).Where(w => !w.Contains('=')).Select(ToArgument)).ToArray());
             return result == null ? "null" : string.Join(" ", result.Select(r => Convert.ToString(r)));
         }
 

@@ -2,6 +2,7 @@
 // project, its registry of elements and the synchronous service base the host calls by id.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ArchitectureLayer.Architecture
 {
@@ -50,6 +51,12 @@ namespace ArchitectureLayer.Architecture
             elements.TryGetValue(id, out element);
             return element as T;
         }
+
+        /// <summary>The registered elements of type T, in the order they were registered.</summary>
+        public IList<T> GetElements<T>() where T : class
+        {
+            return elements.Values.OfType<T>().ToList();
+        }
     }
 
     /// <summary>The kernel's services manager.</summary>
@@ -61,6 +68,14 @@ namespace ArchitectureLayer.Architecture
         }
 
         public IKernel Kernel { get; private set; }
+
+        /// <summary>Runs the service with this id on the registered device that has it; null when none has.</summary>
+        public object[] ExecuteInternalService(string serviceId, params object[] arguments)
+        {
+            DD.SysDev.Architecture.IDeviceBrick device = Kernel.ElementsProvider.GetElements<DD.SysDev.Architecture.IDeviceBrick>()
+                .FirstOrDefault(d => d.SynchronousServiceExists(serviceId));
+            return device == null ? null : device.ExecuteSynchronousDeviceService(serviceId, arguments);
+        }
     }
 }
 
@@ -98,7 +113,11 @@ namespace ArchitectureLayer.Services
         {
             Id = serviceId;
             ServiceOwner = serviceOwner;
+            kernel = serviceOwner.Kernel;
         }
+
+        /// <summary>The kernel of the service's owner.</summary>
+        protected IKernel kernel;
 
         public string Id { get; private set; }
         public IArchitectureElement ServiceOwner { get; private set; }

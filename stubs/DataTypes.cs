@@ -20,6 +20,15 @@ namespace ParametersManager.Descriptors.DataTypes.Enums
             return internalType;
         }
     }
+
+    /// <summary>An enumerated type whose codes are held as T.</summary>
+    public partial class EnumType<T> : AbstractEnumType
+    {
+        public EnumType(IDataType internalType)
+            : base(typeof(T).Name, internalType)
+        {
+        }
+    }
 }
 
 namespace ParametersManager.Descriptors.DataTypes.Mixed

@@ -203,6 +203,7 @@ namespace ParametersManager.Valorizations.Configurations
         IParameter GetParameter(string id);
         IList<IParameter> GetParameters();
         IConfiguration GetSubConfiguration(string id);
+        object GetChild(string path);
     }
 
     public partial class PmConfiguration : PmElement, IConfiguration
@@ -226,6 +227,12 @@ namespace ParametersManager.Valorizations.Configurations
         {
             return Child(ElementPath._CreateNode(ElementPath._ConfigurationIndicator, id)) as IConfiguration;
         }
+
+        /// <summary>The element at this path from the configuration (PRM#X|ATB#Value).</summary>
+        public object GetChild(string path)
+        {
+            return Resolve(path);
+        }
     }
 }
 
@@ -236,7 +243,8 @@ namespace ParametersManager.Valorizations.Groups
         IAttribute GetAttribute(string id);
         IParameter GetParameter(string id);
         IList<IParameter> GetParameters();
-        IEnumerable<IGroup> GetSubgroups();
+        IList<IGroup> GetSubgroups();
+        Dictionary<string, IExtendedAttribute> GetAttributes();
     }
 
     /// <summary>A group: attributes of its own, parameters of the model's configurations, subgroups.</summary>
@@ -264,9 +272,15 @@ namespace ParametersManager.Valorizations.Groups
             return parameters.ToList();
         }
 
-        public IEnumerable<IGroup> GetSubgroups()
+        public IList<IGroup> GetSubgroups()
         {
-            return Children<IGroup>();
+            return Children<IGroup>().ToList();
+        }
+
+        /// <summary>The group's own attributes by id.</summary>
+        public new Dictionary<string, IExtendedAttribute> GetAttributes()
+        {
+            return Children<IAttribute>().ToDictionary(a => a.Id, a => (IExtendedAttribute)a);
         }
     }
 }
@@ -292,11 +306,16 @@ namespace ParametersManager.Valorizations.Attributes
 {
     public delegate void AttributeValueChangedEventHandler(object sender, IAttribute attribute);
 
-    public partial interface IAttribute : IElement
+    /// <summary>An attribute as its text.</summary>
+    public partial interface IExtendedAttribute : IElement
+    {
+        string AsString();
+    }
+
+    public partial interface IAttribute : IExtendedAttribute
     {
         IDataType DataType { get; }
         event AttributeValueChangedEventHandler ValueChanged;
-        string AsString();
         bool AsBoolean();
         object AsObject();
         bool ChangeFrom(object source, object value);
@@ -372,6 +391,32 @@ namespace ParametersManager.Valorizations.Attributes
     }
 }
 
+namespace ParametersManager.Valorizations.Attributes
+{
+    /// <summary>An attribute of type UInt16 (a parameter's mbAddress, ...).</summary>
+    public partial class UInt16Attribute : PmAttribute
+    {
+        public UInt16Attribute(string id, PmElement parent, string initialValue)
+            : base(id, parent, "UInt16", initialValue)
+        {
+        }
+
+        public new ushort Value
+        {
+            get { return (ushort)base.Value; }
+        }
+    }
+
+    /// <summary>An attribute of type String.</summary>
+    public partial class StringAttribute : PmAttribute
+    {
+        public StringAttribute(string id, PmElement parent, string initialValue)
+            : base(id, parent, "String", initialValue)
+        {
+        }
+    }
+}
+
 namespace ParametersManager.Valorizations.Attributes.Enum
 {
     /// <summary>An attribute whose value is one code of a list of named values.</summary>
@@ -392,6 +437,12 @@ namespace ParametersManager.Valorizations.Attributes.Enum
                 source = names.IndexOf((string)source);
             }
             return base.Convert(source);
+        }
+
+        /// <summary>The numeric value of a named code, -1 when the name is not one of the list.</summary>
+        public int GetNumericValue(string name)
+        {
+            return names.IndexOf(name);
         }
 
         public override string AsString()
@@ -527,6 +578,14 @@ namespace ParametersManager.Architecture
             {
                 return new EnumAttribute<uint>(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
             }
+            if (type == "UInt16")
+            {
+                return new UInt16Attribute(id, parent, value);
+            }
+            if (type == "String")
+            {
+                return new StringAttribute(id, parent, value);
+            }
             return new PmAttribute(id, parent, type, value);
         }
     }
@@ -550,6 +609,12 @@ namespace Ps2ParametersManager
         public Ps2ParametersManagerBrick(string id)
             : base(id)
         {
+        }
+
+        /// <summary>The numeric value of an enum code (its name) of the parameter's Value.</summary>
+        public int GetNumericValueForEnumCode(string code, ParametersManager.Valorizations.Parameters.IParameter parameter)
+        {
+            return ((ParametersManager.Valorizations.Attributes.Enum.EnumAttribute<uint>)parameter.GetAttribute("Value")).GetNumericValue(code);
         }
     }
 }

@@ -2,7 +2,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
 {
     using System.Collections.Generic;
 
-    using DeviceServices.Common.Tools.ConfigUpLoadDlgTools;
 
     using DD.SysDev.Architecture;
     using DD.SysDev.Scope.ScopeInterface;
@@ -12,14 +11,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
     using ATV71Dtm.Drive.DeviceServices.Common;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-    using ATV71Dtm.Drive.DeviceServices.Common.src.Scope;
 
     using ParametersManager.Valorizations.Attributes;
     using ParametersManager.Valorizations.Parameters;
     using ParametersManager.Architecture;
     using ParametersManager.Valorizations.Model;
-    using ParametersManager.Access.Important;
-    using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+    using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
     using ArchitectureLayer.Architecture;
     
 

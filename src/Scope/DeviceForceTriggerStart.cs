@@ -1,28 +1,18 @@
 using ArchitectureLayer.Services;
 using ArchitectureLayer.Architecture.Attributes;
-using ArchitectureLayer.Kernel;
 
 using DD.SysDev.Architecture;
-using DD.SysDev.Architecture.Tools;
-using ProtocolsManager.Architecture;
 
 using log4net;
 
-using ATV71Dtm.Drive.DeviceServices.Common.Common;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using ScopeGUI.ScopeTool.Architecture;
 
-using Functions.ScopeInterface.V15.Code.Funcs.Enums.Classes;
-using Functions.ScopeInterface.V15.Code.Funcs.Enums.Fields;
-using Functions.ScopeInterface.V15.Code.Funcs.Structures;
-using ATV71Dtm.Drive.DeviceServices.Common.Communication;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Parameters;
 using ParametersManager.Valorizations.Model;
 using ParametersManager.Architecture;
-using ProtocolsManager.Drivers.Fdt;
 
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope

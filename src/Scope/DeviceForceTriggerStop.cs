@@ -2,21 +2,12 @@ using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties;
-using DD.Com.Drivers.Architecture;
 using DD.FM.Architecture;
-using DD.FM.Architecture.Attributes;
 using DD.SysDev.Architecture;
-using DD.SysDev.Architecture.Attributes;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-using DD.Protocols.Architecture;
-using DefaultServicesModbus.Tools.Parameters;
-using DD.Protocols.Architecture.Attributes;
-using ArchitectureLayer.Exceptions;
-using ProtocolsManager.Tools.Parameters;
 using ParametersManager.Valorizations.Parameters;
-using ArchitectureLayer.Architecture.Querying;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
 {

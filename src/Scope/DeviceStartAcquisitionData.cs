@@ -5,7 +5,6 @@ using System.Text;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 using DD.SysDev.Architecture;
-using DD.SysDev.Architecture.Services.ParametersManager;
 using DD.SysDev.Scope.ScopeInterface;
 using ParametersManager.Architecture;
 using ParametersManager.Descriptors.DataTypes;
@@ -21,7 +20,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
 {
     /// <summary>
     /// Synchronous scope service. It validates the scope setup and, for the fast scope only, writes
-    /// the capture configuration into the drive's RAM parameters in a single synchronized write.
+    /// the capture configuration into the drive's RAM parameters, after a stop command, in one synchronized write.
     /// </summary>
     public class DeviceStartAcquisitionData : SynchronousService
     {
@@ -289,19 +288,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         }
 
         /// <summary>
-        /// Builds scopeParameterList in the order the attributes are changed, then hands the whole
-        /// list to one WriteSynchronizedParameter call. Returns an empty string on success,
+        /// Writes the command 0 first, builds scopeParameterList in the order the attributes are changed,
+        /// then hands the whole list to one WriteSynchronizedParameter call. Returns an empty string on success,
         /// otherwise an error message.
         /// </summary>
         private String ConfigureFastScopeInDrive()
         {
             StringBuilder message = new StringBuilder();
             object[] servicesReturn = null;
-            // The command is first set to 0, so the drive gets a stopped command ahead of the new
-            // settings. The same parameter is added again at the end with the trigger mode, which
-            // means it appears twice in the list.
+            // The command is first set to 0 and written on its own, so the drive gets a stopped
+            // command ahead of the new settings; the list ends with the command set to the mode.
             fScopeCommandAttr.ChangeFrom(this, 0);
-            scopeParameterList.Add((IParameter)fScopeCommandAttr.Parent);
+            kernel.ServicesManager.ExecuteInternalService(WRITE_PARAM_SERVICE_ID, deviceBrick, (IParameter)fScopeCommandAttr.Parent);
             channelPrms.Clear();
             String acqType = scopeInterfaceAttrs.ScopeConfig.SelectedScopeAttr.AsString();
             ScopeSubConfigAttributes selectedConfiguration = null;
