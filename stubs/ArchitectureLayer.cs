@@ -68,14 +68,6 @@ namespace ArchitectureLayer.Architecture
         }
 
         public IKernel Kernel { get; private set; }
-
-        /// <summary>Runs the service with this id on the registered device that has it; null when none has.</summary>
-        public object[] ExecuteInternalService(string serviceId, params object[] arguments)
-        {
-            DD.SysDev.Architecture.IDeviceBrick device = Kernel.ElementsProvider.GetElements<DD.SysDev.Architecture.IDeviceBrick>()
-                .FirstOrDefault(d => d.SynchronousServiceExists(serviceId));
-            return device == null ? null : device.ExecuteSynchronousDeviceService(serviceId, arguments);
-        }
     }
 }
 
@@ -113,11 +105,7 @@ namespace ArchitectureLayer.Services
         {
             Id = serviceId;
             ServiceOwner = serviceOwner;
-            kernel = serviceOwner.Kernel;
         }
-
-        /// <summary>The kernel of the service's owner.</summary>
-        protected IKernel kernel;
 
         public string Id { get; private set; }
         public IArchitectureElement ServiceOwner { get; private set; }

@@ -394,20 +394,6 @@ namespace ParametersManager.Valorizations.Attributes
 
 namespace ParametersManager.Valorizations.Attributes
 {
-    /// <summary>An attribute of type UInt16 (a parameter's mbAddress, ...).</summary>
-    public partial class UInt16Attribute : PmAttribute
-    {
-        public UInt16Attribute(string id, PmElement parent, string initialValue)
-            : base(id, parent, "UInt16", initialValue)
-        {
-        }
-
-        public new ushort Value
-        {
-            get { return (ushort)base.Value; }
-        }
-    }
-
     /// <summary>An attribute of type String.</summary>
     public partial class StringAttribute : PmAttribute
     {
