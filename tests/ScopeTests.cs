@@ -40,7 +40,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TriggerParameterWithoutAddressIsRefused()
+        public void TriggerPathThatIsNoParameterIsRefused()
         {
             Host host = new Host();
             Assert.Equal("False Error in configuring trigger data",
