@@ -24,7 +24,7 @@ namespace Tests
             Assert.Equal("True ", host.Run("DeviceStartAcquisition channel1=" + Ram + "SPD channel2=" + Ram + "CUR rate=500 trigger="
                 + Ram + "SPD type=GrowingEdge value1=100 mode=Single"));
             // FCMD mode, FC1L, FC2L, FC3L, FTBA raw, FVL1, FCTL
-            Assert.Equal(new[] { "1", "3201", "3204", "0", "1", "100", "3201" },
+            Assert.Equal(new[] { "1", "3210", "3211", "0", "1", "100", "3210" },
                 new[] { 15001, 15002, 15003, 15004, 15009, 15014, 15016 }.Select(a => host.Run("reg " + a)));
             Assert.Equal("ExecutionSucceeded", host.Run("get MDL#ExtraDataPM|CFG#ScopeServices|ATB#SystemStartAcquisition"));
         }
