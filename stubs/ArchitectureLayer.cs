@@ -2,6 +2,7 @@
 // project, its registry of elements and the synchronous service base the host calls by id.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace ArchitectureLayer.Architecture
 {
@@ -49,6 +50,12 @@ namespace ArchitectureLayer.Architecture
             object element;
             elements.TryGetValue(id, out element);
             return element as T;
+        }
+
+        /// <summary>The registered elements of type T, in the order they were registered.</summary>
+        public IList<T> GetElements<T>() where T : class
+        {
+            return elements.Values.OfType<T>().ToList();
         }
     }
 
