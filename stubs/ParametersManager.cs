@@ -319,7 +319,6 @@ namespace ParametersManager.Valorizations.Attributes
         event AttributeValueChangedEventHandler ValueChanged;
         bool AsBoolean();
         object AsObject();
-        bool ChangeFrom(object source, object value);
     }
 
     /// <summary>An attribute holding one value of its data type.</summary>
@@ -574,9 +573,17 @@ namespace ParametersManager.Architecture
             {
                 return new UInt16Attribute(id, parent, value);
             }
+            if (type == "Int16")
+            {
+                return new Int16Attribute(id, parent, value);
+            }
             if (type == "String")
             {
                 return new StringAttribute(id, parent, value);
+            }
+            if (type == "ListOfStrings")
+            {
+                return new ListOfStringsAttribute(id, parent, value);
             }
             return type == "Boolean" ? new BooleanAttribute(id, parent, value) : new PmAttribute(id, parent, type, value);
         }
