@@ -1,0 +1,33 @@
+using ArchitectureLayer.Architecture;
+using ArchitectureLayer.Services;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools;
+
+namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
+{
+    /// <summary>
+    /// A synchronous service the host runs in synchronized mode (BeforeExecute, DoExecute each
+    /// pass, EndExecute), with the kernel's synchronized mode manager and the context its tools take.
+    /// </summary>
+    public abstract class SynchronizedModeSynchronousServiceBase : SynchronousService
+    {
+        protected IKernel kernel;
+        private readonly SynchronizedModeTools synchronizedModeTools;
+
+        protected SynchronizedModeSynchronousServiceBase(string serviceId, IServiceOwner serviceOwner)
+            : base(serviceId, serviceOwner)
+        {
+            kernel = serviceOwner.Kernel;
+            synchronizedModeTools = new SynchronizedModeTools(kernel);
+        }
+
+        protected SynchronizedModeManager SynchronizedModeManager
+        {
+            get { return synchronizedModeTools.SynchronizedModeManager; }
+        }
+
+        protected ServiceTools.IExternalContext ServiceToolsExternalContext
+        {
+            get { return synchronizedModeTools.ServiceToolsExternalContext; }
+        }
+    }
+}
