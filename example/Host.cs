@@ -107,13 +107,23 @@ namespace Example
         private void RegisterServices()
         {
             Assembly services = typeof(ATV71Dtm.Drive.DeviceServices.Common.Modbus.Identification.DeepIdentifyService).Assembly;
-            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract && typeof(SynchronousService).IsAssignableFrom(t)))
+            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract
+                && (typeof(SynchronousService).IsAssignableFrom(t) || typeof(AsynchronousServiceLoop).IsAssignableFrom(t))))
             {
                 ConstructorInfo constructor = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1
                     && c.GetParameters()[0].ParameterType.IsAssignableFrom(typeof(DeviceBrick)));
-                if (constructor != null)
+                if (constructor == null)
                 {
-                    Device.AddSynchronousService((SynchronousService)constructor.Invoke(new object[] { Device }));
+                    continue;
+                }
+                object service = constructor.Invoke(new object[] { Device });
+                if (service is AsynchronousServiceLoop)
+                {
+                    Device.AddAsynchronousService((AsynchronousServiceLoop)service);
+                }
+                else
+                {
+                    Device.AddSynchronousService((SynchronousService)service);
                 }
             }
         }
@@ -135,6 +145,12 @@ namespace Example
                     return Attribute(words[1]).AsString();
                 case "reg":
                     return Register(words);
+                case "wait":
+                    System.Threading.Thread.Sleep(int.Parse(words[1], CultureInfo.InvariantCulture));
+                    return string.Empty;
+                case "stop":
+                    Kernel.ServicesManager.Stop(words[1]);
+                    return string.Empty;
             }
             if (!Device.SynchronousServiceExists(words[0]))
             {

@@ -5,16 +5,11 @@ using DD.SysDev.Architecture;
 using ParametersManager.Architecture;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using ProtocolsManager.Architecture;
-using DD.SysDev.Architecture.Tools;
 using System.Collections.Generic;
 using ParametersManager.Valorizations.Parameters;
-using ATV71Dtm.Drive.DeviceServices.Common.Communication;
 using Ps2ParametersManager;
 using ParametersManager.Valorizations.Groups;
 using System;
-using WarningCodes = SystemDevice.Common.WarningCodes;
-using ArchitectureLayer.ProjectServer;
 using ParametersManager.Valorizations.Attributes.Enum;
 using ParametersManager.Valorizations.Attributes;
 
@@ -94,7 +89,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus {
             // The lists are rebuilt on every step, so the IO parameters are appended again to the
             // group's returned list each time.
             this.GetMonitoredParameters();
-            for (int i = 0; i < uploadParameters.Count; i++) {
+            for (int i = 0; i <= uploadParameters.Count; i++) {
                 // Pause, loss of communication or the end of the list stops the step and restarts
                 // the next pass from the first parameter.
                 if (this.PauseRequired() || currentParameterIndex >= uploadParameters.Count || serviceToolsModbus.HasGlobalCommunicationLoss) {

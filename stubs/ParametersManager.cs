@@ -526,7 +526,7 @@ namespace ParametersManager.Architecture
             value = value.Replace("%20", " ");
             if (type.StartsWith("Enum(", StringComparison.Ordinal))
             {
-                return new EnumAttribute<uint>(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
+                return new UInt32EnumAttribute(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
             }
             return new PmAttribute(id, parent, type, value);
         }

@@ -200,9 +200,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
                 // for this pass.
                 serviceToolsModbus.SetHostedConfiguration(config);
                 GetMonitoredParameters();
-                // The loop runs at most Count iterations but indexes from the persisted counter,
-                // so a pass that starts at index 3 of 5 uploads only indexes 3 and 4.
-                for (int i = 0; i < uploadParameters.Count; i++)
+                // The loop runs at most Count + 1 iterations, the last one meeting the end check, and
+                // indexes from the persisted counter, so a pass that starts at index 3 of 5 uploads
+                // only indexes 3 and 4.
+                for (int i = 0; i <= uploadParameters.Count; i++)
                 {
                     // The counter persists across passes and resets to 0 only here, so a pass can
                     // start mid-list and stops at the list end, on communication loss or on a stop

@@ -2,21 +2,13 @@ using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties;
-using DD.Com.Drivers.Architecture;
 using DD.FM.Architecture;
-using DD.FM.Architecture.Attributes;
 using DD.SysDev.Architecture;
-using DD.SysDev.Architecture.Attributes;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
-using DD.Protocols.Architecture;
-using DD.Protocols.Architecture.Attributes;
-using ArchitectureLayer.Exceptions;
-using ProtocolsManager.Tools.Parameters;
 using ParametersManager.Valorizations.Parameters;
 
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ATV71Kernel;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Monitoring

@@ -104,6 +104,21 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             return _ConvertNumberToDriveConfiguration(Convert.ToUInt32(value, CultureInfo.InvariantCulture) + 1);
         }
 
+        /// <summary>
+        /// The drive's active configuration; with waitForAnswer, read again while it is Unknown,
+        /// for up to timeout ms.
+        /// </summary>
+        public static ConfigurationId _GetDriveActiveConfiguration(ServiceTools serviceTools, IParametersManagerPort parametersManager, bool waitForAnswer, int timeout)
+        {
+            int start = Environment.TickCount;
+            ConfigurationId configuration = _GetDriveActiveConfiguration(serviceTools, parametersManager);
+            while (waitForAnswer && configuration == ConfigurationId.Unknown && Environment.TickCount - start < timeout)
+            {
+                configuration = _GetDriveActiveConfiguration(serviceTools, parametersManager);
+            }
+            return configuration;
+        }
+
         public static Ps2ParametersManagerBrick.eConfId _GetLocalActiveConfiguration(Ps2ParametersManagerBrick parametersManager)
         {
             return parametersManager.ActiveGPId;
