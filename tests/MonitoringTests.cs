@@ -1,0 +1,60 @@
+using Example;
+using Xunit;
+
+namespace Tests
+{
+    public class MonitoringTests
+    {
+        private const string Ram = "MDL#DeviceParameters|CFG#RAM|PRM#";
+        private const string Synchronized = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value";
+
+        [Fact]
+        public void OperateMonitoringUploadsBothGroupsUntilStopped()
+        {
+            Host host = new Host();
+            host.Run("reg 3202 500");
+            host.Run("reg 5202 5");
+            Assert.Equal("True", host.Run("OperateMonitoringServiceManager"));
+            host.Run("wait 200");
+            host.Run("reg 3202 600");
+            host.Run("wait 1200");
+            host.Run("stop OperateMonitoringService");
+            Assert.Equal("600", host.Run("get " + Ram + "RFR|ATB#Value"));
+            Assert.Equal("5", host.Run("get " + Ram + "IL1R|ATB#Value"));
+
+            host.Run("reg 3202 700");
+            host.Run("wait 700");
+            Assert.Equal("600", host.Run("get " + Ram + "RFR|ATB#Value"));
+        }
+
+        [Fact]
+        public void StoppingOperateMonitoringClosesTheLinkWhenSynchronized()
+        {
+            Host host = new Host();
+            host.Run("set " + Synchronized + " YES");
+            host.Run("OperateMonitoringServiceManager");
+            host.Run("wait 100");
+            Assert.NotNull(host.Drive.SessionId);
+            host.Run("stop OperateMonitoringService");
+            Assert.Null(host.Drive.SessionId);
+        }
+
+        [Fact]
+        public void EveryMonitoringPassUploadsTheListsAndAlarmWords()
+        {
+            Host host = new Host();
+            host.Run("reg 3202 500");
+            host.Run("reg 3211 7");
+            host.Run("reg 7204 3");
+            Assert.Equal("null", host.Run("Monitoring"));
+            Assert.Equal("500", host.Run("get " + Ram + "RFR|ATB#Value"));
+            Assert.Equal("7", host.Run("get " + Ram + "OPR|ATB#Value"));
+            Assert.Equal("3", host.Run("get " + Ram + "WR4|ATB#Value"));
+
+            host.Run("reg 3202 650");
+            host.Run("Monitoring");
+            Assert.Equal("650", host.Run("get " + Ram + "RFR|ATB#Value"));
+            Assert.Null(host.Drive.SessionId);
+        }
+    }
+}
