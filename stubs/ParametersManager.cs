@@ -159,7 +159,7 @@ namespace ParametersManager.Valorizations.Model
         IGroup GetGroup(string id);
         IConfiguration GetConfiguration(string id);
         byte[] GetFileContent(string fileName, string version);
-        void SetFileContent(string fileName, string version, byte[] content);
+        bool SetFileContent(string fileName, string version, byte[] content);
     }
 
     public partial class PmModel : PmElement, IModel
@@ -188,9 +188,10 @@ namespace ParametersManager.Valorizations.Model
             return content;
         }
 
-        public void SetFileContent(string fileName, string version, byte[] content)
+        public bool SetFileContent(string fileName, string version, byte[] content)
         {
             files[fileName + "/" + version] = content;
+            return true;
         }
     }
 }
@@ -408,7 +409,7 @@ namespace ParametersManager.Architecture
     /// <summary>The port of a parameters manager: its models and any element by path.</summary>
     public partial interface IParametersManagerPort
     {
-        IEnumerable<IModel> GetModels();
+        IList<IModel> GetModels();
         IModel GetModel(string id);
         object GetElement(string path);
         IAttribute GetAttribute(string path);
@@ -428,9 +429,9 @@ namespace ParametersManager.Architecture
         public string PMId { get; private set; }
         public IParametersManagerPort parameterManagerPort { get; private set; }
 
-        public IEnumerable<IModel> GetModels()
+        public IList<IModel> GetModels()
         {
-            return models.ToList();
+            return models.Cast<IModel>().ToList();
         }
 
         public IModel GetModel(string id)
@@ -470,12 +471,13 @@ namespace ParametersManager.Architecture
     /// <summary>
     /// Loads a data file into a parameters manager. Each line is an element path from its model,
     /// then its attributes as id:type=value (type Enum(A,B,...) for named codes), and, for a group,
-    /// the paths of its parameters from the model.
+    /// the paths of its parameters (from the model, or full), resolved once every line is loaded.
     /// </summary>
     public static class ParametersModelLoader
     {
         public static void Load(ParametersManagerBrick pm, string file)
         {
+            List<Action> members = new List<Action>();
             foreach (string rawLine in File.ReadAllLines(file))
             {
                 string line = rawLine.Trim();
@@ -496,7 +498,9 @@ namespace ParametersManager.Architecture
                     int colon = word.IndexOf(':');
                     if (colon < 0)
                     {
-                        ((PmGroup)element).AddParameter((IParameter)model.Resolve(word));
+                        PmGroup group = (PmGroup)element;
+                        string member = word.StartsWith(model.Node + ElementPath._NodeSeparator, StringComparison.Ordinal) ? word.Substring(model.Node.Length + 1) : word;
+                        members.Add(() => group.AddParameter((IParameter)model.Resolve(member)));
                         continue;
                     }
                     int equal = word.IndexOf('=', colon);
@@ -504,6 +508,7 @@ namespace ParametersManager.Architecture
                     element.AddChild(CreateAttribute(word.Substring(0, colon), element, type, word.Substring(equal + 1)));
                 }
             }
+            members.ForEach(add => add());
         }
 
         private static PmElement Add(PmElement parent, string node)
@@ -527,6 +532,10 @@ namespace ParametersManager.Architecture
             if (type.StartsWith("Enum(", StringComparison.Ordinal))
             {
                 return new UInt32EnumAttribute(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
+            }
+            if (type == "UInt16")
+            {
+                return new UInt16Attribute(id, parent, value);
             }
             return new PmAttribute(id, parent, type, value);
         }

@@ -10,7 +10,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
     /// The drive's configurations (parameter sets) as the services name them, their lock numbers
     /// and the local parameters manager's ids, and the drive's active configuration.
     /// </summary>
-    public class ConfigurationTools
+    public partial class ConfigurationTools
     {
         /// <summary>A configuration of the drive. Values above zero are the drive's sets.</summary>
         public enum ConfigurationId
@@ -33,6 +33,28 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             ConfUserCurrentSet = 4,
             /// <summary>The motor constants set.</summary>
             MotorConsts = 5,
+        }
+
+        /// <summary>How the drive uses its configurations.</summary>
+        public enum ConfigurationMode
+        {
+            /// <summary>One configuration.</summary>
+            Standard,
+            /// <summary>Only the current configuration.</summary>
+            Curent,
+            /// <summary>The configurations are switched by an assigned input (CNF1 set): all three count.</summary>
+            MultiConfiguration,
+        }
+
+        /// <summary>The drive parameter assigning the switch to configuration 1 (0 = none).</summary>
+        public const string _Cnf1ParameterPath = "MDL#DeviceParameters|CFG#RAM|PRM#CNF1";
+
+        /// <summary>MultiConfiguration when the drive's CNF1 is assigned, otherwise Standard (read without lock).</summary>
+        public static ConfigurationMode _GetDriveConfigurationMode(ServiceTools serviceTools, IParametersManagerPort parametersManager)
+        {
+            IParameter cnf1 = parametersManager == null ? null : parametersManager.GetElement(_Cnf1ParameterPath) as IParameter;
+            object value = cnf1 == null ? null : serviceTools.UploadParameterValueAsObject(cnf1);
+            return value != null && Convert.ToUInt32(value, CultureInfo.InvariantCulture) != 0 ? ConfigurationMode.MultiConfiguration : ConfigurationMode.Standard;
         }
 
         /// <summary>The drive parameter giving the active configuration: 0, 1 or 2 for CNF0..CNF2.</summary>
