@@ -120,7 +120,7 @@ namespace Example
                 object service = constructor.Invoke(new object[] { Device });
                 if (service is AsynchronousServiceLoop)
                 {
-                    Device.AddAsynchronousService((AsynchronousServiceLoop)service);
+                    Device.AddAsynchronousService(((AsynchronousServiceLoop)service).Id, service);
                 }
                 else
                 {

@@ -1,7 +1,6 @@
 // Stand-in for the host frame's asynchronous services (ArchitectureLayer.Services, DD.SysDev.Architecture):
-// a service loop on its own thread, its launcher's callback, the device starting it by id and the
-// kernel's services manager stopping it.
-using System.Collections.Generic;
+// a service loop on its own thread, its launcher's callback, and the device starting it by id (the
+// kernel's services manager stops it, see ConnectionModes.cs).
 using System.Threading;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
@@ -110,39 +109,6 @@ namespace ArchitectureLayer.Services
     }
 }
 
-namespace ArchitectureLayer.Architecture
-{
-    public partial class ServicesManager
-    {
-        private readonly Dictionary<string, AsynchronousServiceLoop> asynchronousServices = new Dictionary<string, AsynchronousServiceLoop>();
-
-        /// <summary>Starts an asynchronous service; Stop finds it by its id.</summary>
-        public bool Start(AsynchronousServiceLoop service, IAsynchronousServiceLauncher launcher, object[] arguments)
-        {
-            lock (asynchronousServices)
-            {
-                asynchronousServices[service.Id] = service;
-            }
-            return service.Start(launcher, arguments);
-        }
-
-        /// <summary>Stops the asynchronous service started under this id, once it has run AfterRun.</summary>
-        public void Stop(string serviceId)
-        {
-            AsynchronousServiceLoop service;
-            lock (asynchronousServices)
-            {
-                if (!asynchronousServices.TryGetValue(serviceId, out service))
-                {
-                    return;
-                }
-                asynchronousServices.Remove(serviceId);
-            }
-            service.Stop();
-        }
-    }
-}
-
 namespace DD.SysDev.Architecture
 {
     public partial interface IDeviceBrick
@@ -152,22 +118,17 @@ namespace DD.SysDev.Architecture
 
     public partial class DeviceBrick
     {
-        private readonly Dictionary<string, AsynchronousServiceLoop> asynchronousServices = new Dictionary<string, AsynchronousServiceLoop>();
-
-        public void AddAsynchronousService(AsynchronousServiceLoop service)
-        {
-            asynchronousServices[service.Id] = service;
-        }
-
-        /// <summary>Starts the device's asynchronous service of this id through the kernel's services manager.</summary>
+        /// <summary>Starts the device's asynchronous service of this id; the kernel's services manager can stop it.</summary>
         public bool ExecuteAsynchronousDeviceService(string serviceId, IAsynchronousServiceLauncher launcher, object[] arguments)
         {
-            AsynchronousServiceLoop service;
-            if (serviceId == null || !asynchronousServices.TryGetValue(serviceId, out service))
+            object service;
+            AsynchronousServiceLoop loop = serviceId != null && asynchronousServices.TryGetValue(serviceId, out service) ? service as AsynchronousServiceLoop : null;
+            if (loop == null || !loop.Start(launcher, arguments))
             {
                 return false;
             }
-            return Kernel.ServicesManager.Start(service, launcher, arguments);
+            Kernel.ServicesManager.AddRunningService(serviceId, loop.Stop);
+            return true;
         }
     }
 }

@@ -1,4 +1,3 @@
-using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 
@@ -10,14 +9,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Connect
     /// </summary>
     public abstract class SynchronizedModeSynchronousServiceBase : SynchronousService
     {
-        protected IKernel kernel;
         private readonly SynchronizedModeTools synchronizedModeTools;
 
         protected SynchronizedModeSynchronousServiceBase(string serviceId, IServiceOwner serviceOwner)
             : base(serviceId, serviceOwner)
         {
-            kernel = serviceOwner.Kernel;
-            synchronizedModeTools = new SynchronizedModeTools(kernel);
+            synchronizedModeTools = new SynchronizedModeTools(serviceOwner.Kernel);
         }
 
         protected SynchronizedModeManager SynchronizedModeManager
