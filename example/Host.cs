@@ -108,21 +108,21 @@ namespace Example
         private void RegisterServices()
         {
             Assembly services = typeof(ATV71Dtm.Drive.DeviceServices.Common.Modbus.Identification.DeepIdentifyService).Assembly;
-            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract
-                && (typeof(SynchronousService).IsAssignableFrom(t) || typeof(AsynchronousServiceLoop).IsAssignableFrom(t))))
+            foreach (Type type in services.GetTypes().Where(t => !t.IsAbstract && (typeof(SynchronousService).IsAssignableFrom(t)
+                || typeof(CyclicService).IsAssignableFrom(t) || typeof(AsynchronousServiceLoop).IsAssignableFrom(t))))
             {
                 ConstructorInfo constructor = type.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == 1
                     && c.GetParameters()[0].ParameterType.IsAssignableFrom(typeof(DeviceBrick)));
-                if (constructor == null)
+                object service = constructor == null ? null : constructor.Invoke(new object[] { Device });
+                if (service is CyclicService)
                 {
-                    continue;
+                    Device.AddCyclicService((CyclicService)service);
                 }
-                object service = constructor.Invoke(new object[] { Device });
-                if (service is AsynchronousServiceLoop)
+                else if (service is AsynchronousServiceLoop)
                 {
                     Device.AddAsynchronousService(((AsynchronousServiceLoop)service).Id, service);
                 }
-                else
+                else if (service != null)
                 {
                     Device.AddSynchronousService((SynchronousService)service);
                 }
@@ -152,6 +152,8 @@ namespace Example
                 case "stop":
                     Kernel.ServicesManager.Stop(words[1]);
                     return string.Empty;
+                case "step":
+                    return Device.CyclicServiceExists(words[1]) ? Device.StepCyclicService(words[1]).ToString() : "unknown service: " + words[1];
             }
             if (!Device.SynchronousServiceExists(words[0]))
             {
