@@ -22,6 +22,7 @@ namespace Ps2ParametersManager
         public bool DisableConsistency()
         {
             ConsistencyEnabled = false;
+            refreshConfiguration = ActiveGPId;
             return true;
         }
 

@@ -8,8 +8,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
 
     using ArchitectureLayer.Architecture;
     using ArchitectureLayer.Architecture.Attributes;
-    using ArchitectureLayer.DataTransfer;
-    using ArchitectureLayer.DataTransfer.FileTransfer;
     using ArchitectureLayer.Services;
 
 
@@ -21,17 +19,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
     using ParametersManager.Valorizations.Parameters;
     using ParametersManager.Valorizations.Model;
     using ParametersManager.Architecture;
-    using ParametersManager.Access.Offline;
-    using ParametersManager.Access.Important;
-    using ParametersManager.Buses.Generic.GenericComm.Parameters;
 
 
-    using ATV71Dtm.Drive.DeviceServices.Common.Reference;
     using ATV71Dtm.Drive.DeviceServices.Common.Connect;
     using ATV71Dtm.Drive.DeviceServices.Common.src.Communication;
     using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-    using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+    using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 
 

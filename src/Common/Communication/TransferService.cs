@@ -63,6 +63,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
 
         protected string TransferProgressTitle { get; set; }
 
+        /// <summary>False when the transfer shows no progress under TransferProgressTitle.</summary>
+        protected bool UseFdtProgressIndicator { get; set; } = true;
+
         protected bool HasCommunicationFailure { get; private set; }
 
         protected ILog TransfertDebugLogger { get; private set; }
@@ -77,7 +80,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         protected override object[] DoExecute(params object[] arguments)
         {
             HasCommunicationFailure = false;
-            if (TransfertDebugLogger.IsInfoEnabled)
+            if (UseFdtProgressIndicator && TransfertDebugLogger.IsInfoEnabled)
             {
                 TransfertDebugLogger.Info(TransferProgressTitle);
             }
