@@ -1,12 +1,13 @@
 // Stand-in for the drive's files read by UMAS transfers (its configuration file 21.0.0.0, ...):
-// files by name "type.subType.version.subVersion", answered to UmasUpload.
+// files by name "type.subType.version.subVersion" (the configuration file from the start, empty),
+// answered to UmasUpload.
 using System.Collections.Generic;
 
 namespace DriveSimulator
 {
     public partial class SimulatedDrive
     {
-        private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "21.0.0.0", new byte[0] } };
 
         /// <summary>Puts a file on the drive under its name "type.subType.version.subVersion".</summary>
         public void SetFile(string name, byte[] content)
