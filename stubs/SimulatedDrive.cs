@@ -49,6 +49,7 @@ namespace DriveSimulator
 
         public ushort GetRegister(ushort address)
         {
+            ReactToCommandRead(address);
             ushort value;
             registers.TryGetValue(address, out value);
             return value;
@@ -58,6 +59,7 @@ namespace DriveSimulator
         public void SetRegister(ushort address, ushort value)
         {
             registers[address] = value;
+            ReactToCommandWrite(address, value);
         }
 
         /// <summary>The drive refuses writes to this register from now on.</summary>
@@ -124,7 +126,7 @@ namespace DriveSimulator
 
         private bool CanWrite(IEnumerable<ushort> addresses)
         {
-            return !addresses.Any(readOnlyRegisters.Contains);
+            return !addresses.Any(a => readOnlyRegisters.Contains(a) || IsStatusRegister(a));
         }
 
         /// <summary>
@@ -260,6 +262,7 @@ namespace DriveSimulator
                 if (addresses[i].HasValue)
                 {
                     SetRegister(addresses[i].Value, values[i]);
+                    ReactToWrite(addresses[i].Value, values[i]);
                 }
             }
             return new object[] { true };
