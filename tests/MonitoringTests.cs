@@ -44,7 +44,7 @@ namespace Tests
         {
             Host host = new Host();
             host.Run("reg 3202 500");
-            host.Run("reg 3211 7");
+            host.Run("reg 3206 7");
             host.Run("reg 7204 3");
             Assert.Equal("null", host.Run("Monitoring"));
             Assert.Equal("500", host.Run("get " + Ram + "RFR|ATB#Value"));
