@@ -3,13 +3,12 @@ using System.Collections.Generic;
 
 using ATV71Dtm.Drive.DeviceServices.Common.src.Communication;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
-using ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ConfigurationTools;
+using static ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71CommonMessageBox;
 using log4net;
-using globalResd = ATV71Dtm.Drive.DeviceServices.Common.Tools.Properties.Resources;
 using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using ArchitectureLayer.Architecture;
@@ -25,15 +24,11 @@ using System.Globalization;
 using DD.ProtMgr;
 using DD.FM.Architecture;
 using DD.FM;
-using ScopeGUI;
-using ScopeGUI.OpenInformation;
-using DD.FM.ATVLift;
 
 
 #if ATV71_LIFT
 using ATVLIFTDtm.Services.Common;
 #else
-using ATVApplicationsServices;
 #endif
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download

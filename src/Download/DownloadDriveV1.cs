@@ -5,21 +5,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Download {
     using System.Globalization;
     using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
     
-    using ATV71Dtm.Drive.DeviceServices.Common.Common;
     using ATV71Dtm.Drive.DeviceServices.Common.Modbus;
     using ATV71Dtm.Drive.DeviceServices.Common.Tools;
     using ArchitectureLayer.Architecture.Attributes;
-    using ArchitectureLayer.Kernel;
-    using FunctionsManager.Architecture;
-    using FunctionsManager.Architecture.Managers;
     using DD.SysDev.Architecture;
-    using DD.SysDev.Architecture.Blocks;
-    using DD.SysDev.Architecture.DataTypes;
-    using DD.SysDev.Architecture.Tools;
-    using ProtocolsManager.Architecture;
-    using ProtocolsManager.Drivers;
-    using ProtocolsManager.Drivers.Fdt;
-    using WarningCodes = SystemDevice.Common.WarningCodes;
     using ATV71Dtm.Drive.DeviceServices.Common.Communication;
     using ConnectionManagerTool = ATV71Dtm.Drive.DeviceServices.Common.Tools.ServiceTools.ConnectionManagerTool;
     using log4net;

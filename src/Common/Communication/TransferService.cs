@@ -97,6 +97,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                     {
                         result = AfterConnect();
                         result = result && TransferConfigurations();
+                        result = result && AfterConfigurationTransfer();
                         UpdateCommunicationFailure();
                         result = BeforeDisconnect() && result;
                     }
@@ -132,9 +133,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
                     result = SwitchLocalAndRemoteConf(configuration);
                 }
                 CreateUmasFileDescriptors();
-                foreach (ServiceTools.UmasFileDescriptor descriptor in UmasFileDescriptors)
+                if (InitializeUmasFiles(configuration))
                 {
-                    result = result && TransferUmasFile(descriptor);
+                    foreach (ServiceTools.UmasFileDescriptor descriptor in UmasFileDescriptors)
+                    {
+                        result = result && TransferUmasFile(descriptor);
+                    }
                 }
                 result = result && TransferParameters() && FinalizeUmasFiles(configuration);
                 UpdateCommunicationFailure();
@@ -229,11 +233,22 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             return true;
         }
 
+        /// <summary>Fills the contents of the UMAS files to send; false when some are missing (the files are then not sent).</summary>
+        protected virtual bool InitializeUmasFiles(Ps2ParametersManagerBrick.eConfId conf)
+        {
+            return true;
+        }
+
         protected abstract bool TransferUmasFile(ServiceTools.UmasFileDescriptor umasFileDescriptor);
 
         protected abstract bool TransferParameter(IParameter parameter);
 
         protected virtual bool FinalizeUmasFiles(Ps2ParametersManagerBrick.eConfId conf)
+        {
+            return true;
+        }
+
+        protected virtual bool AfterConfigurationTransfer()
         {
             return true;
         }
