@@ -529,6 +529,10 @@ namespace ParametersManager.Architecture
             {
                 return new EnumAttribute<uint>(id, parent, type.Substring(5, type.Length - 6).Split(','), value);
             }
+            if (type == "UInt16")
+            {
+                return new UInt16Attribute(id, parent, value);
+            }
             return type == "Boolean" ? new BooleanAttribute(id, parent, value) : new PmAttribute(id, parent, type, value);
         }
     }
