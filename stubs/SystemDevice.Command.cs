@@ -1,6 +1,6 @@
 // Stand-in for the host frame's device library (DD.SysDev.Architecture) and architecture library
 // (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, their
-// levels, and the kernel a service works in.
+// levels.
 using System.Collections.Generic;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
@@ -14,18 +14,6 @@ namespace ArchitectureLayer.Services
         Blocking,
         Critical,
         FATAL,
-    }
-
-    public abstract partial class SynchronousService
-    {
-        private IKernel serviceKernel;
-
-        /// <summary>The kernel the service works in: its owner's, unless set.</summary>
-        protected IKernel kernel
-        {
-            get { return serviceKernel ?? (ServiceOwner == null ? null : ServiceOwner.Kernel); }
-            set { serviceKernel = value; }
-        }
     }
 }
 
