@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
@@ -11,6 +12,7 @@ using DriveSimulator;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
+using ParametersManager.Valorizations.Model;
 using ParametersManager.Valorizations.Parameters;
 using Ps2ParametersManager;
 
@@ -47,6 +49,7 @@ namespace Example
             MapDriveFunctions(DriveParametersManager.GetModels().Cast<PmElement>());
             Device.ProtocolsManager = new SimulatedProtocolsManager(Drive, LoadConnectionSettings());
             Kernel.ElementsProvider.Register(DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions", new DD.FM.Architecture.FunctionsManagerBrick());
+            Kernel.ElementsProvider.Register(DomainId + "#UserProfile", new UserProfile(Setting("transferRights").Split(',').Select(t => t.Trim())));
             RegisterServices();
         }
 
@@ -70,10 +73,7 @@ namespace Example
         /// <summary>Settings from host.settings (key=value lines), each overridable by HOST_&lt;KEY&gt;.</summary>
         private static DriveConnectionSettings LoadConnectionSettings()
         {
-            Dictionary<string, string> values = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "host.settings"))
-                .Where(l => l.Contains('=') && !l.TrimStart().StartsWith("#", StringComparison.Ordinal))
-                .ToDictionary(l => l.Substring(0, l.IndexOf('=')).Trim(), l => l.Substring(l.IndexOf('=') + 1).Trim());
-            Func<string, string> get = key => Environment.GetEnvironmentVariable("HOST_" + key.ToUpperInvariant()) ?? values[key];
+            Func<string, string> get = Setting;
             return new DriveConnectionSettings
             {
                 Protocol = get("protocol"),
@@ -81,6 +81,14 @@ namespace Example
                 TcpAddress = get("tcpAddress"),
                 TcpPort = ushort.Parse(get("tcpPort"), CultureInfo.InvariantCulture),
             };
+        }
+
+        private static string Setting(string key)
+        {
+            Dictionary<string, string> values = System.IO.File.ReadAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "host.settings"))
+                .Where(l => l.Contains('=') && !l.TrimStart().StartsWith("#", StringComparison.Ordinal))
+                .ToDictionary(l => l.Substring(0, l.IndexOf('=')).Trim(), l => l.Substring(l.IndexOf('=') + 1).Trim());
+            return Environment.GetEnvironmentVariable("HOST_" + key.ToUpperInvariant()) ?? values[key];
         }
 
         /// <summary>Gives the drive the (function, function index) of each model parameter with a Modbus address.</summary>
@@ -137,6 +145,10 @@ namespace Example
                     return Attribute(words[1]).AsString();
                 case "reg":
                     return Register(words);
+                case "file":
+                    return ModelFile(words);
+                case "drivefile":
+                    return Encoding.UTF8.GetString(Drive.GetFile(words[1]) ?? new byte[0]);
             }
             if (!Device.SynchronousServiceExists(words[0]))
             {
@@ -158,6 +170,17 @@ namespace Example
                     : ushort.Parse(value, CultureInfo.InvariantCulture));
             }
             return Drive.GetRegister(address).ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>file &lt;name&gt; [&lt;text&gt;]: reads or sets a file of the drive's model (version V1) as text.</summary>
+        private string ModelFile(string[] words)
+        {
+            IModel model = DriveParametersManager.GetModel("DeviceParameters");
+            if (words.Length > 2)
+            {
+                model.SetFileContent(words[1], "V1", Encoding.UTF8.GetBytes(string.Join(" ", words.Skip(2))));
+            }
+            return Encoding.UTF8.GetString(model.GetFileContent(words[1], "V1") ?? new byte[0]);
         }
 
         private IAttribute Attribute(string path)

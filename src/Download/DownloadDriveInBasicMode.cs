@@ -460,7 +460,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         /// </summary>
         private ParametersManagerBrick InitializeEnvPM(ParametersManagerBrick envPm)
         {
-            string environmentModelPath = kernel.DomainId + "#" + SystemDeviceBrick.SystemDeviceModuleId + "#" + DD.Common.Definitions.StringCollection.ExtraModuleIdAndPath + "." + StringCollection.ParameterModel;
+            string environmentModelPath = kernel.DomainId + "#" + SystemDeviceBrick.SystemDeviceModuleId + "#" + DD.Common.Definitions.StringCollection.ExtraModuleIdAndPath + "." + DD.Common.Definitions.StringCollection.ParameterModel;
             envPm = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(environmentModelPath);
             return envPm;
         }

@@ -28,9 +28,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         private const byte _ConfigurationFileType = 21;
         private const string _EnvironmentPmIdFormat = "{0}#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
         private const string _FunctionsManagerIdFormat = "{0}#FunctionModule#FunctionModule.DD.UserFunctions";
+        private const string _UserProfileIdFormat = "{0}#UserProfile";
         private const string _FirmwareCompatibilityPath = "MDL#Environment|CFG#FirmwareCompatibility|ATB#";
         private const string _ProtectionRelockServiceId = "ATV71ProtectionRelock";
         private const string _EtiPath = "MDL#DeviceParameters|CFG#RAM|PRM#ETI";
+        private const string _SiuPath = "MDL#DeviceParameters|CFG#RAM|PRM#SIU";
         private const ushort _EtiFlagMotorIsRunning = 0x0010;
 
         protected IKernel kernel;
@@ -54,6 +56,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         }
 
         public ServiceTools ServiceTools { get; set; }
+
+        protected IKernel Kernel
+        {
+            get { return kernel; }
+        }
 
         protected IDeviceBrick Device { get; private set; }
 
@@ -261,6 +268,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
 
         #region Helpers
 
+        protected Ps2ParametersManagerBrick.eConfId GetLocalActiveConf()
+        {
+            return ServiceTools.GetLocalActiveConfiguration();
+        }
+
         protected ConfigurationId GetRemoteActiveConf()
         {
             return ServiceTools.GetRemoteActiveConfiguration();
@@ -278,6 +290,27 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
             IParameter eti = Ps2ParametersManager.GetElement(_EtiPath) as IParameter;
             object value = eti == null ? null : ServiceTools.UploadParameterValueAsObject(eti);
             return value != null && (Convert.ToUInt16(value, CultureInfo.InvariantCulture) & _EtiFlagMotorIsRunning) != 0;
+        }
+
+        /// <summary>The drive's SIU value, or null when the model has no SIU or the drive does not answer.</summary>
+        protected object IsSIUParamAvailableInDrive()
+        {
+            IParameter siu = Ps2ParametersManager.GetElement(_SiuPath) as IParameter;
+            return siu == null ? null : ServiceTools.UploadParameterValueAsObject(siu);
+        }
+
+        /// <summary>
+        /// The user's right for a transfer (0 upload, 1 download) as the host's user profile holds it:
+        /// -1 when there is no profile, 0 when the profile forbids it, 1 when it allows it.
+        /// </summary>
+        protected int CheckTransferRights(int direction)
+        {
+            UserProfile profile = kernel.ElementsProvider.GetElement<UserProfile>(string.Format(_UserProfileIdFormat, kernel.DomainId));
+            if (profile == null)
+            {
+                return -1;
+            }
+            return profile.IsTransferAllowed(direction == 1 ? UserProfile._DownloadTransfer : UserProfile._UploadTransfer) ? 1 : 0;
         }
 
         /// <summary>True when the host found the drive's firmware not matching the device's (environment model).</summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using ATV71Dtm.Drive.DeviceServices.Common.Communication;
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools;
+using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Model;
@@ -21,7 +23,20 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
         {
         }
 
+        /// <summary>The local configuration matching the drive's active one when the transfer connected.</summary>
+        protected Ps2ParametersManagerBrick.eConfId activeLocalOriginalConfigurationBackup;
+
         protected string OBTransferGroupId { get; set; }
+
+        protected IProtocolsManagerPort ProtocolsManager
+        {
+            get { return ServiceTools.ProtocolsManager; }
+        }
+
+        protected string ConnectionId
+        {
+            get { return ServiceTools.ConnectionId; }
+        }
 
         protected override bool RunPreUploadParameters()
         {
@@ -59,11 +74,37 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             return ServiceToolsModbus._GetMBAddress(parameter);
         }
 
+        protected static ushort _GetParameterValue(IParameter parameter)
+        {
+            return ServiceToolsModbus._GetParameterValue(parameter);
+        }
+
+        /// <summary>True when the model's active configuration is the drive's active one.</summary>
+        protected bool ActiveConfigurationsOfDriveAndGpInSync()
+        {
+            return ConfigurationTools._ConvertPmToDriveConfiguration(GetLocalActiveConf()) == GetRemoteActiveConf();
+        }
+
+        /// <summary>Copies the values of the model's configuration that is the drive's active one into RAM.</summary>
+        protected void UpdateRAMParameterValuesToDriveActiveConfGp()
+        {
+            ConfigurationTools.ConfigurationId remote = GetRemoteActiveConf();
+            if (ConfigurationTools._ConvertDriveToNumberConfiguration(remote) > 0)
+            {
+                CopyConfigurationToRAM(ConfigurationTools._ConvertDriveToPmConfiguration(remote));
+            }
+        }
+
         /// <summary>Copies the values of the model's active configuration into RAM.</summary>
         protected void UpdateActiveConfGpToRAM()
         {
+            CopyConfigurationToRAM(Ps2ParametersManager.ActiveGPId);
+        }
+
+        private void CopyConfigurationToRAM(Ps2ParametersManagerBrick.eConfId configuration)
+        {
             IModel model = Device.ParametersManager.GetModel("DeviceParameters");
-            IConfiguration active = model.GetConfiguration(Ps2ParametersManager.ActiveGPId.ToString());
+            IConfiguration active = model.GetConfiguration(configuration.ToString());
             IConfiguration ram = model.GetConfiguration("RAM");
             if (active == null || ram == null)
             {
