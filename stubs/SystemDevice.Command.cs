@@ -1,8 +1,7 @@
 // Stand-in for the host frame's device library (DD.SysDev.Architecture) and architecture library
-// (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, their
+// (ArchitectureLayer.Services): the non-fatal errors a device collects for the host to show, and their
 // levels.
 using System.Collections.Generic;
-using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;
 
 namespace ArchitectureLayer.Services

@@ -14,7 +14,7 @@ namespace Tests
             host.Run("set " + Ram + "ACC|ATB#Value 50");
             host.Run("set " + Ram + "DEC|ATB#Value 70");
             Assert.Equal("True", host.Run("WriteSynchronizedParameter " + Ram + "ACC," + Ram + "DEC"));
-            Assert.Equal("50 70 1", host.Run("reg 9001") + " " + host.Run("reg 9002") + " " + host.Run("reg 8001"));
+            Assert.Equal("50 70 1", host.Run("reg 9200") + " " + host.Run("reg 9201") + " " + host.Run("reg 8001"));
         }
 
         [Fact]
@@ -23,7 +23,7 @@ namespace Tests
             Host host = new Host();
             host.Run("set " + Ram + "ACC|ATB#Value 50");
             Assert.Equal("False", host.Run("WriteSynchronizedParameter " + Ram + "ETA," + Ram + "ACC"));
-            Assert.Equal("0 0", host.Run("reg 9001") + " " + host.Run("reg 8001"));
+            Assert.Equal("0 0", host.Run("reg 9200") + " " + host.Run("reg 8001"));
         }
 
         [Fact]
@@ -33,7 +33,7 @@ namespace Tests
             host.Run("WriteSynchronizedParameter " + Ram + "ACC");
             host.Run("set " + Ram + "ACC|ATB#Value 80");
             Assert.Equal("True", host.Run("WriteSynchronizedParameter " + Ram + "ACC"));
-            Assert.Equal("80", host.Run("reg 9001"));
+            Assert.Equal("80", host.Run("reg 9200"));
         }
     }
 }
