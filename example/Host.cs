@@ -167,6 +167,10 @@ namespace Example
                 case "file":
                     return ModelFile(words);
                 case "drivefile":
+                    if (words.Length > 2)
+                    {
+                        Drive.SetFile(words[1], Encoding.UTF8.GetBytes(string.Join(" ", words.Skip(2))));
+                    }
                     return Encoding.UTF8.GetString(Drive.GetFile(words[1]) ?? new byte[0]);
                 case "step":
                     return Device.CyclicServiceExists(words[1]) ? Device.StepCyclicService(words[1]).ToString() : "unknown service: " + words[1];
