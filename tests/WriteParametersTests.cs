@@ -27,6 +27,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ARefusedWriteInALaterArgumentFailsTheService()
+        {
+            Host host = new Host();
+            Assert.Equal("False", host.Run("WriteSynchronizedParameter " + Ram + "ACC " + Ram + "ETA " + Ram + "DEC"));
+            Assert.Null(host.Drive.SessionId);
+        }
+
+        [Fact]
         public void EepromAccessIsGivenBackForTheNextWrite()
         {
             Host host = new Host();

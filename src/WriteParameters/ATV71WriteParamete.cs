@@ -267,6 +267,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.WriteParameters
 
                                     result = writeSucceeded ? saveConfSucceeded : false;
                                 }
+                                else
+                                {
+                                    // A failed write fails the service and stops the arguments.
+                                    result = false;
+                                    break;
+                                }
 
                                 // Released and reset here so the finally block does not release
                                 // the access a second time.
