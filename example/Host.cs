@@ -48,7 +48,6 @@ namespace Example
             Drive = new SimulatedDrive();
             MapDriveFunctions(DriveParametersManager.GetModels().Cast<PmElement>());
             Device.ProtocolsManager = new SimulatedProtocolsManager(Drive, LoadConnectionSettings());
-            Kernel.ElementsProvider.Register(DomainId + "#FunctionModule#FunctionModule.DD.UserFunctions", new DD.FM.Architecture.FunctionsManagerBrick());
             Scope = new ScopeGUI.ScopeGUIBrick("ScopeGUI", ScopeWindow.Create());
             Kernel.ElementsProvider.Register(Scope.Id, Scope);
             Kernel.ElementsProvider.Register(DomainId + "#UserProfile", new UserProfile(Setting("transferRights").Split(',').Select(t => t.Trim())));

@@ -1,6 +1,6 @@
 // Stand-in for the host's linker library (Linker): tells its owner when a linked model attribute changes.
 using ArchitectureLayer.Architecture;
-using ParametersManager.Architecture;
+using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
 
 namespace Linker
@@ -35,9 +35,7 @@ namespace Linker
         /// </summary>
         public void RegisterLink(string id, string attributePath)
         {
-            int separator = attributePath.IndexOf('|');
-            IParametersManagerPort pm = kernel.ElementsProvider.GetElement<IParametersManagerPort>(attributePath.Substring(0, separator));
-            IAttribute attribute = pm.GetAttribute(attributePath.Substring(separator + 1));
+            IAttribute attribute = ElementPath.GetExistingAttribute(attributePath, kernel);
             attribute.ValueChanged += (sender, changed) => owner.NotificationLinkedDataHasChanged(id, changed.AsObject());
         }
     }

@@ -35,11 +35,3 @@ namespace ParametersManager.Valorizations
         }
     }
 }
-
-namespace ParametersManager.Governor
-{
-    /// <summary>Marks the Governor namespace of the parameters manager (imported by the basic-mode upload).</summary>
-    internal static class GovernorNamespace
-    {
-    }
-}

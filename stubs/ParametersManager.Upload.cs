@@ -80,19 +80,3 @@ namespace ParametersManager.Valorizations.Attributes.Mixed
         }
     }
 }
-
-namespace ParametersManager.Valorizations.Attributes.Int16
-{
-    /// <summary>Marks the Int16 attributes namespace (imported by the upload).</summary>
-    internal static class Int16AttributesNamespace
-    {
-    }
-}
-
-namespace ParametersManager.Valorizations.Attributes.UInt16
-{
-    /// <summary>Marks the UInt16 attributes namespace (imported by the upload).</summary>
-    internal static class UInt16AttributesNamespace
-    {
-    }
-}

@@ -12,14 +12,15 @@ namespace DriveSimulator
         public const ushort ETIAddress = 9103;
         public const ushort LRS5Address = 7105;
         public const ushort RRSAddress = 7106;
-        /// <summary>The fault code; 0 when the drive is not in fault.</summary>
-        public const ushort FaultAddress = 7107;
+        /// <summary>LRS1, whose bit 0x0002 shows the drive in fault.</summary>
+        public const ushort LRS1Address = 7104;
         /// <summary>The channel that commands the drive; 0 is the Modbus link, any other value makes the drive refuse PS2K.</summary>
         public const ushort CommandChannelAddress = 7108;
 
         public const ushort PS2KRun = 0x0001;
         public const ushort PS2KFaultReset = 0x0002;
         public const ushort PS2KReverse = 0x0004;
+        public const ushort LRS1Fault = 0x0002;
         public const ushort ETIRunning = 0x0010;
         public const ushort ETITransitional = 0x0040;
         public const ushort ETIReverse = 0x8000;
@@ -63,7 +64,7 @@ namespace DriveSimulator
                     readOnlyRegisters.Add(PS2KAddress);
                 }
             }
-            else if (address == FaultAddress && value != 0)
+            else if (address == LRS1Address && (value & LRS1Fault) != 0)
             {
                 StopMotor();
             }
@@ -71,10 +72,10 @@ namespace DriveSimulator
             {
                 if ((value & PS2KFaultReset) != 0)
                 {
-                    registers[FaultAddress] = 0;
+                    registers[LRS1Address] = (ushort)(Word(LRS1Address) & ~LRS1Fault);
                 }
                 bool moving = startingSince >= 0 || (Word(ETIAddress) & ETIRunning) != 0;
-                if ((value & PS2KRun) == 0 || Word(FaultAddress) != 0)
+                if ((value & PS2KRun) == 0 || (Word(LRS1Address) & LRS1Fault) != 0)
                 {
                     StopMotor();
                 }

@@ -49,23 +49,23 @@ namespace DriveSimulator
 
         public ushort GetRegister(ushort address)
         {
-            ReactToCommandRead(address);
-            ushort value;
-            registers.TryGetValue(address, out value);
-            return value;
+            lock (registers)
+            {
+                ReactToCommandRead(address);
+                ushort value;
+                registers.TryGetValue(address, out value);
+                return value;
+            }
         }
 
         /// <summary>Sets a register as a person at the drive would (read-only registers too).</summary>
         public void SetRegister(ushort address, ushort value)
         {
-            registers[address] = value;
-            ReactToCommandWrite(address, value);
-        }
-
-        /// <summary>The drive refuses writes to this register from now on.</summary>
-        public void SetReadOnly(ushort address)
-        {
-            readOnlyRegisters.Add(address);
+            lock (registers)
+            {
+                registers[address] = value;
+                ReactToCommandWrite(address, value);
+            }
         }
 
         /// <summary>Makes (function, functionIndex) address the register at this Modbus address.</summary>
@@ -116,7 +116,10 @@ namespace DriveSimulator
             {
                 return null;
             }
-            return (object[])service.Invoke(this, new object[] { arguments });
+            lock (registers)
+            {
+                return (object[])service.Invoke(this, new object[] { arguments });
+            }
         }
 
         private bool IsCurrentLockId(ushort lockId)
@@ -262,7 +265,6 @@ namespace DriveSimulator
                 if (addresses[i].HasValue)
                 {
                     SetRegister(addresses[i].Value, values[i]);
-                    ReactToWrite(addresses[i].Value, values[i]);
                 }
             }
             return new object[] { true };

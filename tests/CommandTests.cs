@@ -82,9 +82,9 @@ namespace Tests
         [Fact]
         public void ResetClearsTheFault()
         {
-            Host host = Connected("reg 7107 5");
+            Host host = Connected("reg 7104 2");
             Assert.Equal("True", host.Run("ResetCommandService"));
-            Assert.Equal("0", host.Run("reg 7107"));
+            Assert.Equal("0", host.Run("reg 7104"));
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using Example;
 using Xunit;
 
+// Some tests read what the host prints on the console, which all tests share.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class HostTests

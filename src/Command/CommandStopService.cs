@@ -74,8 +74,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 {
                     this.envPmBrick = this.m_DeviceBrick.Kernel.ElementsProvider.GetElement<ParametersManagerBrick>(string.Format(MDL_ENVIRONMENT_PATH, this.m_DeviceBrick.Kernel.DomainId));
                 }
-                BooleanAttribute deviceControledByPS3 = (BooleanAttribute)this.envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_DeviceControledByPS3_PATH);
-                if (!deviceControledByPS3.AsBoolean())
+                BooleanAttribute deviceControledByPS3 = this.envPmBrick == null ? null : (BooleanAttribute)this.envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_DeviceControledByPS3_PATH);
+                if (deviceControledByPS3 != null && !deviceControledByPS3.AsBoolean())
                 {
                     this.functionManager.DisplayMessageDialogBox(
                         new MsgConf(MsgIco.Warning, MsgStyle.Warning, MsgBt.OK, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),

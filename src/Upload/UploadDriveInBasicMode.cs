@@ -4,7 +4,6 @@ using System.Threading;
 using ArchitectureLayer.Architecture.Attributes;
 using ArchitectureLayer.Services;
 using ParametersManager.Architecture;
-using ParametersManager.Governor;
 using ParametersManager.Valorizations;
 using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Attributes.Enum;
