@@ -16,7 +16,7 @@ namespace DD.FM.Architecture
         /// <summary>Shows a borderless dialog box (a screen) by its GUI id.</summary>
         public void DisplayComplexDialogBoxNoBorder(string guiId, params object[] arguments)
         {
-            Console.WriteLine("[{0}] {1}", guiId, string.Join(" ", arguments.Select(a => Convert.ToString(a))));
+            DisplayModalDialogBox(guiId, arguments);
         }
 
         /// <summary>Shows an information box with an OK button.</summary>

@@ -7,6 +7,7 @@ using global::ParametersManager.Architecture;
 using global::ParametersManager.Valorizations.Groups;
 using global::ParametersManager.Valorizations.Model;
 using global::ParametersManager.Valorizations.Parameters;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization
 {
@@ -17,7 +18,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization
     public abstract class FaultsSynchronizationServiceATV71 : IStateComputationManager
     {
         private const string _FaultsModelId = "DeviceParameters";
-        private const string _ValueAttributeId = "Value";
 
         private readonly IKernel kernel;
         private readonly ServiceTools serviceTools;
@@ -55,9 +55,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.FaultsSynchronization
                 return false;
             }
             IList<IParameter> faults = group.GetParameters();
-            Dictionary<string, string> before = faults.ToDictionary(p => p.Id, p => p.GetAttribute(_ValueAttributeId).AsString());
+            Dictionary<string, string> before = faults.ToDictionary(p => p.Id, p => p._GetParameterDefaultValueAttribute().AsString());
             bool success = serviceTools.UploadParametersByBlocks(faults);
-            changedStateIds.AddRange(faults.Where(p => p.GetAttribute(_ValueAttributeId).AsString() != before[p.Id]).Select(p => p.Id));
+            changedStateIds.AddRange(faults.Where(p => p._GetParameterDefaultValueAttribute().AsString() != before[p.Id]).Select(p => p.Id));
             return success;
         }
     }

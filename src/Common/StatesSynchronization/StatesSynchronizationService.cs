@@ -22,7 +22,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
         public const string _ServiceId = "StatesSynchronization";
         private const string _DeviceStatePathFormat = "MDL#Environment|CFG#States|CFG#DeviceStates|PRM#{0}|ATB#value";
         private const string _CommandPanelStatePathFormat = "MDL#Environment|CFG#ATVCommandState|PRM#{0}|ATB#command.state";
-        private const string _SourceValueAttributeId = "Value";
 
         protected IKernel kernel;
         private readonly string statePmId;
@@ -176,7 +175,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
             Dictionary<string, string> pathes = SourcePathes();
             return parameterIds.ToDictionary(id => id, id =>
             {
-                IAttribute value = StateAttribute(ElementPath._CreatePathFromNodes(pathes[id], ElementPath._CreateNode(ElementPath._AttributeIndicator, _SourceValueAttributeId)));
+                IAttribute value = StateAttribute(ElementPath._CreatePathFromNodes(pathes[id], ElementPath._CreateNode(ElementPath._AttributeIndicator, ParametersManagerTools._ValueAttributeId)));
                 return value == null ? null : value.AsObject();
             });
         }
@@ -191,7 +190,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
             IDictionary<string, object> values = UploadSourceValues(pathes.Keys.ToList()) ?? new Dictionary<string, object>();
             foreach (KeyValuePair<string, object> value in values.Where(v => v.Value != null))
             {
-                IAttribute source = StateAttribute(ElementPath._CreatePathFromNodes(pathes[value.Key], ElementPath._CreateNode(ElementPath._AttributeIndicator, _SourceValueAttributeId)));
+                IAttribute source = StateAttribute(ElementPath._CreatePathFromNodes(pathes[value.Key], ElementPath._CreateNode(ElementPath._AttributeIndicator, ParametersManagerTools._ValueAttributeId)));
                 if (source != null)
                 {
                     source.ChangeFrom(this, value.Value);

@@ -3,6 +3,7 @@ using System.Globalization;
 using global::ParametersManager.Architecture;
 using global::ParametersManager.Valorizations.Attributes;
 using global::ParametersManager.Valorizations.Parameters;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
 {
@@ -12,7 +13,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         public static ConfigurationMode _GetLocalConfigurationMode(IParametersManagerPort parametersManager)
         {
             IParameter cnf1 = parametersManager == null ? null : parametersManager.GetElement(_Cnf1ParameterPath) as IParameter;
-            IAttribute value = cnf1 == null ? null : cnf1.GetAttribute("Value");
+            IAttribute value = cnf1 == null ? null : cnf1._GetParameterDefaultValueAttribute();
             return value != null && Convert.ToUInt32(value.AsObject(), CultureInfo.InvariantCulture) != 0 ? ConfigurationMode.MultiConfiguration : ConfigurationMode.Standard;
         }
 

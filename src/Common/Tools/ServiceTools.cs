@@ -29,7 +29,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         public const string _GlobalCommunicationLossId = "GlobalCommunicationLoss";
         /// <summary>Id of the parameters manager of the drive's parameters, after the domain id.</summary>
         public const string _DriveParametersManagerIdFormat = "{0}#DEV#Drive#DeviceModule.CD.ParameterModel";
-        private const string _ValueAttributeId = "Value";
         private const string _EditingAttributeId = "editing";
         private const string _ModbusAddressAttributeId = "mbAddress";
 
@@ -328,7 +327,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         /// </summary>
         public bool UploadParameter(IParameter parameter, bool isOptional)
         {
-            IAttribute value = parameter.GetAttribute(_ValueAttributeId);
+            IAttribute value = parameter._GetParameterDefaultValueAttribute();
             object word = value == null ? null : UploadParameterValueAsObject(parameter);
             if (word == null)
             {
@@ -351,7 +350,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
         /// <summary>Writes the parameter's "Value" (its code, for named values) to its register.</summary>
         public bool DownloadParameter(IParameter parameter)
         {
-            IAttribute value = parameter.GetAttribute(_ValueAttributeId);
+            IAttribute value = parameter._GetParameterDefaultValueAttribute();
             return value != null && DownloadParameterValue(parameter, Convert.ToString(value.AsObject(), CultureInfo.InvariantCulture), value.DataType);
         }
 

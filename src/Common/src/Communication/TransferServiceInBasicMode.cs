@@ -4,10 +4,12 @@ using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
 using DD.ProtMgr.Architecture;
 using DD.SysDev.Architecture;
+using ParametersManager.Valorizations.Attributes;
 using ParametersManager.Valorizations.Configurations;
 using ParametersManager.Valorizations.Model;
 using ParametersManager.Valorizations.Parameters;
 using Ps2ParametersManager;
+using ATV71Dtm.Drive.DeviceServices.Common.Tools.ParametersManager;
 
 namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
 {
@@ -113,9 +115,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             foreach (IParameter parameter in active.GetParameters())
             {
                 IParameter ramParameter = ram.GetParameter(parameter.Id);
-                if (ramParameter != null && ramParameter.GetAttribute("Value") != null && parameter.GetAttribute("Value") != null)
+                IAttribute ramValue = ramParameter == null ? null : ramParameter._GetParameterDefaultValueAttribute();
+                IAttribute value = parameter._GetParameterDefaultValueAttribute();
+                if (ramValue != null && value != null)
                 {
-                    ramParameter.GetAttribute("Value").ChangeFrom(this, parameter.GetAttribute("Value").AsObject());
+                    ramValue.ChangeFrom(this, value.AsObject());
                 }
             }
         }
