@@ -97,10 +97,21 @@ namespace Tests
         }
 
         [Fact]
+        public void DisconnectDuringALostLinkLetsConnectAgain()
+        {
+            Host host = Connected();
+            host.Drive.Unreachable = true;
+            Assert.Equal("True", host.Run("DisconnectCommandService"));
+            host.Drive.Unreachable = false;
+            Assert.Equal("True", host.Run("ConnectCommandService"));
+        }
+
+        [Fact]
         public void RefusedRunWarnsAndAsksDisconnect()
         {
             Host host = Connected("reg 7108 1", "set " + ByPS3 + " false");
             Assert.Equal("False", host.Run("RunCommandService"));
+            Assert.Equal("0", host.Run("get " + PS2K));
             Assert.Equal("True", host.Run("get " + Disconnect));
         }
 

@@ -43,8 +43,11 @@ namespace Tests
         public void TriggerPathThatIsNoParameterIsRefused()
         {
             Host host = new Host();
+            host.Run("reg 15001 2");
             Assert.Equal("False Error in configuring trigger data",
                 host.Run("DeviceStartAcquisition channel1=" + Ram + "SPD trigger=" + Ram + "FCMD|ATB#Value"));
+            Assert.Equal("2", host.Run("reg 15001"));
+            Assert.Equal("0", host.Run("reg 8001"));
         }
     }
 }

@@ -93,16 +93,16 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 disconnectSuccess = ServiceTools.CheckCommunicationLoss();
 
                 // true here means communication was lost. The method returns before removing the
-                // command data, and ServiceTools is cleared only if the device was still locked.
+                // command data, after clearing ServiceTools.
                 if (disconnectSuccess)
                 {
                     // There was some communication loss so just disconnect and return.
                     if (ServiceTools.DeviceIsLocked)
                     {
                         ServiceTools.UnlockDevice();
-                        ServiceTools.Disconnect();
-                        this.ServiceTools = null;
                     }
+                    ServiceTools.Disconnect();
+                    this.ServiceTools = null;
                     return new object[] { true };
                 }
 

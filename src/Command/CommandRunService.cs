@@ -112,8 +112,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 {
                     retVal = ServiceTools.WriteFunction(ParameterPS2K, tempData1);
                     // Both the register write and the attribute change must succeed for
-                    // commandResult to stay true.
-                    retVal &= AttributePS2KValue.ChangeFrom(this, tempData1);
+                    // commandResult to stay true; the attribute changes only after a successful write.
+                    retVal = retVal && AttributePS2KValue.ChangeFrom(this, tempData1);
                     commandResult &= retVal;
                 }
 

@@ -288,7 +288,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         }
 
         /// <summary>
-        /// Writes the command 0 first, builds scopeParameterList in the order the attributes are changed,
+        /// Builds scopeParameterList in the order the attributes are changed, writes the command 0,
         /// then hands the whole list to one WriteSynchronizedParameter call. Returns an empty string on success,
         /// otherwise an error message.
         /// </summary>
@@ -296,10 +296,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         {
             StringBuilder message = new StringBuilder();
             object[] servicesReturn = null;
-            // The command is first set to 0 and written on its own, so the drive gets a stopped
-            // command ahead of the new settings; the list ends with the command set to the mode.
-            fScopeCommandAttr.ChangeFrom(this, 0);
-            kernel.ServicesManager.ExecuteInternalService(WRITE_PARAM_SERVICE_ID, deviceBrick, (IParameter)fScopeCommandAttr.Parent);
             channelPrms.Clear();
             String acqType = scopeInterfaceAttrs.ScopeConfig.SelectedScopeAttr.AsString();
             ScopeSubConfigAttributes selectedConfiguration = null;
@@ -593,6 +589,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                         break;
                 }
             }
+            // Once the configuration is accepted, the command is first set to 0 and written on its own,
+            // so the drive gets a stopped command ahead of the new settings; the list ends with the command set to the mode.
+            fScopeCommandAttr.ChangeFrom(this, 0);
+            kernel.ServicesManager.ExecuteInternalService(WRITE_PARAM_SERVICE_ID, deviceBrick, (IParameter)fScopeCommandAttr.Parent);
             fScopeCommandAttr.ChangeFrom(this, triggerMode);
             scopeParameterList.Add((IParameter)fScopeCommandAttr.Parent);
 
