@@ -31,6 +31,10 @@ namespace DriveSimulator
         private readonly Dictionary<ushort, ushort> lockIds = new Dictionary<ushort, ushort>();
         private readonly HashSet<ushort> lockHeld = new HashSet<ushort>();
         private readonly Dictionary<string, MethodInfo> services;
+        /// <summary>The register of the active configuration (CNFS): 0..2 for configurations 1..3.</summary>
+        public const ushort ActiveConfigurationAddress = 8031;
+        /// <summary>The states (local, local HMI, write parameter, save) of a lock for a configuration change.</summary>
+        private static readonly bool[] ChangeConfigurationLock = { true, true, true, false };
         private ushort lastLockId;
         private int sessionCount;
 
@@ -136,7 +140,8 @@ namespace DriveSimulator
         /// (connId, ushort lockId, ushort cfgIndex, bool local, bool localHmi, bool writeParam,
         /// bool savePersistent, bool securedMode, bool ack, int timeout) -> [true, ushort lockId]. The holder
         /// of the current id may change its states; all states false keeps the id but frees the lock for
-        /// a new holder; a lock held with states by another id is refused.
+        /// a new holder; a lock held with states by another id is refused. A lock for a configuration
+        /// change makes that configuration (1..3) the active one.
         /// </summary>
         [CommunicationService("LOCK_DEVICE")]
         private object[] LockDevice(object[] arguments)
@@ -154,6 +159,10 @@ namespace DriveSimulator
                 lastLockId = (ushort)(lastLockId % ushort.MaxValue + 1);
                 current = lastLockId;
                 lockIds[configurationIndex] = current;
+            }
+            if (configurationIndex > 0 && arguments.Skip(3).Take(4).Cast<bool>().SequenceEqual(ChangeConfigurationLock))
+            {
+                registers[ActiveConfigurationAddress] = (ushort)(configurationIndex - 1);
             }
             if (held)
             {

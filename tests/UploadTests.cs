@@ -36,6 +36,18 @@ namespace Tests
         }
 
         [Fact]
+        public void SeveralConfigurationsAreEachTakenAndTheDriveGoesBackToItsOwn()
+        {
+            Host host = HostWithDrive();
+            host.Run("reg 9102 1");
+            host.Run("reg 8031 1");
+            Assert.Equal("True", host.Run("UploadDevice"));
+            Assert.Equal("55 66 500", Values(host, "ACC", "DEC", "HSP"));
+            Assert.Equal("drive-conf drive-conf", host.Run("file 21.0.0.0.CONF0") + " " + host.Run("file 21.0.0.0.CONF1"));
+            Assert.Equal("1 3", host.Run("reg 8031") + " " + host.Run("reg 9100"));
+        }
+
+        [Fact]
         public void BasicModeTakesBlocksAndFaultHistory()
         {
             Host host = HostWithDrive();
