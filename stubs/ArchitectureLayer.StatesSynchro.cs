@@ -10,11 +10,9 @@ namespace ArchitectureLayer.Services
         protected CyclicService(string serviceId, IArchitectureElement serviceOwner)
         {
             Id = serviceId;
-            ServiceOwner = serviceOwner;
         }
 
         public string Id { get; private set; }
-        public IArchitectureElement ServiceOwner { get; private set; }
         public bool IsStarted { get; private set; }
 
         public void Start()
@@ -31,15 +29,6 @@ namespace ArchitectureLayer.Services
         {
             Start();
             return DoStep();
-        }
-
-        public void Stop()
-        {
-            if (IsStarted)
-            {
-                IsStarted = false;
-                OnStop();
-            }
         }
 
         protected abstract void OnStart();

@@ -9,7 +9,6 @@ namespace ArchitectureLayer.Architecture
     /// <summary>An element of the host's architecture, known by its id.</summary>
     public partial interface IArchitectureElement
     {
-        string Id { get; }
         IKernel Kernel { get; }
     }
 
@@ -27,7 +26,7 @@ namespace ArchitectureLayer.Architecture
         {
             DomainId = domainId;
             ElementsProvider = new ElementsProvider();
-            ServicesManager = new ServicesManager(this);
+            ServicesManager = new ServicesManager();
         }
 
         public string DomainId { get; private set; }
@@ -62,12 +61,6 @@ namespace ArchitectureLayer.Architecture
     /// <summary>The kernel's services manager.</summary>
     public partial class ServicesManager
     {
-        public ServicesManager(IKernel kernel)
-        {
-            Kernel = kernel;
-        }
-
-        public IKernel Kernel { get; private set; }
     }
 }
 
@@ -79,10 +72,7 @@ namespace ArchitectureLayer.Architecture.Attributes
     {
         public DefaultServiceAttribute(bool isDefault)
         {
-            IsDefault = isDefault;
         }
-
-        public bool IsDefault { get; private set; }
     }
 }
 

@@ -38,13 +38,11 @@ namespace DD.FM
         public MsgConf(MsgIco icon, MsgStyle style, MsgBt buttons, string title)
         {
             Icon = icon;
-            Style = style;
             Buttons = buttons;
             Title = title;
         }
 
         public MsgIco Icon { get; private set; }
-        public MsgStyle Style { get; private set; }
         public MsgBt Buttons { get; private set; }
         public string Title { get; private set; }
     }

@@ -140,11 +140,6 @@ namespace ParametersManager.Valorizations
             return (id.Contains(ElementPath._TypeSeparator) ? Resolve(id) : Child(ElementPath._CreateNode(ElementPath._AttributeIndicator, id))) as IAttribute;
         }
 
-        public IEnumerable<IAttribute> GetAttributes()
-        {
-            return Children<IAttribute>();
-        }
-
         public override string ToString()
         {
             return Path;
@@ -279,7 +274,7 @@ namespace ParametersManager.Valorizations.Groups
         }
 
         /// <summary>The group's own attributes by id.</summary>
-        public new Dictionary<string, IExtendedAttribute> GetAttributes()
+        public Dictionary<string, IExtendedAttribute> GetAttributes()
         {
             return Children<IAttribute>().ToDictionary(a => a.Id, a => (IExtendedAttribute)a);
         }
@@ -291,7 +286,6 @@ namespace ParametersManager.Valorizations.Parameters
     public partial interface IParameter : IElement
     {
         IAttribute GetAttribute(string id);
-        IEnumerable<IAttribute> GetAttributes();
     }
 
     public partial class PmParameter : PmElement, IParameter

@@ -8,10 +8,8 @@ namespace DriveSimulator
     public partial class SimulatedDrive
     {
         public const ushort PS2KAddress = 7101;
-        public const ushort LFRAddress = 7102;
         public const ushort ETIAddress = 9103;
         public const ushort LRS5Address = 7105;
-        public const ushort RRSAddress = 7106;
         /// <summary>LRS1, whose bit 0x0002 shows the drive in fault.</summary>
         public const ushort LRS1Address = 7104;
         /// <summary>The channel that commands the drive; 0 is the Modbus link, any other value makes the drive refuse PS2K.</summary>

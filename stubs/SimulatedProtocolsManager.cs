@@ -7,7 +7,6 @@ namespace DriveSimulator
     /// <summary>How the host reaches the drive: protocol, slave address and, for TCP, address and port.</summary>
     public partial class DriveConnectionSettings
     {
-        public const string Serial = "serial";
         public const string Tcp = "tcp";
 
         public string Protocol { get; set; }

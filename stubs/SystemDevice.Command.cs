@@ -18,19 +18,9 @@ namespace ArchitectureLayer.Services
 
 namespace DD.SysDev.Architecture
 {
-    /// <summary>An error a device reports without stopping: message, level and details.</summary>
+    /// <summary>An error a device reports without stopping, collected for the host to show.</summary>
     public partial class NonFatalError
     {
-        public NonFatalError(string message, ErrorLevel level, string details)
-        {
-            Message = message;
-            Level = level;
-            Details = details;
-        }
-
-        public string Message { get; private set; }
-        public ErrorLevel Level { get; private set; }
-        public string Details { get; private set; }
     }
 
     /// <summary>Makes the non-fatal errors of a device.</summary>
@@ -38,7 +28,7 @@ namespace DD.SysDev.Architecture
     {
         public NonFatalError Create(string message, ErrorLevel level, string details)
         {
-            return new NonFatalError(message, level, details);
+            return new NonFatalError();
         }
     }
 
@@ -71,7 +61,5 @@ namespace Ps2ParametersManager
     /// <summary>A service that tells whether its changes of parameters must not update the general parameters.</summary>
     public partial interface IGPInhibateGPUpdate
     {
-        bool InhibateGPUpdate { get; }
-        Ps2ParametersManagerBrick.eConfId? ConfId { get; }
     }
 }

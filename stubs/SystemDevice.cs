@@ -11,7 +11,6 @@ namespace DD.SysDev.Architecture
     /// <summary>A device of the project, owner of services.</summary>
     public partial interface IDeviceBrick : IServiceOwner
     {
-        string DeviceId { get; }
         IDeviceBrick ParentDevice { get; }
         IParametersManagerPort ParametersManager { get; }
         IProtocolsManagerPort ProtocolsManager { get; }

@@ -40,6 +40,8 @@ namespace Tests
             string session = host.Drive.SessionId;
             Assert.Equal("True", host.Run("BeforeConnectedMode"));
             Assert.Equal(session, host.Drive.SessionId);
+            host.Run("AfterConnectedMode");
+            Assert.Null(host.Drive.SessionId);
         }
 
         [Fact]

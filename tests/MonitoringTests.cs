@@ -1,3 +1,4 @@
+using System.Threading;
 using Example;
 using Xunit;
 
@@ -7,6 +8,8 @@ namespace Tests
     {
         private const string Ram = "MDL#DeviceParameters|CFG#RAM|PRM#";
         private const string Synchronized = "MDL#Environment|CFG#States|CFG#ApplicativeStates|PRM#Synchronized|ATB#value";
+        // How long the monitoring thread may take to show its work on a slow machine, in ms.
+        private const int Limit = 10000;
 
         [Fact]
         public void OperateMonitoringUploadsBothGroupsUntilStopped()
@@ -15,12 +18,11 @@ namespace Tests
             host.Run("reg 3202 500");
             host.Run("reg 5202 5");
             Assert.Equal("True", host.Run("OperateMonitoringServiceManager"));
-            host.Run("wait 200");
+            Assert.True(SpinWait.SpinUntil(() => host.Run("get " + Ram + "RFR|ATB#Value") == "500", Limit));
             host.Run("reg 3202 600");
-            host.Run("wait 1200");
+            Assert.True(SpinWait.SpinUntil(() => host.Run("get " + Ram + "RFR|ATB#Value") == "600"
+                && host.Run("get " + Ram + "IL1R|ATB#Value") == "5", Limit));
             host.Run("stop OperateMonitoringService");
-            Assert.Equal("600", host.Run("get " + Ram + "RFR|ATB#Value"));
-            Assert.Equal("5", host.Run("get " + Ram + "IL1R|ATB#Value"));
 
             host.Run("reg 3202 700");
             host.Run("wait 700");
@@ -33,8 +35,7 @@ namespace Tests
             Host host = new Host();
             host.Run("set " + Synchronized + " YES");
             host.Run("OperateMonitoringServiceManager");
-            host.Run("wait 100");
-            Assert.NotNull(host.Drive.SessionId);
+            Assert.True(SpinWait.SpinUntil(() => host.Drive.SessionId != null, Limit));
             host.Run("stop OperateMonitoringService");
             Assert.Null(host.Drive.SessionId);
         }

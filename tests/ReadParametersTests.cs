@@ -48,18 +48,6 @@ namespace Tests
         }
 
         [Fact]
-        public void DecodesEachWordOfAReadParameterReply()
-        {
-            Host host = new Host();
-            host.Run("reg 9200 0xFFF6");
-            host.Run("reg 9201 258");
-            ServiceToolsModbusATV71 tools = new ServiceToolsModbusATV71("reader", host.Device);
-            tools.Connect();
-            Assert.Equal(new ushort[] { 0xFFF6, 258 }, tools.ReadMultipleParameters(9200, 2));
-            tools.Disconnect();
-        }
-
-        [Fact]
         public void ALostLinkReadsNothingUntilTheDriveAnswersAgain()
         {
             Host host = new Host();

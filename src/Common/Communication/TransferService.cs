@@ -35,15 +35,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Communication
         private const string _SiuPath = "MDL#DeviceParameters|CFG#RAM|PRM#SIU";
         private const ushort _EtiFlagMotorIsRunning = 0x0010;
 
-        protected IKernel kernel;
-
         private readonly List<ServiceTools.UmasFileDescriptor> umasFileDescriptors = new List<ServiceTools.UmasFileDescriptor>();
 
         protected TransferService(string serviceId, IDeviceBrick serviceOwner)
             : base(serviceId, serviceOwner)
         {
             Device = serviceOwner;
-            kernel = serviceOwner.Kernel;
             Ps2ParametersManager = serviceOwner.ParametersManager as Ps2ParametersManagerBrick;
             TransfertDebugLogger = LogManager.GetLogger(GetType());
         }

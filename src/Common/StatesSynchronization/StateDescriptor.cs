@@ -17,12 +17,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
         {
             Id = id;
             StateFullPath = stateFullPath;
-            Kernel = kernel;
         }
 
         public string Id { get; private set; }
         public string StateFullPath { get; private set; }
-        public IKernel Kernel { get; private set; }
 
         /// <summary>The full path of each source parameter, by the id its values are keyed with.</summary>
         public IDictionary<string, string> SourceParameterFullPathes

@@ -169,16 +169,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.StatesSynchronization
         {
         }
 
-        /// <summary>The source values by id; here the values the model holds.</summary>
-        protected virtual IDictionary<string, object> UploadSourceValues(IList<string> parameterIds)
-        {
-            Dictionary<string, string> pathes = SourcePathes();
-            return parameterIds.ToDictionary(id => id, id =>
-            {
-                IAttribute value = StateAttribute(ElementPath._CreatePathFromNodes(pathes[id], ElementPath._CreateNode(ElementPath._AttributeIndicator, ParametersManagerTools._ValueAttributeId)));
-                return value == null ? null : value.AsObject();
-            });
-        }
+        /// <summary>The source values by id.</summary>
+        protected abstract IDictionary<string, object> UploadSourceValues(IList<string> parameterIds);
 
         /// <summary>
         /// Uploads the source values, writes them into their source parameters, then computes each

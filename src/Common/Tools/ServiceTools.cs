@@ -196,11 +196,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Tools
             DataStorageTools._StoreDtmData(kernel, _GlobalCommunicationLossId, lost);
         }
 
-        /// <summary>True when the link with the drive is lost (the protocols manager is in timeout).</summary>
-        public virtual bool CheckCommunicationLoss()
-        {
-            return ProtocolsManager.IsInTimeout();
-        }
+        /// <summary>True when the link with the drive is lost.</summary>
+        public abstract bool CheckCommunicationLoss();
 
         protected void CheckAndSetCommunicationLoss()
         {

@@ -45,10 +45,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             return PreUploadParameters();
         }
 
-        protected new virtual bool PreUploadParameters()
-        {
-            return true;
-        }
+        protected new abstract bool PreUploadParameters();
 
         protected override bool TransferParameters()
         {
@@ -61,10 +58,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.src.Communication
             return UploadFaultHistory() && result;
         }
 
-        protected virtual bool TransferListOfParameters(List<List<IParameter>> blocks)
-        {
-            return true;
-        }
+        protected abstract bool TransferListOfParameters(List<List<IParameter>> blocks);
 
         protected virtual bool UploadFaultHistory()
         {
