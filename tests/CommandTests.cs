@@ -1,3 +1,4 @@
+using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command;
 using Example;
 using Xunit;
 
@@ -113,6 +114,17 @@ namespace Tests
             Assert.Equal("False", host.Run("RunCommandService"));
             Assert.Equal("0", host.Run("get " + PS2K));
             Assert.Equal("True", host.Run("get " + Disconnect));
+        }
+
+        [Fact]
+        public void RefusedCommandsWithoutTheEnvironmentModelFail()
+        {
+            Host host = Connected("reg 7108 1");
+            host.Kernel.ElementsProvider.Register(host.EnvironmentParametersManager.PMId, null);
+            Assert.Equal(false, new CommandRunService(host.Device).Execute()[0]);
+            Assert.Equal(false, new CommandReverseService(host.Device).Execute()[0]);
+            Assert.Equal(false, new CommandForwardService(host.Device).Execute()[0]);
+            Assert.Equal(false, new CommandResetService(host.Device).Execute()[0]);
         }
 
         [Fact]

@@ -110,9 +110,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 {
                     this.DeviceControledByPS3 = (BooleanAttribute)this.envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_DeviceControledByPS3_PATH);
                 }
-                // Throws if the environment model or attribute is missing, since
-                // DeviceControledByPS3 can be null here.
-                if (!this.DeviceControledByPS3.AsBoolean())
+                // Without the environment model or attribute, DeviceControledByPS3 is null and
+                // the failure is reported without the warning.
+                if (this.DeviceControledByPS3 != null && !this.DeviceControledByPS3.AsBoolean())
                 {
                     IFunctionsProvider myFunctionsProvider = this.functionManager;
                     myFunctionsProvider.DisplayMessageDialogBox(

@@ -168,7 +168,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 }
                 // DeviceControledByPS3 is only assigned when envPmBrick was found; otherwise the
                 // value left from an earlier call is used.
-                if (DeviceControledByPS3.AsBoolean() == false)
+                if (DeviceControledByPS3 != null && DeviceControledByPS3.AsBoolean() == false)
                 {
                     this.functionManager.DisplayMessageDialogBox(new MsgConf(MsgIco.ICO_INFORMATION, MsgStyle.TYPE_OK, MsgBt.BT_OK, global::ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
                                                new List<string>() { global::ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });

@@ -125,7 +125,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     DeviceControledByPS3 = (BooleanAttribute)envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_DeviceControledByPS3_PATH);
                 // DeviceControledByPS3 is only set when the environment brick was found; otherwise
                 // it keeps whatever an earlier call left, or null.
-                if (!DeviceControledByPS3.AsBoolean())
+                if (DeviceControledByPS3 != null && !DeviceControledByPS3.AsBoolean())
                 {
                     // Tells the user another channel controls the drive, then sets the panel's
                     // disconnect command so the panel drops its connection.

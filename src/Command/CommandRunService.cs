@@ -173,7 +173,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                             .parameterManagerPort.GetAttribute(COMMAND_PANEL_DeviceControledByPS3_PATH);
                     }
                     // If envPmBrick is still null, the value cached from an earlier call is used.
-                    if (!DeviceControledByPS3.AsBoolean())
+                    if (DeviceControledByPS3 != null && !DeviceControledByPS3.AsBoolean())
                     {
                         // load the function manager provider of drive system device
                         DD.FM.Architecture.IFunctionsProvider provider = functionManager;

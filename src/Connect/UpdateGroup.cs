@@ -156,7 +156,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
         protected bool AddOneParameterIfPossible(IParameter paramToAdd, UInt16 address)
         {
             bool added = false;
-            if (Count != maxSize)
+            if (Count < maxSize)
             {
                 added = true;
                 dicoAddresses.Add(paramToAdd, address);
@@ -203,11 +203,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
                     previousParam = paramsToAdd.Current;
                     addrDescAtt = (ParametersManager.Valorizations.Attributes.UInt16Attribute)previousParam.GetAttribute("mbAddress");
                     mbaddress = addrDescAtt.Value;
-                    // Entries already in the group still count, but the loop does not check them
-                    // against maxSize, and a duplicate parameter makes Add throw.
+                    // Entries already in the group count against maxSize; a duplicate parameter
+                    // makes Add throw.
                     dicoAddresses.Add(previousParam, mbaddress);
                     currentIndex++;
-                } while (currentIndex < maxSize && paramsToAdd.MoveNext());
+                } while (dicoAddresses.Count < maxSize && paramsToAdd.MoveNext());
 
                 RebuildArrays();
             }

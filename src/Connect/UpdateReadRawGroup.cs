@@ -177,6 +177,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
             // Without service tools nothing is read and the result stays TimeOut.
             if (serviceTools != null)
             {
+                // Success unless a read below comes back null.
+                returnValue = RefreshResult.Success;
                 foreach (var param in parameters)
                 {
                     ushort value = 0;
