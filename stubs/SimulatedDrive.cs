@@ -175,12 +175,16 @@ namespace DriveSimulator
             return new object[] { true, current };
         }
 
-        /// <summary>(connId, ushort address, ushort count, int timeout) -> [connId, 4 hex digits per word].</summary>
+        /// <summary>(connId, ushort address, ushort count, int timeout) -> [connId, 4 hex digits per word]; null when refused.</summary>
         [CommunicationService("READ_PARAMETER")]
         private object[] ReadParameter(object[] arguments)
         {
             ushort address = (ushort)arguments[1];
             ushort count = (ushort)arguments[2];
+            if (!CanRead(address, count))
+            {
+                return null;
+            }
             StringBuilder hex = new StringBuilder();
             for (int i = 0; i < count; i++)
             {

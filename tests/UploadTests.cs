@@ -60,6 +60,27 @@ namespace Tests
         }
 
         [Fact]
+        public void BasicModeFailsWhenAnEarlierBlockIsNotRead()
+        {
+            Host host = HostWithDrive();
+            host.Drive.RefuseRead(9201);
+            Assert.Equal("False", host.Run("UploadDeviceBasicMode"));
+            Assert.Equal("30 500", Values(host, "ACC", "HSP"));
+        }
+
+        [Theory]
+        [InlineData("UploadDevice")]
+        [InlineData("UploadDeviceBasicMode")]
+        public void DownloadOnlyModeOverDowngradedCommunicationRefusesTheUpload(string service)
+        {
+            Host host = HostWithDrive();
+            host.Run("set MDL#Environment|CFG#FirmwareCompatibility|ATB#DowngradedCom True");
+            host.Run("set MDL#Environment|CFG#FirmwareCompatibility|ATB#DowngradedMode DOWNLOAD_ONLY");
+            Assert.Equal("False", host.Run(service));
+            Assert.Equal("30", Values(host, "ACC"));
+        }
+
+        [Fact]
         public void RunningMotorWithSeveralConfigurationsReadsNothing()
         {
             Host host = HostWithDrive();

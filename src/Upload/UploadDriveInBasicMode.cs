@@ -339,6 +339,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                     // Upload is not possible in DOWNLOAD_ONLY mode
                     kernel.ServicesManager.NotifyError(ErrorLevel.Critical,
                         "Properties.Resources.ERROR_UPLOAD_ABORTED_FIRMWARE_VERSION");
+                    ret.canLaunchTransfer = false;
+                    ret.transferServiceResult = false;
+                    return ret;
                 }
                 else
                 {
@@ -510,11 +513,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
 
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool opSucceeded = false;
+            bool opSucceeded = true;
 
-            // Each block is read with one multi-register request.
+            // Each block is read with one multi-register request. A failed block fails the upload.
             foreach (List<IParameter> block in blocks) {
-                opSucceeded = UploadOneBlockOfParameters(block);
+                opSucceeded = UploadOneBlockOfParameters(block) && opSucceeded;
             }
             
             return opSucceeded;
@@ -714,7 +717,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
         /// <summary>
         /// End-of-transfer sequence, in this order: re-enable consistency, select the
         /// configuration, refresh parameters, reconnect to switch configuration and restore CHM,
-        /// relock, then update names. All of it is skipped after a communication failure.
+        /// relock, then update names. All of it is skipped after a communication failure; the
+        /// configuration-update block is lifted on every path.
         /// </summary>
         protected override bool BeforeDisconnect()
         {
@@ -817,7 +821,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                                     if (isChmValueChanged)
                                     {
                                         // If the write fails, the method waits 1 s and writes the
-                                        // YES value instead. The local CHM attribute is set to the
+                                        // backup value again. The local CHM attribute is set to the
                                         // backup value either way, and the second write's result
                                         // does not affect opSucceeded.
                                         writeFunctionSucceeded = ServiceTools.WriteFunction(chmParameter, chmValueBackup);
@@ -825,7 +829,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                                         {
                                             // Wait CHM writting
                                             Thread.Sleep(_ChmWritingWaitTime);
-                                            writeFunctionSucceeded = ServiceTools.WriteFunction(chmParameter, _ChmYesValue);
+                                            writeFunctionSucceeded = ServiceTools.WriteFunction(chmParameter, chmValueBackup);
                                         }
                                         chmParameter.GetAttribute(VALUE).ChangeFrom(this, chmValueBackup);
                                     }
@@ -858,6 +862,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                             opSucceeded = opSucceeded ? released : false;
                         }
                     }
+                    else
+                    {
+                        Ps2ParametersManager.DisableConfigurationUpdate(false);
+                    }
                     // Failing to re-enable consistency also fails the whole method, even though it
                     // was only logged earlier.
                     opSucceeded = opSucceeded ? enableConsitencyResult : false;
@@ -884,6 +892,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                
                 UpdateActiveConfGpToRAM();
                 UpdateDeviceNameAttribute();
+            }
+            else if (Ps2ParametersManager != null)
+            {
+                Ps2ParametersManager.DisableConfigurationUpdate(false);
             }
 
             // The interruption screen is shown after any communication loss, unless a refresh
@@ -1405,10 +1417,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                     {
                         uint nbrOfDecimal = GetParameterNumberOfDecimal(prm);
 
-                        short rawValue = 0;
+                        int rawValue = 0;
                         double displayedValue = 0;
                         IAttribute valueAttrib = prm.GetAttribute(VALUE);
-                        if (valueAttrib != null && Int16.TryParse(valueAttrib.AsObject().ToString(), out rawValue))
+                        if (valueAttrib != null && Int32.TryParse(valueAttrib.AsObject().ToString(), out rawValue))
                         {
                             displayedValue = TransformRawValueToDisplayedValue(prm, nbrOfDecimal, rawValue);
                         }

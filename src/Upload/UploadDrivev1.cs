@@ -537,6 +537,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             if (DowngradedCom() && DowngradedMode() == "DOWNLOAD_ONLY")
             {
                kernel.ServicesManager.NotifyError(ErrorLevel.FATAL, "Properties.Resources.ERROR_UPLOAD_ABORTED_FIRMWARE_VERSION");
+               result.canLaunchTransfer = false;
+               result.transferServiceResult = false;
+               return result;
             }
             else
             {
@@ -589,7 +592,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       /// <summary>
       /// Restores state after the upload in a fixed order: consistency, active configuration,
       /// parameter update, switching local and remote configuration, CHM restore under EEPROM
-      /// access, relock, then GUI refresh. This part is skipped when communication has failed.
+      /// access, relock, then GUI refresh. This part is skipped when communication has failed; the
+      /// configuration-update block is lifted on every path.
       /// </summary>
       protected override bool BeforeDisconnect()
       {
@@ -689,9 +693,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                               if (!result)
                               {
                                  Thread.Sleep(_ChmWritingWaitTime);
-                                 // The retry writes _ChmYesValue, not the backup, while the local
-                                 // model still receives chmValueBackup.
-                                 result = ServiceTools.WriteFunction(param, _ChmYesValue);//try again
+                                 result = ServiceTools.WriteFunction(param, chmValueBackup);//try again
                               }
                               param.GetAttribute(VALUE).ChangeFrom(this, chmValueBackup);
                            }
@@ -721,6 +723,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                      result = (result == false) ? false : disonnected;
                   }
                }
+               else
+               {
+                  Ps2ParametersManager.DisableConfigurationUpdate(false);
+               }
 
                // Failing to re-enable consistency fails the whole step, even when the rest
                // succeeded.
@@ -749,6 +755,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
 
             UpdateDeviceNameAttribute();
             UpdateOscilloscopeParameters();
+         }
+         else if (Ps2ParametersManager != null)
+         {
+            Ps2ParametersManager.DisableConfigurationUpdate(false);
          }
 
          // This runs even when the earlier steps were skipped. The interruption warning is shown
@@ -1301,10 +1311,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                if (param != null)
                {
                   uint nbOfDecimal = GetParameterNumberOfDecimal(param);
-                  short scrv = 0;
+                  int scrv = 0;
                   double unVal = 0;
                   IExtendedAttribute att = param.GetAttribute(VALUE);
-                  if (att != null && (short.TryParse(((IAttribute)att).AsObject().ToString(), out scrv)))
+                  if (att != null && (int.TryParse(((IAttribute)att).AsObject().ToString(), out scrv)))
                   {
                      unVal = TransformRawValueToDisplayedValue(param, nbOfDecimal, scrv);
                   }
