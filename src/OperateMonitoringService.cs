@@ -60,9 +60,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus {
                 IGroup uploadGroup = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#OperateMonitoringParameters");
                 if (uploadGroup != null) {
                     // The cast requires GetParameters to return a List; with no operate group,
-                    // uploadParameters keeps its previous value (null on the first call), and
-                    // AddRange below would throw.
+                    // the list starts empty and holds the IO parameters only.
                     uploadParameters = (List<IParameter>)uploadGroup.GetParameters();
+                }
+                else {
+                    uploadParameters = new List<IParameter>();
                 }
                 IGroup ioGroup = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#IOMonitoringParameters");
                 if (ioGroup != null) {

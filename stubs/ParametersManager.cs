@@ -116,6 +116,13 @@ namespace ParametersManager.Valorizations
             children[child.Node] = child;
         }
 
+        /// <summary>Takes the child of this node away, as in a model that lacks it.</summary>
+        public void RemoveChild(string node)
+        {
+            order.Remove(Child(node));
+            children.Remove(node);
+        }
+
         /// <summary>Resolves a path relative to this node, one node at a time.</summary>
         public PmElement Resolve(string relativePath)
         {

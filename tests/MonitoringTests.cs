@@ -1,5 +1,6 @@
 using System.Threading;
 using Example;
+using ParametersManager.Valorizations;
 using Xunit;
 
 namespace Tests
@@ -56,6 +57,37 @@ namespace Tests
             host.Run("Monitoring");
             Assert.Equal("650", host.Run("get " + Ram + "RFR|ATB#Value"));
             Assert.Null(host.Drive.SessionId);
+        }
+
+        [Fact]
+        public void MonitoringWithoutItsParameterGroupsStillUploads()
+        {
+            // No active monitoring list: the unmanaged parameters alone, then neither group.
+            Host host = new Host();
+            host.Run("reg 3206 7");
+            RemoveGroup(host, "ActiveMonitoringParameterList");
+            Assert.Equal("null", host.Run("Monitoring"));
+            Assert.Equal("7", host.Run("get " + Ram + "OPR|ATB#Value"));
+
+            host = new Host();
+            host.Run("reg 7204 3");
+            RemoveGroup(host, "ActiveMonitoringParameterList");
+            RemoveGroup(host, "UnmanagedByFamilyParameter");
+            Assert.Equal("null", host.Run("Monitoring"));
+            Assert.Equal("3", host.Run("get " + Ram + "WR4|ATB#Value"));
+
+            // No operate group: the IO parameters alone.
+            host = new Host();
+            host.Run("reg 5202 5");
+            RemoveGroup(host, "OperateMonitoringParameters");
+            host.Run("OperateMonitoringServiceManager");
+            Assert.True(SpinWait.SpinUntil(() => host.Run("get " + Ram + "IL1R|ATB#Value") == "5", Limit));
+            host.Run("stop OperateMonitoringService");
+        }
+
+        private static void RemoveGroup(Host host, string id)
+        {
+            ((PmElement)host.DriveParametersManager.GetModel("DeviceParameters")).RemoveChild("GRP#" + id);
         }
     }
 }

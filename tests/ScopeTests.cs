@@ -49,5 +49,18 @@ namespace Tests
             Assert.Equal("2", host.Run("reg 15001"));
             Assert.Equal("0", host.Run("reg 8001"));
         }
+
+        [Fact]
+        public void FastScopeWithoutItsTriggerSetIsRefused()
+        {
+            Host host = new Host();
+            host.Run("reg 15001 2");
+            Assert.Equal("False Scope Trigger not Configured",
+                host.Run("DeviceStartAcquisition channel1=" + Ram + "SPD trigger=" + Ram + "SPD type=GrowingEdge display=Other"));
+            // A window with no fast scope settings at all.
+            host.Scope.Attributes.ScopeConfig.ScopeSubConfigDic.Remove("FastScope");
+            Assert.Equal("False Scope Trigger not Configured", host.Run("DeviceStartAcquisition"));
+            Assert.Equal("2", host.Run("reg 15001"));
+        }
     }
 }

@@ -110,8 +110,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
 
         public void GetMonitoredParameters()
         {
-            // Either group may be missing; a missing group leaves the previous pass's list in
-            // place.
+            // Either group may be missing; a missing active group gives an empty list, a missing
+            // unmanaged group leaves the previous pass's list in place.
             IGroup activeParameters = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#ActiveMonitoringParameterList");
             IGroup UnmanagedbyFamilyParameters = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#UnmanagedByFamilyParameter");
             if (UnmanagedbyFamilyParameters != null)
@@ -121,6 +121,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
             if (activeParameters != null)
             {
                 uploadParameters = (List<IParameter>)activeParameters.GetParameters();
+            }
+            else
+            {
+                uploadParameters = new List<IParameter>();
             }
             if (unmanagedByFamilyParameters != null)
             {

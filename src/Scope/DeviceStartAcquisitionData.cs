@@ -299,8 +299,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             channelPrms.Clear();
             String acqType = scopeInterfaceAttrs.ScopeConfig.SelectedScopeAttr.AsString();
             ScopeSubConfigAttributes selectedConfiguration = null;
-            // If no configuration or no trigger display matches, selectedConfiguration or
-            // selectedTrigger stays null. The code after this dereferences both without checking.
+            // If no configuration or no trigger display matches, selectedTrigger stays null and
+            // nothing is configured: the trigger is reported as not configured.
             bool foundConfiguration = scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue(acqType, out selectedConfiguration);
             ScopeTriggersSubConfigAttributes selectedTrigger = null;
             if (foundConfiguration)
@@ -323,6 +323,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     }
                 }
             }
+            if (selectedTrigger == null)
+                return ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.SCOPE_TRIIGGER_NOT_CONFIGURED;
             captureDataPrms.Clear();
             bool captureDataEnabled = selectedConfiguration.CaptureDataEnabledAttr.Value;
             if (captureDataEnabled)
@@ -454,13 +456,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     {
                         if (firstTriggerCondition.Value1Attr != null)
                         {
-                            // TryParse leaves 0 when the text does not fit in an Int16. That
-                            // includes values above 32767 and empty text.
-                            Int16.TryParse(firstTriggerCondition.Value1Attr.Value, out enumVal1);
+                            // Empty text leaves 0; text that does not fit in an Int16, such as a
+                            // value above 32767, is refused.
+                            if (!Int16.TryParse(firstTriggerCondition.Value1Attr.Value, out enumVal1) && !string.IsNullOrEmpty(firstTriggerCondition.Value1Attr.Value))
+                                return "Error in configuring trigger data";
                         }
                         if (firstTriggerCondition.Value2Attr != null)
                         {
-                            Int16.TryParse(firstTriggerCondition.Value2Attr.Value, out enumVal2);
+                            if (!Int16.TryParse(firstTriggerCondition.Value2Attr.Value, out enumVal2) && !string.IsNullOrEmpty(firstTriggerCondition.Value2Attr.Value))
+                                return "Error in configuring trigger data";
                         }
                     }
 

@@ -269,7 +269,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             catch (Exception)
             {
 
-                this.dataValid = true;
+                this.dataValid = false;
             }
 
             return this.dataValid;
