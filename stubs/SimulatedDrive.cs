@@ -27,6 +27,7 @@ namespace DriveSimulator
     {
         private readonly Dictionary<ushort, ushort> registers = new Dictionary<ushort, ushort>();
         private readonly HashSet<ushort> readOnlyRegisters = new HashSet<ushort>();
+        private readonly HashSet<ushort> missingRegisters = new HashSet<ushort>();
         private readonly Dictionary<Tuple<ushort, ushort>, ushort> functions = new Dictionary<Tuple<ushort, ushort>, ushort>();
         private readonly Dictionary<ushort, ushort> lockIds = new Dictionary<ushort, ushort>();
         private readonly HashSet<ushort> lockHeld = new HashSet<ushort>();
@@ -70,6 +71,12 @@ namespace DriveSimulator
                 registers[address] = value;
                 ReactToCommandWrite(address, value);
             }
+        }
+
+        /// <summary>Makes the drive have no register at this Modbus address: a read of it is refused.</summary>
+        public void RemoveRegister(ushort address)
+        {
+            missingRegisters.Add(address);
         }
 
         /// <summary>Makes (function, functionIndex) address the register at this Modbus address.</summary>
@@ -175,7 +182,7 @@ namespace DriveSimulator
             return new object[] { true, current };
         }
 
-        /// <summary>(connId, ushort address, ushort count, int timeout) -> [connId, 4 hex digits per word].</summary>
+        /// <summary>(connId, ushort address, ushort count, int timeout) -> [connId, 4 hex digits per word]; null for a missing register.</summary>
         [CommunicationService("READ_PARAMETER")]
         private object[] ReadParameter(object[] arguments)
         {
@@ -184,6 +191,10 @@ namespace DriveSimulator
             StringBuilder hex = new StringBuilder();
             for (int i = 0; i < count; i++)
             {
+                if (missingRegisters.Contains((ushort)(address + i)))
+                {
+                    return null;
+                }
                 hex.Append(GetRegister((ushort)(address + i)).ToString("X4", CultureInfo.InvariantCulture));
             }
             return new object[] { arguments[0], hex.ToString() };

@@ -41,6 +41,15 @@ namespace Tests
         }
 
         [Fact]
+        public void BasicModeFailsWhenAnEarlierBlockIsRefused()
+        {
+            Host host = HostWithModel();
+            host.Run("set " + Ram + "ACC|ATB#mbAddress 3250");
+            Assert.Equal("False", host.Run("DownloadDeviceBasicMode"));
+            Assert.Equal("66", Reg(host, "DEC"));
+        }
+
+        [Fact]
         public void RunningMotorRefusesDownload()
         {
             Host host = HostWithModel();

@@ -41,6 +41,16 @@ namespace Tests
         }
 
         [Fact]
+        public void BasicModeFailsWhenAnEarlierBlockIsNotRead()
+        {
+            Host host = new Host();
+            host.Drive.RemoveRegister(9200);
+            host.Run("reg 9210 77");
+            Assert.Equal("False", host.Run("RefreshConfigurationDeviceBasicMode"));
+            Assert.Equal("77", host.Run("get " + Ram + "HSP|ATB#Value"));
+        }
+
+        [Fact]
         public void BasicModeKeepsAValueBeingEdited()
         {
             Host host = new Host();

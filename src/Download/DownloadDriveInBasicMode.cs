@@ -241,11 +241,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         /// <returns></returns>
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool result = false;
+            bool result = blocks.Count > 0;
 
             foreach (List<IParameter> block in blocks)
             {
-                result = DownloadOneBlockOfParameters(block);
+                result = DownloadOneBlockOfParameters(block) && result;
             }
 
             return result;

@@ -289,16 +289,16 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         }
 
         /// <summary>
-        /// Each block overwrites the result, so only the last block's outcome is returned and
-        /// earlier failures are lost; no blocks returns false.
+        /// Every block is read even after a failure; the result is false if any block failed, and
+        /// no blocks returns false.
         /// </summary>
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool error = false;
+            bool error = blocks.Count > 0;
 
             foreach (List<IParameter> block in blocks)
             {
-                error = this.UploadOneBlockOfParameters(block);
+                error = this.UploadOneBlockOfParameters(block) && error;
             }
 
             return error;
