@@ -186,8 +186,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.WriteParameters
                         try
                         {
                             bool writeSucceeded = true;
-                            // A failed connect skips the whole argument, and result keeps its
-                            // earlier value.
+                            // A failed connect fails the service and stops the arguments.
                             bool isConnected = this.serviceTools.Connect();
 
                             if (isConnected)
@@ -287,6 +286,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.WriteParameters
                                     this.serviceTools.UnlockDevice();
                                     lockIsSucceed = false;
                                 }
+                            }
+                            else
+                            {
+                                result = false;
+                                break;
                             }
                         }
                         finally
