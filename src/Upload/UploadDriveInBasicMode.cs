@@ -513,7 +513,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
 
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool opSucceeded = true;
+            bool opSucceeded = blocks.Count > 0;
 
             // Each block is read with one multi-register request. A failed block fails the upload.
             foreach (List<IParameter> block in blocks) {
