@@ -54,12 +54,12 @@ namespace Tests
         }
 
         [Fact]
-        public void UnreachableDriveFailsWithStatusLeftAtOne()
+        public void UnreachableDriveFailsWithStatusAtZero()
         {
             Host host = new Host();
             host.Drive.Unreachable = true;
             Assert.Equal("False", host.Run("BeforeConnectedMode"));
-            Assert.Equal("1", host.Run("get " + Status));
+            Assert.Equal("0", host.Run("get " + Status));
         }
     }
 }

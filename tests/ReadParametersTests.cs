@@ -1,5 +1,6 @@
 using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using ATV71Dtm.Drive.DeviceServices.Common.Tools;
+using DriveSimulator;
 using Example;
 using Xunit;
 
@@ -45,6 +46,17 @@ namespace Tests
             Assert.Equal(second.ConnectionId, host.Drive.SessionId);
             Assert.True(second.Disconnect());
             Assert.Null(host.Drive.SessionId);
+        }
+
+        [Fact]
+        public void ASetSlaveAddressConnectsOverTcp()
+        {
+            Host host = new Host();
+            ((SimulatedProtocolsManager)host.Device.ProtocolsManager).Settings.Protocol = DriveConnectionSettings.Tcp;
+            ConnectionToolsModbus connectionTools = new ConnectionToolsModbus(host.Kernel, host.Device.ProtocolsManager);
+            Assert.True(connectionTools.SetSlaveAddress(1));
+            Assert.True(new ServiceToolsModbusATV71("owner", host.Device, connectionTools).Connect());
+            Assert.NotNull(host.Drive.SessionId);
         }
 
         [Fact]

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools;
 using Example;
+using ParametersManager.Architecture;
+using ParametersManager.Valorizations.Groups;
 using Xunit;
 
 namespace Tests
@@ -45,6 +49,42 @@ namespace Tests
             Assert.Equal("55 66 500", Values(host, "ACC", "DEC", "HSP"));
             Assert.Equal("drive-conf drive-conf", host.Run("file 21.0.0.0.CONF0") + " " + host.Run("file 21.0.0.0.CONF1"));
             Assert.Equal("1 3", host.Run("reg 8031") + " " + host.Run("reg 9100"));
+        }
+
+        /// <summary>A family of the drive's model, added from one model line (path, Rank, parameters).</summary>
+        private static IGroup Family(Host host, string line)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, line);
+            ParametersModelLoader.Load(host.DriveParametersManager, file);
+            File.Delete(file);
+            return (IGroup)host.GetElement(line.Split(' ')[0]);
+        }
+
+        [Fact]
+        public void UploadClosesEveryConnectionAnOwnerLeftOpen()
+        {
+            Host host = HostWithDrive();
+            ServiceToolsModbusATV71 owner = new ServiceToolsModbusATV71("owner", host.Device);
+            Assert.True(owner.Connect());
+            Assert.True(owner.Connect());
+            Assert.Equal("True", host.Run("UploadDevice"));
+            Assert.Null(host.Drive.SessionId);
+        }
+
+        [Fact]
+        public void FamilyReadsReleaseTheDriveWhenNothingIsLeftOrAReadThrows()
+        {
+            Host host = HostWithDrive();
+            ServiceToolsModbusATV71 tools = new ServiceToolsModbusATV71("family", host.Device);
+            Assert.True(tools.Connect());
+            Assert.True(tools.GetOneFamily(Family(host, "MDL#DeviceParameters|GRP#EmptyFamily Rank:UInt16=1"), new ServiceToolsModbus.GetOneFamilyContext(26)));
+            Assert.False(tools.DeviceIsLocked);
+            Assert.True(tools.Disconnect());
+
+            IGroup panel = Family(host, "MDL#DeviceParameters|GRP#PanelFamily Rank:UInt16=2 CFG#CommandPanel|PRM#HMIS");
+            Assert.ThrowsAny<Exception>(() => tools.ReadParametersFromFamily(new List<string> { "HMIS" }, panel));
+            Assert.Null(host.Drive.SessionId);
         }
 
         [Fact]

@@ -185,7 +185,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 
         /// <summary>
         /// Only a bool in the first element counts; null, an empty array or a non-bool all give
-        /// false, and the formatted messages are built but not logged.
+        /// false. A non-bool is logged as an error.
         /// </summary>
         protected bool CheckServiceExecutionResult(object[] serviceReturn, string serviceId)
         {
@@ -209,6 +209,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                             serviceId,
                             typeof(bool).FullName,
                             serviceReturn[_ServiceExecutionResultIndex].GetType().FullName);
+                        CommandDebugLogger.Error(errorMessage);
                     }
                 }
 

@@ -30,8 +30,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 
         protected override object[] DoExecute(params object[] arguments)
         {
-            // This result is returned only when ServiceTools is null. The final return is always
-            // true.
+            // Unlock and disconnect failures turn this result false unless communication was
+            // lost.
             bool commandResult = true;
 
             // Executes base service first to get ServiceTools object.
@@ -92,8 +92,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // Check whether drive is physically connected.
                 disconnectSuccess = ServiceTools.CheckCommunicationLoss();
 
-                // true here means communication was lost. The method returns before removing the
-                // command data, after clearing ServiceTools.
+                // true here means communication was lost. The method returns after removing the
+                // command data and clearing ServiceTools.
                 if (disconnectSuccess)
                 {
                     // There was some communication loss so just disconnect and return.
@@ -103,6 +103,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     }
                     ServiceTools.Disconnect();
                     this.ServiceTools = null;
+                    DataStorageTools._RemoveDtmData(this.kernel, _CommandDataId);
                     return new object[] { true };
                 }
 
@@ -129,7 +130,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             DataStorageTools._RemoveDtmData(this.kernel, _CommandDataId);
 
             // Returns result.
-            return new object[] { true };
+            return new object[] { commandResult };
         }
     }
 }

@@ -106,6 +106,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             }
             catch (Exception)
             {
+                returned[0] = false;
             }
             finally
             {

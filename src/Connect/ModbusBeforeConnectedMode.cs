@@ -129,7 +129,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             if (globalCheckProtectionUnlock)
             {
               
-                // Status 1 is written before connecting, so it stays 1 even if Connect then fails.
+                // Status 1 is written before connecting, and set to 0 if Connect then fails.
                 CurrentActionFlagAttb.ChangeFrom(this, 1u);
 
 
@@ -140,6 +140,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
                     // A failed connect turns the result false, but a connect success never clears
                     // an earlier failure.
                     result = result ? res : false;
+                    if (!res)
+                    {
+                        CurrentActionFlagAttb.ChangeFrom(this, 0u);
+                    }
                 }
 
             }else {

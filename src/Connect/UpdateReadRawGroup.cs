@@ -215,13 +215,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
                     }
                     finally
                     {
-                        // Once unlockDone is 1 it stays 1, so later iterations also unlock even if
-                        // the lock was taken elsewhere.
+                        // unlockDone is cleared after each read, so a lock taken elsewhere before a
+                        // later read is left in place.
                         if (serviceTools.DeviceIsLocked && unlockDone == 1)
                         {
                             // If the function Read Write is out we unlock the drive
                             serviceTools.UnlockDevice();
                         }
+                        unlockDone = 0;
                     }
                 }
             }

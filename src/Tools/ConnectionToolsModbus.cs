@@ -481,19 +481,24 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     }
                 }
 
-                // Once any owner is still registered, every remaining owner is disconnected here;
-                // the result reflects only the last Disconnect call, so an earlier failure
-                // followed by a success still reports closed.
+                // Once any owner is still registered, every connection of every remaining owner
+                // is disconnected here; the result is true only if all of them succeeded.
                 if (closed == false && remainingOwnerId != null)
                 {
+                    closed = true;
                     foreach (string ownerId in remainingOwnerId)
                     {
                         // The flag is set before each Disconnect so that a still-locked owner is
-                        // unlocked there instead of refusing; Disconnect clears it only on that
-                        // unlock path, so it can remain 1 for later calls.
-                        flag = 1;
-                        bool success = Disconnect(ownerId);
-                        closed = success;
+                        // unlocked there instead of refusing, and cleared afterwards so that later
+                        // calls refuse again.
+                        bool success = true;
+                        while (success && OwnerConnectionDatas.ContainsKey(ownerId))
+                        {
+                            flag = 1;
+                            success = Disconnect(ownerId);
+                        }
+                        flag = 0;
+                        closed &= success;
                     }
                 }
             }
@@ -647,8 +652,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         ushort tcpIPServerPort = _ModbusTCPDefaultPort;
 
                         // A user address set through SetSlaveAddress overrides the one stored in
-                        // the protocol manager; on TCP it also skips reading the IP and port,
-                        // leaving the IP null so no connection is attempted.
+                        // the protocol manager; on TCP the IP and port are still read from it.
                         if (this.hasUserSlaveAddress)
                         {
                             modbusSlaveAddress = userSlaveAddress;
@@ -717,12 +721,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             case _ModbusTCPId:
                                 #region Modbus/TCP
 
+                                object[] tcpConnectionInfo = ProtocolsManager.GetUserConnectionInfoAsObjects();
+                                tcpIPServerIP = (String)tcpConnectionInfo[_ModbusTCPConnectionDataIpAddressIndex];
+                                tcpIPServerPort = (ushort)tcpConnectionInfo[_ModbusTCPConnectionDataTcpPortIndex];
                                 if (!hasUserSlaveAddress)
                                 {
-                                    object[] connectionInfo = ProtocolsManager.GetUserConnectionInfoAsObjects();
-                                    tcpIPServerIP = (String)connectionInfo[_ModbusTCPConnectionDataIpAddressIndex];
-                                    tcpIPServerPort = (ushort)connectionInfo[_ModbusTCPConnectionDataTcpPortIndex];
-                                    modbusSlaveAddress = (byte)connectionInfo[_ModbusTCPConnectionDataSlaveAddressIndex];
+                                    modbusSlaveAddress = (byte)tcpConnectionInfo[_ModbusTCPConnectionDataSlaveAddressIndex];
                                 }
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)

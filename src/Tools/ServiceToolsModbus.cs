@@ -1008,6 +1008,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             /*2*/ functionsCount,
                             /*3*/ startFunction,
                             /*4*/ startFunctionIndex);
+                        CommunicationDebugLogger.Error(msg);
+                        CommunicationDebugLogger.Error(msg2);
                     }
                 }
             }
@@ -1610,11 +1612,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 string uploadedValue = null;
                 try
                 {
-                    // The value sits in slot 1. A response without that slot throws here, and only
-                    // a wrong type is caught below.
+                    // The value sits in slot 1. A response without that slot, or with a wrong
+                    // type there, is caught below.
                     uploadedValue = (string)responses[_ReadParameterServiceReturnDataIndex];
                 }
-                catch (InvalidCastException e)
+                catch (Exception e) when (e is InvalidCastException || e is IndexOutOfRangeException)
                 {
                     string msg = string.Format(CultureInfo.InvariantCulture, "{0}-{1} : error : exception \"{2}\" : \"{3}\".", GetType().FullName,
                         _FunctionNameUploadParameterValueAsString, e.GetType().FullName, e.Message);
@@ -2086,8 +2088,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         // compute parameters left count
                         int parametersLeftCount = totalParametersCount - currentParameterIndex;
 
-                        // When nothing is left, the device is locked but not unlocked, and true is
-                        // returned.
+                        // When nothing is left, the device is unlocked again and nothing is read.
                         if (parametersLeftCount > 0)
                         {
                             // for every parameter
@@ -2342,6 +2343,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 }
                             }
                         }
+                        else
+                        {
+                            done = UnlockDevice();
+                        }
                     }
                     else if (CommunicationDebugLogger.IsDebugEnabled == true)
                     {
@@ -2396,102 +2401,108 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     ConnectionManagerTool connectionTool = new ConnectionManagerTool(this, LockStates.RemoteTerminalLocking);
                     done &= connectionTool.Connect();
 
-                    while ((begin < resultDictionaryInSortedList.Count) && (done == true) &&
-                            (HasToStopDataTransfer == false))
+                    try
                     {
-                        param1_position = resultDictionaryInSortedList[(int)begin].parameterPosition;
-                        uint i = begin;
-                        int deltaAddress = 0;
-
-                        for (i = begin; i < resultDictionaryInSortedList.Count; i++)
+                        while ((begin < resultDictionaryInSortedList.Count) && (done == true) &&
+                                (HasToStopDataTransfer == false))
                         {
-                            param2_position = resultDictionaryInSortedList[(int)i].parameterPosition;
-                            deltaAddress = (int)(param2_position - param1_position);
+                            param1_position = resultDictionaryInSortedList[(int)begin].parameterPosition;
+                            uint i = begin;
+                            int deltaAddress = 0;
 
-
-                            // Parameters are grouped while they are less than 26 positions from
-                            // the first of the group. With positions 3, 10 and 30, 3 and 10 form
-                            // one block, and 30 (30 - 3 = 27) starts the next.
-                            if (deltaAddress >= _FunctionsTransferMaximumCount)
+                            for (i = begin; i < resultDictionaryInSortedList.Count; i++)
                             {
-                                end = i - 1;
-                                break;
-                            }
+                                param2_position = resultDictionaryInSortedList[(int)i].parameterPosition;
+                                deltaAddress = (int)(param2_position - param1_position);
 
-                            end = i;
-                        }
 
-                        // A block of one parameter is read on its own by address. Larger blocks go
-                        // through one family read covering the whole span.
-                        if (begin == end)
-                        {
-                            if (CommunicationDebugLogger.IsDebugEnabled)
-                            {
-                                CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, resultDictionaryInSortedList[(int)begin].parameterId);
-                            }
-
-                            object objParamValue = null;
-                            objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(resultDictionaryInSortedList[(int)begin].parameterId));
-
-                            if (objParamValue != null)
-                            {
-                                paramValues.Add(resultDictionaryInSortedList[(int)begin].parameterId, objParamValue);
-                            }
-                            else
-                            {
-                                done = false;
-                            }
-                        }
-                        else
-                        {
-                            if (CommunicationDebugLogger.IsDebugEnabled)
-                            {
-                                CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + 1));
-                            }
-
-                            Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, resultDictionaryInSortedList);
-                            if (uploadedParameters != null)
-                            {
-                                foreach (var uploadedParameter in uploadedParameters)
+                                // Parameters are grouped while they are less than 26 positions from
+                                // the first of the group. With positions 3, 10 and 30, 3 and 10 form
+                                // one block, and 30 (30 - 3 = 27) starts the next.
+                                if (deltaAddress >= _FunctionsTransferMaximumCount)
                                 {
-                                    // The first value read for an id is kept, and later duplicates
-                                    // are ignored.
-                                    if (!paramValues.ContainsKey(uploadedParameter.Key))
-                                    {
-                                        paramValues.Add(uploadedParameter.Key, uploadedParameter.Value);
-                                    }
+                                    end = i - 1;
+                                    break;
+                                }
+
+                                end = i;
+                            }
+
+                            // A block of one parameter is read on its own by address. Larger blocks go
+                            // through one family read covering the whole span.
+                            if (begin == end)
+                            {
+                                if (CommunicationDebugLogger.IsDebugEnabled)
+                                {
+                                    CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, resultDictionaryInSortedList[(int)begin].parameterId);
+                                }
+
+                                object objParamValue = null;
+                                objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(resultDictionaryInSortedList[(int)begin].parameterId));
+
+                                if (objParamValue != null)
+                                {
+                                    paramValues.Add(resultDictionaryInSortedList[(int)begin].parameterId, objParamValue);
+                                }
+                                else
+                                {
+                                    done = false;
                                 }
                             }
                             else
                             {
-                                done = false;
+                                if (CommunicationDebugLogger.IsDebugEnabled)
+                                {
+                                    CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + 1));
+                                }
+
+                                Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, resultDictionaryInSortedList);
+                                if (uploadedParameters != null)
+                                {
+                                    foreach (var uploadedParameter in uploadedParameters)
+                                    {
+                                        // The first value read for an id is kept, and later duplicates
+                                        // are ignored.
+                                        if (!paramValues.ContainsKey(uploadedParameter.Key))
+                                        {
+                                            paramValues.Add(uploadedParameter.Key, uploadedParameter.Value);
+                                        }
+                                    }
+                                }
+                                else
+                                {
+                                    done = false;
+                                }
+
                             }
 
+                            begin = end + 1;
+                            if (begin >= resultDictionaryInSortedList.Count)
+                            {
+                                break;
+                            }
+
+                            // Sleeping off
+                            Thread.Sleep(_ReadParametersFromFamilySleepTime);
                         }
 
-                        begin = end + 1;
-                        if (begin >= resultDictionaryInSortedList.Count)
+                        if (begin < resultDictionaryInSortedList.Count)
                         {
-                            break;
+                            if (HasGlobalCommunicationLoss == true)
+                            {
+                                done = false;
+                            }
+                            else if (HasToStopDataTransfer == true)
+                            {
+                                done = false;
+                            }
                         }
-
-                        // Sleeping off
-                        Thread.Sleep(_ReadParametersFromFamilySleepTime);
                     }
-
-                    if (begin < resultDictionaryInSortedList.Count)
+                    finally
                     {
-                        if (HasGlobalCommunicationLoss == true)
-                        {
-                            done = false;
-                        }
-                        else if (HasToStopDataTransfer == true)
-                        {
-                            done = false;
-                        }
+                        // The device is unlocked and disconnected even when a read throws.
+                        connectionTool.Disconnect();
                     }
-
-                    connectionTool.Disconnect();
                 }
 
             // Any failure discards every value read so far, and null is returned.
@@ -2758,11 +2769,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 if (HasGlobalCommunicationLoss == false &&
                     ProtocolsManager.IsInTimeout() == false)
                 {
-                    object[] responses = ProtocolsManager.ExecuteCommunicationService(_ReadParameterServiceId,
-                                                                                         ConnectionId,
-                                                                                         startAdd,
-                                                                                         nbOfRegisters,
-                                                                                         _CommunicationRequestTimeOut);
+                    object[] responses;
+                    lock (lockObject)
+                    {
+                        responses = ProtocolsManager.ExecuteCommunicationService(_ReadParameterServiceId,
+                                                                                 ConnectionId,
+                                                                                 startAdd,
+                                                                                 nbOfRegisters,
+                                                                                 _CommunicationRequestTimeOut);
+                    }
                     if (responses != null)
                     {
                         values = new ushort[nbOfRegisters];

@@ -109,9 +109,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     }
                      catch (Exception )
                     {
-                        // The formatted message is discarded, so a failed conversion is not logged
-                        // anywhere; the caller only sees null.
-                        string.Format(CultureInfo.InvariantCulture, _ErrorMsgCanNotConvertDataToType, this.GetType().FullName, _FunctionNameGetValueFromUploadData, uploadedData, typeof(ushort).FullName);
+                        // A failed conversion is logged; the caller sees null.
+                        CommunicationDebugLogger.ErrorFormat(CultureInfo.InvariantCulture, _ErrorMsgCanNotConvertDataToType, this.GetType().FullName, _FunctionNameGetValueFromUploadData, uploadedData, typeof(ushort).FullName);
                     }
                 }
 
