@@ -1,6 +1,6 @@
 // Stand-in for the host frame's asynchronous services (ArchitectureLayer.Services, DD.SysDev.Architecture):
 // a service loop on its own thread, its launcher's callback, and the device starting it by id (the
-// kernel's services manager stops it, see ConnectionModes.cs).
+// kernel's services manager stops it, see ArchitectureLayer.Services.cs).
 using System.Threading;
 using ArchitectureLayer.Architecture;
 using ArchitectureLayer.Services;

@@ -1,12 +1,10 @@
 // Stand-in for the host frame's kernel and device library (ArchitectureLayer, DD.SysDev.Architecture),
 // the parts the connection modes use: the services manager's stop and internal services, elements
-// by id without a type, the kernel of a synchronous service, a device's asynchronous services, and
-// the parameters manager's UInt16 attribute (ParametersManager.Valorizations.Attributes).
+// by id without a type, the kernel of a synchronous service and a device's asynchronous services.
 using System;
 using System.Collections.Generic;
 using ArchitectureLayer.Architecture;
 using DD.SysDev.Architecture;
-using ParametersManager.Valorizations;
 
 namespace ArchitectureLayer.Architecture
 {
@@ -95,23 +93,6 @@ namespace DD.SysDev.Architecture
         public bool AsynchronousServiceExists(string serviceId)
         {
             return serviceId != null && asynchronousServices.ContainsKey(serviceId);
-        }
-    }
-}
-
-namespace ParametersManager.Valorizations.Attributes
-{
-    /// <summary>An attribute holding a UInt16 (data type UInt16 in the model files).</summary>
-    public partial class UInt16Attribute : PmAttribute
-    {
-        public UInt16Attribute(string id, PmElement parent, string initialValue)
-            : base(id, parent, "UInt16", initialValue)
-        {
-        }
-
-        public new ushort Value
-        {
-            get { return (ushort)base.Value; }
         }
     }
 }

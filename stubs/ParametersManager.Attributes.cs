@@ -1,7 +1,8 @@
 // Stand-in for the parameters manager's attributes (ParametersManager.Valorizations.Attributes, .Enum,
 // .Mixed) the upload uses: any attribute changed and shown through its base interface, the signed
 // 16-bit attributes the scope mapping tells apart, the list of strings (data type ListOfStrings in the
-// model files, items separated by ','), and the Int16/UInt16 attribute namespaces the upload imports.
+// model files, items separated by ','), the UInt16 attribute, and the Int16/UInt16 attribute namespaces
+// the upload imports.
 using System.Collections.Generic;
 using ParametersManager.Valorizations;
 
@@ -53,6 +54,20 @@ namespace ParametersManager.Valorizations.Attributes
         public Int16Attribute(string id, PmElement parent, string initialValue)
             : base(id, parent, "Int16", initialValue)
         {
+        }
+    }
+
+    /// <summary>An attribute holding a UInt16 (data type UInt16 in the model files).</summary>
+    public partial class UInt16Attribute : PmAttribute
+    {
+        public UInt16Attribute(string id, PmElement parent, string initialValue)
+            : base(id, parent, "UInt16", initialValue)
+        {
+        }
+
+        public new ushort Value
+        {
+            get { return (ushort)base.Value; }
         }
     }
 }
