@@ -75,13 +75,12 @@ namespace Example
         /// <summary>Settings from host.settings (key=value lines), each overridable by HOST_&lt;KEY&gt;.</summary>
         private static DriveConnectionSettings LoadConnectionSettings()
         {
-            Func<string, string> get = Setting;
             return new DriveConnectionSettings
             {
-                Protocol = get("protocol"),
-                SlaveAddress = byte.Parse(get("slave"), CultureInfo.InvariantCulture),
-                TcpAddress = get("tcpAddress"),
-                TcpPort = ushort.Parse(get("tcpPort"), CultureInfo.InvariantCulture),
+                Protocol = Setting("protocol"),
+                SlaveAddress = byte.Parse(Setting("slave"), CultureInfo.InvariantCulture),
+                TcpAddress = Setting("tcpAddress"),
+                TcpPort = ushort.Parse(Setting("tcpPort"), CultureInfo.InvariantCulture),
             };
         }
 

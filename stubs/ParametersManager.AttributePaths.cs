@@ -1,6 +1,6 @@
 // Stand-in for the host's parameters manager (ParametersManager.*), the parts the transfer services
-// use: an attribute set from its text, an attribute found by its full path (parameters manager id,
-// then the path in it), and the Governor namespace the basic-mode upload imports.
+// use: an attribute set from its text, and an attribute found by its full path (parameters manager id,
+// then the path in it).
 using ArchitectureLayer.Architecture;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Attributes;
