@@ -262,10 +262,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
 
             foreach (string paramToRead in lparamtoRead)
             {
-                IParameter updatedCommonParam = ((IParametersManagerPort)Ps2ParametersManager).GetElement(firstPartPath + paramToRead) as IParameter;
+                IParameter updatedCommonParam = Ps2ParametersManager.GetElement(firstPartPath + paramToRead) as IParameter;
                 valueToRead = ServiceTools.ReadFunction(updatedCommonParam);
                 if (valueToRead != null)
-                    ((IAttribute)updatedCommonParam.GetAttribute("Value")).ChangeFrom(this, valueToRead);
+                    updatedCommonParam.GetAttribute("Value").ChangeFrom(this, valueToRead);
             }
             return true;
         }
@@ -402,7 +402,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         /// <returns>Configuration mode.</returns>
         protected override ConfigurationTools.ConfigurationMode GetConfMode()
         {
-            ConfigurationTools.ConfigurationMode config = ConfigurationTools._GetLocalConfigurationMode((IParametersManagerPort)Ps2ParametersManager);
+            ConfigurationTools.ConfigurationMode config = ConfigurationTools._GetLocalConfigurationMode(Ps2ParametersManager);
             return config;
         }
 
@@ -413,7 +413,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         protected override bool AfterConnect()
         {
             Boolean resultSwitchConfig = false;
-            ConfigurationTools.ConfigurationId driveActiveConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, (IParametersManagerPort)Ps2ParametersManager);
+            ConfigurationTools.ConfigurationId driveActiveConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, Ps2ParametersManager);
             if (driveActiveConfiguration != ConfigurationTools.ConfigurationId.UNKNOWN)
             {
                 ServiceTools.SetHostedConfiguration(driveActiveConfiguration);
@@ -445,7 +445,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
                     string environmentPath = "MDL#Environment|CFG#ProjectInformation|ATB#DeviceName";
                     string drivePath = "MDL#DeviceParameters|CFG#UmasDisplay.Conf0|ATB#CustomLabel.DriveName";
                     IAttribute environmentAttribute = (IAttribute)envPm.GetElement(environmentPath);
-                    IAttribute driveAttribute = ((IParametersManagerPort)Ps2ParametersManager).GetElement(drivePath) as IAttribute;
+                    IAttribute driveAttribute = Ps2ParametersManager.GetElement(drivePath) as IAttribute;
                     if (environmentAttribute != null && driveAttribute != null)
                     {
                         driveAttribute.ChangeFromString(this, environmentAttribute.AsString());
@@ -536,9 +536,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
                     if (bEepromAccess)
                     {
                         // Update EPROM configuration.
-                        IParameter configurationCommand1 = ((IParametersManagerPort)Ps2ParametersManager).GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF1") as IParameter;
-                        IParameter configurationCommand2 = ((IParametersManagerPort)Ps2ParametersManager).GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF2") as IParameter;
-                        IParameter chm = ((IParametersManagerPort)Ps2ParametersManager).GetElement(chmParametersManagerPath) as IParameter;
+                        IParameter configurationCommand1 = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF1") as IParameter;
+                        IParameter configurationCommand2 = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM|PRM#CNF2") as IParameter;
+                        IParameter chm = Ps2ParametersManager.GetElement(chmParametersManagerPath) as IParameter;
                         result = ServiceTools.WriteFunction(configurationCommand1);
                         if (result)
                         {
@@ -593,10 +593,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
                         if (bEepromAccess)
                         {
                             // Update EPROM configuration.
-                            IParameter chmCommand = ((IParametersManagerPort)Ps2ParametersManager).GetElement(chmParametersManagerPath) as IParameter;
-                            ConfigurationTools.ConfigurationId driveActiveConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, (IParametersManagerPort)Ps2ParametersManager);
+                            IParameter chmCommand = Ps2ParametersManager.GetElement(chmParametersManagerPath) as IParameter;
+                            ConfigurationTools.ConfigurationId driveActiveConfiguration = ConfigurationTools._GetDriveActiveConfiguration(ServiceTools, Ps2ParametersManager);
                             string fr1Path = "MDL#" + _ConfigurationParametersOwnerModelId + "|CFG#" + driveActiveConfiguration + "|PRM#" + _fr1ParameterId;
-                            IParameter fr1Command = ((IParametersManagerPort)Ps2ParametersManager).GetElement(fr1Path) as IParameter;
+                            IParameter fr1Command = Ps2ParametersManager.GetElement(fr1Path) as IParameter;
                             ServiceTools.WriteFunction(fr1Command);
 
                             result = ServiceTools.WriteFunction(chmCommand, _ChmYesValue);
@@ -606,7 +606,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
                                 result = ServiceTools.WriteFunction(chmCommand, _ChmYesValue);
                             }
 
-                            bool saveResult = ConfigurationTools._SaveCurrentConfigurationInEeprom(ServiceTools, (IParametersManagerPort)Ps2ParametersManager);
+                            bool saveResult = ConfigurationTools._SaveCurrentConfigurationInEeprom(ServiceTools, Ps2ParametersManager);
                             result = result ? saveResult : false;
 
                         }
