@@ -99,12 +99,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
         /// </summary>
         /// <param name="serviceOwner">Owning device brick.</param> 
         public MonitoredParameterDrive(IDeviceBrick serviceOwner)
-            : base(_ServiceId, (IServiceOwner)serviceOwner)
+            : base(_ServiceId, serviceOwner)
         {
             boardName = string.Empty;
             devicePm = serviceOwner.ParametersManager;
             kernel = serviceOwner.Kernel;
-            this.serviceToolsModbus = new ServiceToolsModbusATV71(_ServiceId, (IDeviceBrick)serviceOwner, ServiceToolsExternalContext);
+            this.serviceToolsModbus = new ServiceToolsModbusATV71(_ServiceId, serviceOwner, ServiceToolsExternalContext);
         }
 
 
@@ -161,7 +161,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
                 IParameter Slot1Board = devicePm.GetModel("DeviceParameters").GetConfiguration("RAM").GetParameter("O1CT");
                 if (Slot1Board != null)
                 {
-                    optionBoeardName = ((IAttribute)Slot1Board.GetAttribute(_Value)).AsString();
+                    optionBoeardName = Slot1Board.GetAttribute(_Value).AsString();
                     // Slot 1 wins when it holds the Ethernet board; otherwise slot 2's value is
                     // returned whatever it is, and the caller compares it with the Ethernet name.
                     if (optionBoeardName.Equals(EthernetOptionBoard))
@@ -173,7 +173,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
                         IParameter Slot2Board = devicePm.GetModel("DeviceParameters").GetConfiguration("RAM").GetParameter("O2CT");
                         if (Slot2Board != null)
                         {
-                            optionBoeardName = ((IAttribute)Slot2Board.GetAttribute(_Value)).AsString();
+                            optionBoeardName = Slot2Board.GetAttribute(_Value).AsString();
                             return optionBoeardName;
                         }
                         return string.Empty;
