@@ -366,7 +366,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Download {
 
         protected override bool BeforeDisconnect() {
             bool preActionsResult = false;
-            object[] results = new object[1] { (object)false };
+            object[] results = new object[1] { false };
             string deviceUCParamPath = this.Kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
             string strcurrentUctPath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#CurrentUC";
             ParametersManagerBrick pm = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(deviceUCParamPath);
