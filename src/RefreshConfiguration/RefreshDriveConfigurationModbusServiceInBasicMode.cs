@@ -98,7 +98,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool FinalizeUmasFiles(Ps2ParametersManagerBrick.eConfId Conf)
         {
-            bool error = true;
+            bool result = true;
             // Checked again inside the loop because the configuration can change while earlier
             // files are being stored.
             if (!this.Ps2ParametersManager.ConfChangeDuringRefresh)
@@ -115,7 +115,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                             {
                                 // Once one write fails, short-circuiting skips writing the
                                 // remaining files and the result stays false.
-                                error = error && file.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
+                                result = result && file.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
 
                             }
                         }
@@ -126,7 +126,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                         }
                     }
                 }
-                return error;
+                return result;
             }
             else
                 return false;
@@ -138,7 +138,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool AfterConnect()
         {
-            bool error = false;
+            bool result = false;
 
             //Recuperation de la configuration hosted par le drive
             ConfigurationTools.ConfigurationId activeConfigurationId = ConfigurationTools._GetDriveActiveConfiguration(this.ServiceTools, this.Ps2ParametersManager);
@@ -152,11 +152,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 // Consistency is disabled during the bulk upload and re-enabled in
                 // BeforeDisconnect; a communication failure turns the result false even when
                 // disabling succeeded.
-                error = this.Ps2ParametersManager.DisableConsistency();
-                error = error && !this.HasCommunicationFailure;
+                result = this.Ps2ParametersManager.DisableConsistency();
+                result = result && !this.HasCommunicationFailure;
             }
 
-            return error;
+            return result;
         }
         /// <summary>
         /// These parameters are read one by one before the block upload, and only non-null reads
@@ -205,7 +205,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool BeforeDisconnect()
         {
-            bool error = false;
+            bool result = false;
             if (!this.HasCommunicationFailure && this.Ps2ParametersManager != null)
             {
                 bool arg = this.Ps2ParametersManager.EnableConsistency();
@@ -217,9 +217,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 this.UpdateDeviceNameAttribute();
                 // Runs even when re-enabling consistency failed; only a warning is logged.
                 this.Ps2ParametersManager.UpdateParameters();
-                error = arg;
+                result = arg;
             }
-            return error;
+            return result;
         }
 
 
@@ -294,14 +294,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool error = blocks.Count > 0;
+            bool result = blocks.Count > 0;
 
             foreach (List<IParameter> block in blocks)
             {
-                error = this.UploadOneBlockOfParameters(block) && error;
+                result = this.UploadOneBlockOfParameters(block) && result;
             }
 
-            return error;
+            return result;
         }
 
         /// <summary>
@@ -372,9 +372,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
 
         protected override bool TransferParameter(IParameter parameter)
         {
-            bool error = this.ServiceTools.UploadParameter(parameter);
+            bool result = this.ServiceTools.UploadParameter(parameter);
 
-            return error;
+            return result;
         }
 
 
@@ -386,8 +386,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
 
         protected override bool LockDevice()
         {
-            bool error = this.ServiceTools.LockDevice(LockStates.Undetermined);
-            return error;
+            bool result = this.ServiceTools.LockDevice(LockStates.Undetermined);
+            return result;
         }
 
         protected override bool LockDisableConsistency()
