@@ -107,7 +107,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 {
                     if (umasFileDescriptor.Content != null)
                     {
-                        IModel file = this.Device.ParametersManager.GetModel("DeviceParameters");
+                        IModel modelDeviceParameters = this.Device.ParametersManager.GetModel("DeviceParameters");
                         string umasFileName = umasFileDescriptor.FileName;
                         if (!this.Ps2ParametersManager.ConfChangeDuringRefresh)
                         {
@@ -115,7 +115,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                             {
                                 // Once one write fails, short-circuiting skips writing the
                                 // remaining files and the result stays false.
-                                result = result && file.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
+                                result = result && modelDeviceParameters.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
 
                             }
                         }
@@ -175,14 +175,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
             paramsToReceive.Add("RSMS");
             
 
-            string g_ts_modelOperant = "MDL#DeviceParameters|CFG#RAM|PRM#";
+            string basicPath = "MDL#DeviceParameters|CFG#RAM|PRM#";
             object value = null;
 
             foreach (string param in paramsToReceive)
             {
                 // Throws on p when a listed name is missing from the RAM configuration, since the
                 // cast result is not checked.
-                IParameter p = this.Ps2ParametersManager.GetElement(g_ts_modelOperant + param) as IParameter;
+                IParameter p = this.Ps2ParametersManager.GetElement(basicPath + param) as IParameter;
 
 
                 value = this.ServiceTools.ReadFunction(p);
@@ -208,8 +208,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
             bool result = false;
             if (!this.HasCommunicationFailure && this.Ps2ParametersManager != null)
             {
-                bool arg = this.Ps2ParametersManager.EnableConsistency();
-                if (!arg && this.TransfertDebugLogger.IsWarnEnabled)
+                bool consistencyEnabled = this.Ps2ParametersManager.EnableConsistency();
+                if (!consistencyEnabled && this.TransfertDebugLogger.IsWarnEnabled)
                 {
                     string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, this.GetType().FullName, _FunctionNameBeforeDisconnect);
                     this.TransfertDebugLogger.Warn(msg);
@@ -217,7 +217,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 this.UpdateDeviceNameAttribute();
                 // Runs even when re-enabling consistency failed; only a warning is logged.
                 this.Ps2ParametersManager.UpdateParameters();
-                result = arg;
+                result = consistencyEnabled;
             }
             return result;
         }
@@ -242,13 +242,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 string timeStampAtId = "MDL#Environment|CFG#Consistency|PRM#TimeStamp|ATB#TimeStampValue";
 
                 IAttribute atDeviceName = this.envPm.GetElement(deviceNameAtId) as IAttribute;
-                IAttribute TimeStampATDeviceName = this.envPm.GetElement(timeStampAtId) as IAttribute;
+                IAttribute atTimeStamp = this.envPm.GetElement(timeStampAtId) as IAttribute;
 
-                if (TimeStampATDeviceName != null)
+                if (atTimeStamp != null)
                 {
                     // The timestamp keeps only hours, minutes and seconds, so refreshes on
                     // different days can share the same value.
-                    TimeStampATDeviceName.ChangeFrom(this, System.DateTime.Now.ToString("HH:mm:ss"));
+                    atTimeStamp.ChangeFrom(this, System.DateTime.Now.ToString("HH:mm:ss"));
                 }
 
                 //Recuperation du nom de l'équipement depuis l'équipement CFG#confX.
