@@ -366,15 +366,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.ParametersSynchro
             object readValue = null;
             foreach (string io in ioAccessFromDeviceBeforeUpload)
             {
-                IParameter tmpParam = null;
+                IParameter param = null;
                 if (Ps2ParametersManager != null && Ps2ParametersManager.GetElement(basicPath + io) != null)
                 {
-                    tmpParam = Ps2ParametersManager.GetElement(basicPath + io) as IParameter;
-                    readValue = this.ServiceTools.ReadFunction(tmpParam);
+                    param = Ps2ParametersManager.GetElement(basicPath + io) as IParameter;
+                    readValue = this.ServiceTools.ReadFunction(param);
                     if (readValue != null)
                     {
                         // A null read leaves the model value unchanged.
-                        tmpParam.GetAttribute("Value").ChangeFrom(this, readValue);
+                        param.GetAttribute("Value").ChangeFrom(this, readValue);
                     }
                     // "SIU" is not in the list, so this reset is never reached with the list as it
                     // stands.
