@@ -102,9 +102,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus {
                 if (!(this.PauseRequired()) && uploadParameters != null) {
                     IParameter parameter = uploadParameters[currentParameterIndex];
                     if (parameter != null) {
-                        bool result = true;
+                        bool isOptional = true;
                         if (!(this.PauseRequired()) && serviceToolsModbus != null) {
-                            serviceToolsModbus.UploadParameter(parameter, result);
+                            serviceToolsModbus.UploadParameter(parameter, isOptional);
                         }
                     }
                 }
@@ -127,13 +127,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus {
 
             // The link is closed only when the project is marked synchronized ("YES"), a protocol
             // is active and the protocol is not in timeout.
-            bool isDownload = (synchronizedAttribute != null) && string.Equals(synchronizedAttribute.AsString(), SynchronizedYes);
+            bool isSynchronized = (synchronizedAttribute != null) && string.Equals(synchronizedAttribute.AsString(), SynchronizedYes);
 
             string activeProtocol = serviceToolsModbus.ProtocolsManager.GetActiveProtocol();
             bool isInTimeOut = serviceToolsModbus.ProtocolsManager.IsInTimeout();
 
             if (!string.IsNullOrEmpty(activeProtocol)) {
-                if(isDownload && !isInTimeOut) {
+                if(isSynchronized && !isInTimeOut) {
                     serviceToolsModbus.Disconnect();
                 }
             }
