@@ -113,10 +113,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Monitoring
             // Either group may be missing; a missing active group gives an empty list, a missing
             // unmanaged group leaves the previous pass's list in place.
             IGroup activeParameters = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#ActiveMonitoringParameterList");
-            IGroup UnmanagedbyFamilyParameters = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#UnmanagedByFamilyParameter");
-            if (UnmanagedbyFamilyParameters != null)
+            IGroup unmanagedByFamilyGroup = (IGroup)devicePm.GetElement("MDL#DeviceParameters|GRP#UnmanagedByFamilyParameter");
+            if (unmanagedByFamilyGroup != null)
             {
-                unmanagedByFamilyParameters = (List<IParameter>)UnmanagedbyFamilyParameters.GetParameters();
+                unmanagedByFamilyParameters = (List<IParameter>)unmanagedByFamilyGroup.GetParameters();
             }
             if (activeParameters != null)
             {
