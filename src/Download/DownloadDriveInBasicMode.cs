@@ -258,14 +258,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         {
             List<string> lparamtoRead = new List<string> { "RSM", "NSL", "LFM", "TRM", "IDM", "TUS", "ERCO", "RSMS", "FCAO" };
             string firstPartPath = "MDL#DeviceParameters|CFG#RAM|PRM#";
-            object valueToRead = null;
+            object readValue = null;
 
             foreach (string paramToRead in lparamtoRead)
             {
                 IParameter updatedCommonParam = Ps2ParametersManager.GetElement(firstPartPath + paramToRead) as IParameter;
-                valueToRead = ServiceTools.ReadFunction(updatedCommonParam);
-                if (valueToRead != null)
-                    updatedCommonParam.GetAttribute("Value").ChangeFrom(this, valueToRead);
+                readValue = ServiceTools.ReadFunction(updatedCommonParam);
+                if (readValue != null)
+                    updatedCommonParam.GetAttribute("Value").ChangeFrom(this, readValue);
             }
             return true;
         }
@@ -472,7 +472,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
         protected override bool BeforeDisconnect()
         {
             Boolean resultSwitchConfig = false;
-            object[] protectionUnlockResult = new object[] { false };
+            object[] protectionRelockResult = new object[] { false };
             string CurrentUCAttributePath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#CurrentUC";
             if (envPm == null)
             {
@@ -505,10 +505,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Download
                 !(currentUC.EndsWith("CreateProjectOnlineAction"))
                 )
             {
-                protectionUnlockResult = _ProtectionRelock(Device);
-                if (protectionUnlockResult != null)
+                protectionRelockResult = _ProtectionRelock(Device);
+                if (protectionRelockResult != null)
                 {
-                    resultSwitchConfig = resultSwitchConfig && (bool)protectionUnlockResult[0];
+                    resultSwitchConfig = resultSwitchConfig && (bool)protectionRelockResult[0];
                 }
                 else
                 {
