@@ -325,8 +325,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Download {
         }
         protected override bool UnLockDisableConsistency()
         {
-            bool locked = ServiceTools.UnlockDevice();
-            return locked;
+            bool unlocked = ServiceTools.UnlockDevice();
+            return unlocked;
         }
         protected override ConfigurationTools.ConfigurationMode GetConfMode() {          
             ConfigurationTools.ConfigurationMode mode =  ConfigurationTools._GetLocalConfigurationMode(this.Ps2ParametersManager);
