@@ -325,8 +325,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Download {
         }
         protected override bool UnLockDisableConsistency()
         {
-            bool locked = ServiceTools.UnlockDevice();
-            return locked;
+            bool unlocked = ServiceTools.UnlockDevice();
+            return unlocked;
         }
         protected override ConfigurationTools.ConfigurationMode GetConfMode() {          
             ConfigurationTools.ConfigurationMode mode =  ConfigurationTools._GetLocalConfigurationMode(this.Ps2ParametersManager);
@@ -366,7 +366,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Download {
 
         protected override bool BeforeDisconnect() {
             bool preActionsResult = false;
-            object[] results = new object[1] { (object)false };
+            object[] results = new object[1] { false };
             string deviceUCParamPath = this.Kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
             string strcurrentUctPath = "MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#CurrentUC";
             ParametersManagerBrick pm = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(deviceUCParamPath);

@@ -98,7 +98,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool FinalizeUmasFiles(Ps2ParametersManagerBrick.eConfId Conf)
         {
-            bool error = true;
+            bool result = true;
             // Checked again inside the loop because the configuration can change while earlier
             // files are being stored.
             if (!this.Ps2ParametersManager.ConfChangeDuringRefresh)
@@ -107,7 +107,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 {
                     if (umasFileDescriptor.Content != null)
                     {
-                        IModel file = this.Device.ParametersManager.GetModel("DeviceParameters");
+                        IModel modelDeviceParameters = this.Device.ParametersManager.GetModel("DeviceParameters");
                         string umasFileName = umasFileDescriptor.FileName;
                         if (!this.Ps2ParametersManager.ConfChangeDuringRefresh)
                         {
@@ -115,7 +115,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                             {
                                 // Once one write fails, short-circuiting skips writing the
                                 // remaining files and the result stays false.
-                                error = error && file.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
+                                result = result && modelDeviceParameters.SetFileContent(umasFileName, "V1", umasFileDescriptor.Content);
 
                             }
                         }
@@ -126,7 +126,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                         }
                     }
                 }
-                return error;
+                return result;
             }
             else
                 return false;
@@ -138,7 +138,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool AfterConnect()
         {
-            bool error = false;
+            bool result = false;
 
             //Recuperation de la configuration hosted par le drive
             ConfigurationTools.ConfigurationId activeConfigurationId = ConfigurationTools._GetDriveActiveConfiguration(this.ServiceTools, this.Ps2ParametersManager);
@@ -152,11 +152,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 // Consistency is disabled during the bulk upload and re-enabled in
                 // BeforeDisconnect; a communication failure turns the result false even when
                 // disabling succeeded.
-                error = this.Ps2ParametersManager.DisableConsistency();
-                error = error && !this.HasCommunicationFailure;
+                result = this.Ps2ParametersManager.DisableConsistency();
+                result = result && !this.HasCommunicationFailure;
             }
 
-            return error;
+            return result;
         }
         /// <summary>
         /// These parameters are read one by one before the block upload, and only non-null reads
@@ -175,14 +175,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
             paramsToReceive.Add("RSMS");
             
 
-            string g_ts_modelOperant = "MDL#DeviceParameters|CFG#RAM|PRM#";
+            string basicPath = "MDL#DeviceParameters|CFG#RAM|PRM#";
             object value = null;
 
             foreach (string param in paramsToReceive)
             {
                 // Throws on p when a listed name is missing from the RAM configuration, since the
                 // cast result is not checked.
-                IParameter p = this.Ps2ParametersManager.GetElement(g_ts_modelOperant + param) as IParameter;
+                IParameter p = this.Ps2ParametersManager.GetElement(basicPath + param) as IParameter;
 
 
                 value = this.ServiceTools.ReadFunction(p);
@@ -205,11 +205,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool BeforeDisconnect()
         {
-            bool error = false;
+            bool result = false;
             if (!this.HasCommunicationFailure && this.Ps2ParametersManager != null)
             {
-                bool arg = this.Ps2ParametersManager.EnableConsistency();
-                if (!arg && this.TransfertDebugLogger.IsWarnEnabled)
+                bool consistencyEnabled = this.Ps2ParametersManager.EnableConsistency();
+                if (!consistencyEnabled && this.TransfertDebugLogger.IsWarnEnabled)
                 {
                     string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, this.GetType().FullName, _FunctionNameBeforeDisconnect);
                     this.TransfertDebugLogger.Warn(msg);
@@ -217,9 +217,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 this.UpdateDeviceNameAttribute();
                 // Runs even when re-enabling consistency failed; only a warning is logged.
                 this.Ps2ParametersManager.UpdateParameters();
-                error = arg;
+                result = consistencyEnabled;
             }
-            return error;
+            return result;
         }
 
 
@@ -242,13 +242,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
                 string timeStampAtId = "MDL#Environment|CFG#Consistency|PRM#TimeStamp|ATB#TimeStampValue";
 
                 IAttribute atDeviceName = this.envPm.GetElement(deviceNameAtId) as IAttribute;
-                IAttribute TimeStampATDeviceName = this.envPm.GetElement(timeStampAtId) as IAttribute;
+                IAttribute atTimeStamp = this.envPm.GetElement(timeStampAtId) as IAttribute;
 
-                if (TimeStampATDeviceName != null)
+                if (atTimeStamp != null)
                 {
                     // The timestamp keeps only hours, minutes and seconds, so refreshes on
                     // different days can share the same value.
-                    TimeStampATDeviceName.ChangeFrom(this, System.DateTime.Now.ToString("HH:mm:ss"));
+                    atTimeStamp.ChangeFrom(this, System.DateTime.Now.ToString("HH:mm:ss"));
                 }
 
                 //Recuperation du nom de l'équipement depuis l'équipement CFG#confX.
@@ -294,14 +294,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
         /// </summary>
         protected override bool TransferListOfParameters(List<List<IParameter>> blocks)
         {
-            bool error = blocks.Count > 0;
+            bool result = blocks.Count > 0;
 
             foreach (List<IParameter> block in blocks)
             {
-                error = this.UploadOneBlockOfParameters(block) && error;
+                result = this.UploadOneBlockOfParameters(block) && result;
             }
 
-            return error;
+            return result;
         }
 
         /// <summary>
@@ -372,9 +372,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
 
         protected override bool TransferParameter(IParameter parameter)
         {
-            bool error = this.ServiceTools.UploadParameter(parameter);
+            bool result = this.ServiceTools.UploadParameter(parameter);
 
-            return error;
+            return result;
         }
 
 
@@ -386,8 +386,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.RefreshConfiguration
 
         protected override bool LockDevice()
         {
-            bool error = this.ServiceTools.LockDevice(LockStates.Undetermined);
-            return error;
+            bool result = this.ServiceTools.LockDevice(LockStates.Undetermined);
+            return result;
         }
 
         protected override bool LockDisableConsistency()
