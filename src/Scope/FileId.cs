@@ -47,10 +47,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             // Reads four bytes at startIndex through startIndex + 3, first byte into Id1; a buffer
             // shorter than that throws IndexOutOfRangeException after earlier fields may already
             // be set.
-            id1 = (byte)buffer[startIndex];
-            id2 = (byte)buffer[startIndex + 1];
-            id3 = (byte)buffer[startIndex + 2];
-            id4 = (byte)buffer[startIndex + 3];
+            id1 = buffer[startIndex];
+            id2 = buffer[startIndex + 1];
+            id3 = buffer[startIndex + 2];
+            id4 = buffer[startIndex + 3];
         }
 
         /// <summary>
