@@ -22,7 +22,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         {
 
 
-            bool isValid = false;
             IDataType type = null;
             // Gets the underlying enumeration type if it's an IAttribute for an enum.
             var enumAttributeDataType = Attribute.DataType as AbstractEnumType;
@@ -55,8 +54,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
 
             // Only the "U" prefix is tested, so any type id not starting with it counts as signed;
             // a null type throws here.
-            isValid = !type.Id.StartsWith("U");
-            return isValid;
+            return !type.Id.StartsWith("U");
             
         }
 

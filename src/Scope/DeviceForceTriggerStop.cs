@@ -29,9 +29,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         /// </summary>
         public override bool BeforeExecute()
         {
-            bool result = true;
-
-            return result;
+            return true;
         }
         protected override object[] DoExecute(params object[] arguments)
         {

@@ -145,8 +145,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         /// </summary>
         private UInt16 ReadByteForUserData(byte[] ScopeFile, int index)
         {
-            UInt16 val = ScopeFile[index + 1];
-            return val;
+            return ScopeFile[index + 1];
         }
 
         /// <summary>
@@ -168,8 +167,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
 
         private UInt16 ReadByte(byte[] ScopeFile, int index)
         {
-            UInt16 val = ScopeFile[index];
-            return val;
+            return ScopeFile[index];
         }
 
         /// <summary>
