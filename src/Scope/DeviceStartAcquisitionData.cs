@@ -379,8 +379,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     if (mbAddressAttr != null)
                         logicalAdress = mbAddressAttr.Value;
                 }
-                IAttribute selChannelLogicalAddress = logicalAdresses[i];
-                selChannelLogicalAddress.ChangeFrom(this, logicalAdress);
+                logicalAdresses[i].ChangeFrom(this, logicalAdress);
                 scopeParameterList.Add((IParameter)logicalAdresses[i].Parent);
             }
 
@@ -394,8 +393,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     // mbAddress attribute.
                     logicalAdress = ((UInt16Attribute)captureDataPrms[i].GetAttribute("mbAddress")).Value;
                 }
-                IAttribute prm = logicalAdressesForCaptureDataSupportedPrms[i];
-                prm.ChangeFrom(this, logicalAdress);
+                logicalAdressesForCaptureDataSupportedPrms[i].ChangeFrom(this, logicalAdress);
                 scopeParameterList.Add((IParameter)logicalAdressesForCaptureDataSupportedPrms[i].Parent);
             }
 
@@ -433,8 +431,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     if (channel1 == null) return "Error in configuring trigger data";
                     IAttribute addrAttr = channel1.GetAttribute("mbAddress");
                     if (addrAttr == null) return "Error in configuring trigger data";
-                    ushort triggerMbAddr = (addrAttr as UInt16Attribute).Value;
-                    mbAddr = triggerMbAddr;
+                    mbAddr = (addrAttr as UInt16Attribute).Value;
                     IAttribute valueAttr = channel1.GetAttribute("Value");
                     if (valueAttr == null) return "Error in configuring trigger data";
                     IDataType prmDataType = valueAttr.DataType;
