@@ -305,8 +305,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             ScopeTriggersSubConfigAttributes selectedTrigger = null;
             if (foundConfiguration)
             {
-                String disPlay = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
-                if (selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(disPlay, out selectedTrigger))
+                String display = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
+                if (selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger))
                 {
                     for (int i = 0; i < selectedConfiguration.ChannelsConfig.ChannelsArray.Length; i++)
                     {
@@ -398,15 +398,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             }
 
             //--------------------------------------Configure time base ---------------------
-            double tempRawValue = 0;
-            double tempFetchedValue = selectedConfiguration.SelectedRateAttr.Value;
+            double rawRate = 0;
+            double selectedRate = selectedConfiguration.SelectedRateAttr.Value;
             // A rate that is not in the FastRates table falls back to raw value 0.
-            if (samplingRateValues.ContainsKey(tempFetchedValue))
+            if (samplingRateValues.ContainsKey(selectedRate))
             {
-                tempRawValue = samplingRateValues[tempFetchedValue];
+                rawRate = samplingRateValues[selectedRate];
             }
 
-            fScopeTimeBaseAttr.ChangeFrom(this, tempRawValue);
+            fScopeTimeBaseAttr.ChangeFrom(this, rawRate);
             scopeParameterList.Add((IParameter)fScopeTimeBaseAttr.Parent);
 
             //--------------------------------------Configure Trigger ---------------------
@@ -427,12 +427,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     enumVal1 = enumVal2 = 0;
                     /***To fetch MbAddr and value for Trigger ***/
                     selTriggerFilterTime = selectedTrigger.ScopeTriggersArray[0].SelectedFilterAttr.Value;
-                    IParameter channel1 = deviceBrick.ParametersManager.GetElement(firstTriggerCondition.ParameterPath.Value) as IParameter;
-                    if (channel1 == null) return "Error in configuring trigger data";
-                    IAttribute addrAttr = channel1.GetAttribute("mbAddress");
+                    IParameter triggerPrm = deviceBrick.ParametersManager.GetElement(firstTriggerCondition.ParameterPath.Value) as IParameter;
+                    if (triggerPrm == null) return "Error in configuring trigger data";
+                    IAttribute addrAttr = triggerPrm.GetAttribute("mbAddress");
                     if (addrAttr == null) return "Error in configuring trigger data";
                     mbAddr = (addrAttr as UInt16Attribute).Value;
-                    IAttribute valueAttr = channel1.GetAttribute("Value");
+                    IAttribute valueAttr = triggerPrm.GetAttribute("Value");
                     if (valueAttr == null) return "Error in configuring trigger data";
                     IDataType prmDataType = valueAttr.DataType;
                     // For enum parameters the code is turned into its numeric value through the
@@ -445,7 +445,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                             String val = firstTriggerCondition.Value1Attr.Value;
                             String val2 = firstTriggerCondition.Value2Attr.Value;
                             enumVal1 = (Int16)atv71ParametersManagerBrick
-                                .GetNumericValueForEnumCode(val, channel1);
+                                .GetNumericValueForEnumCode(val, triggerPrm);
                             enumVal2 = enumVal1;
                         }
                     }
@@ -566,13 +566,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             // The delay is read from the first trigger here, while the validation step reads it
             // from ScopeTriggersArray[1].
             double delayFetchedVal = selectedTrigger.ScopeTriggersArray[0].SelectedDelayAttr.Value;
-            int returnRawDelayVal = 0;
+            int rawDelay = 0;
             if(samplingDelayValues.ContainsKey(delayFetchedVal))
             {
-                returnRawDelayVal = samplingDelayValues[delayFetchedVal];
+                rawDelay = samplingDelayValues[delayFetchedVal];
             }
 
-            fScopeTriggerDelayAttr.ChangeFrom(this, returnRawDelayVal);
+            fScopeTriggerDelayAttr.ChangeFrom(this, rawDelay);
             scopeParameterList.Add((IParameter)fScopeTriggerDelayAttr.Parent);
 
             // Maps the mode to the command value: Single is 1, Auto is 2, and anything else is 0.
