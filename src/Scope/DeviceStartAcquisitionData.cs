@@ -616,7 +616,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         /// </summary>
         private String CheckForChannelsAndTriggerParameter()
         {
-            int msgEnabledCode = 0;
+            int unselectedConditionCount = 0;
             int enabledTriggerParameter = 0;
             int channelCount = 0;
             StringBuilder condition = new StringBuilder();
@@ -638,8 +638,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                             channelCount++;
                     }
                 }
-                String Display = getConf.TriggersConfig.SelectedDisplayAttr.AsString();
-                getConf.TriggersConfig.TriggersSubConfigDic.TryGetValue(Display, out selectedTrigger);
+                String display = getConf.TriggersConfig.SelectedDisplayAttr.AsString();
+                getConf.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger);
                 if (selectedTrigger != null)
                 {
                     int firstTriggerLength = selectedTrigger.ScopeTriggersArray[0].TriggerConditionsArray.Length;
@@ -662,7 +662,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                         bool firstTriggerConditionSelected = firstTriggerCondition.SelectedAttr.Value;
                         if (!firstTriggerConditionSelected)
                         {
-                            msgEnabledCode++;
+                            unselectedConditionCount++;
                         }
                     }
                     if (acqType.Equals("SlowScope"))
@@ -705,7 +705,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     {
                         // This fires only when every trigger condition that has a path is
                         // unselected. The message differs between one such condition and several.
-                        if (msgEnabledCode == firstTriggerConditionList.Count)
+                        if (unselectedConditionCount == firstTriggerConditionList.Count)
                         {
                             if (enabledTriggerParameter == 1)
                             {
