@@ -17,7 +17,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
     class DeviceForceTriggerStop : SynchronousService
     {
         #region Constantes
-        protected new const string SERVICE_ID = "DeviceForceTriggerStop";
+        protected const string SERVICE_ID = "DeviceForceTriggerStop";
         #endregion
 
         public DeviceForceTriggerStop(DD.SysDev.Architecture.IDeviceBrick serviceOwner) :
