@@ -620,26 +620,26 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             int enabledTriggerParameter = 0;
             int channelCount = 0;
             StringBuilder condition = new StringBuilder();
-            ScopeSubConfigAttributes getConf = null;
+            ScopeSubConfigAttributes selectedConfiguration = null;
             ScopeTriggersSubConfigAttributes selectedTrigger = null;
             List<TriggerConditionAttributes> firstTriggerConditionList = new List<TriggerConditionAttributes>();
             String acqType = scopeInterfaceAttrs.ScopeConfig.SelectedScopeAttr.AsString();
-            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue(acqType, out getConf);
-            if (getConf != null)
+            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue(acqType, out selectedConfiguration);
+            if (selectedConfiguration != null)
             {
-                int channelsLength = getConf.ChannelsConfig.ChannelsArray.Length;
-                double confRate = getConf.SelectedRateAttr.Value;
+                int channelsLength = selectedConfiguration.ChannelsConfig.ChannelsArray.Length;
+                double confRate = selectedConfiguration.SelectedRateAttr.Value;
                 for (int i = 0; i < channelsLength; i++)
                 {
-                    ChannelAttributes channelAttr = getConf.ChannelsConfig.ChannelsArray[i];
+                    ChannelAttributes channelAttr = selectedConfiguration.ChannelsConfig.ChannelsArray[i];
                     if (channelAttr != null)
                     {
                         if (!string.IsNullOrEmpty(channelAttr.ParameterPath.Value))
                             channelCount++;
                     }
                 }
-                String display = getConf.TriggersConfig.SelectedDisplayAttr.AsString();
-                getConf.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger);
+                String display = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
+                selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger);
                 if (selectedTrigger != null)
                 {
                     int firstTriggerLength = selectedTrigger.ScopeTriggersArray[0].TriggerConditionsArray.Length;
@@ -737,12 +737,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         private String CheckForRateDurationCompatibility()
         {
             StringBuilder condition = new StringBuilder();
-            ScopeSubConfigAttributes getConf = null;
-            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue("SlowScope", out getConf);
-            if (getConf != null)
+            ScopeSubConfigAttributes slowScopeConfiguration = null;
+            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue("SlowScope", out slowScopeConfiguration);
+            if (slowScopeConfiguration != null)
             {
-                string acqRate = getConf.SelectedRateAttr.AsString();
-                string acqDuration = getConf.SelectedDurationAttr.AsString();
+                string acqRate = slowScopeConfiguration.SelectedRateAttr.AsString();
+                string acqDuration = slowScopeConfiguration.SelectedDurationAttr.AsString();
                 if (acqRate != null && acqDuration != null)
                 {
                     double rate = double.Parse(acqRate);
