@@ -17,7 +17,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
     class DeviceForceTriggerStop : SynchronousService
     {
         #region Constantes
-        protected new const string SERVICE_ID = "DeviceForceTriggerStop";
+        protected const string SERVICE_ID = "DeviceForceTriggerStop";
         #endregion
 
         public DeviceForceTriggerStop(DD.SysDev.Architecture.IDeviceBrick serviceOwner) :
@@ -29,9 +29,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         /// </summary>
         public override bool BeforeExecute()
         {
-            bool result = true;
-
-            return result;
+            return true;
         }
         protected override object[] DoExecute(params object[] arguments)
         {

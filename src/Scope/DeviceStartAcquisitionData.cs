@@ -305,8 +305,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             ScopeTriggersSubConfigAttributes selectedTrigger = null;
             if (foundConfiguration)
             {
-                String disPlay = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
-                if (selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(disPlay, out selectedTrigger))
+                String display = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
+                if (selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger))
                 {
                     for (int i = 0; i < selectedConfiguration.ChannelsConfig.ChannelsArray.Length; i++)
                     {
@@ -379,8 +379,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     if (mbAddressAttr != null)
                         logicalAdress = mbAddressAttr.Value;
                 }
-                IAttribute selChannelLogicalAddress = logicalAdresses[i];
-                selChannelLogicalAddress.ChangeFrom(this, logicalAdress);
+                logicalAdresses[i].ChangeFrom(this, logicalAdress);
                 scopeParameterList.Add((IParameter)logicalAdresses[i].Parent);
             }
 
@@ -394,21 +393,20 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     // mbAddress attribute.
                     logicalAdress = ((UInt16Attribute)captureDataPrms[i].GetAttribute("mbAddress")).Value;
                 }
-                IAttribute prm = logicalAdressesForCaptureDataSupportedPrms[i];
-                prm.ChangeFrom(this, logicalAdress);
+                logicalAdressesForCaptureDataSupportedPrms[i].ChangeFrom(this, logicalAdress);
                 scopeParameterList.Add((IParameter)logicalAdressesForCaptureDataSupportedPrms[i].Parent);
             }
 
             //--------------------------------------Configure time base ---------------------
-            double tempRawValue = 0;
-            double tempFetchedValue = selectedConfiguration.SelectedRateAttr.Value;
+            double rawRate = 0;
+            double selectedRate = selectedConfiguration.SelectedRateAttr.Value;
             // A rate that is not in the FastRates table falls back to raw value 0.
-            if (samplingRateValues.ContainsKey(tempFetchedValue))
+            if (samplingRateValues.ContainsKey(selectedRate))
             {
-                tempRawValue = samplingRateValues[tempFetchedValue];
+                rawRate = samplingRateValues[selectedRate];
             }
 
-            fScopeTimeBaseAttr.ChangeFrom(this, tempRawValue);
+            fScopeTimeBaseAttr.ChangeFrom(this, rawRate);
             scopeParameterList.Add((IParameter)fScopeTimeBaseAttr.Parent);
 
             //--------------------------------------Configure Trigger ---------------------
@@ -429,13 +427,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     enumVal1 = enumVal2 = 0;
                     /***To fetch MbAddr and value for Trigger ***/
                     selTriggerFilterTime = selectedTrigger.ScopeTriggersArray[0].SelectedFilterAttr.Value;
-                    IParameter channel1 = deviceBrick.ParametersManager.GetElement(firstTriggerCondition.ParameterPath.Value) as IParameter;
-                    if (channel1 == null) return "Error in configuring trigger data";
-                    IAttribute addrAttr = channel1.GetAttribute("mbAddress");
+                    IParameter triggerPrm = deviceBrick.ParametersManager.GetElement(firstTriggerCondition.ParameterPath.Value) as IParameter;
+                    if (triggerPrm == null) return "Error in configuring trigger data";
+                    IAttribute addrAttr = triggerPrm.GetAttribute("mbAddress");
                     if (addrAttr == null) return "Error in configuring trigger data";
-                    ushort triggerMbAddr = (addrAttr as UInt16Attribute).Value;
-                    mbAddr = triggerMbAddr;
-                    IAttribute valueAttr = channel1.GetAttribute("Value");
+                    mbAddr = (addrAttr as UInt16Attribute).Value;
+                    IAttribute valueAttr = triggerPrm.GetAttribute("Value");
                     if (valueAttr == null) return "Error in configuring trigger data";
                     IDataType prmDataType = valueAttr.DataType;
                     // For enum parameters the code is turned into its numeric value through the
@@ -448,7 +445,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                             String val = firstTriggerCondition.Value1Attr.Value;
                             String val2 = firstTriggerCondition.Value2Attr.Value;
                             enumVal1 = (Int16)atv71ParametersManagerBrick
-                                .GetNumericValueForEnumCode(val, channel1);
+                                .GetNumericValueForEnumCode(val, triggerPrm);
                             enumVal2 = enumVal1;
                         }
                     }
@@ -569,13 +566,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
             // The delay is read from the first trigger here, while the validation step reads it
             // from ScopeTriggersArray[1].
             double delayFetchedVal = selectedTrigger.ScopeTriggersArray[0].SelectedDelayAttr.Value;
-            int returnRawDelayVal = 0;
+            int rawDelay = 0;
             if(samplingDelayValues.ContainsKey(delayFetchedVal))
             {
-                returnRawDelayVal = samplingDelayValues[delayFetchedVal];
+                rawDelay = samplingDelayValues[delayFetchedVal];
             }
 
-            fScopeTriggerDelayAttr.ChangeFrom(this, returnRawDelayVal);
+            fScopeTriggerDelayAttr.ChangeFrom(this, rawDelay);
             scopeParameterList.Add((IParameter)fScopeTriggerDelayAttr.Parent);
 
             // Maps the mode to the command value: Single is 1, Auto is 2, and anything else is 0.
@@ -619,30 +616,30 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         /// </summary>
         private String CheckForChannelsAndTriggerParameter()
         {
-            int msgEnabledCode = 0;
+            int unselectedConditionCount = 0;
             int enabledTriggerParameter = 0;
             int channelCount = 0;
             StringBuilder condition = new StringBuilder();
-            ScopeSubConfigAttributes getConf = null;
+            ScopeSubConfigAttributes selectedConfiguration = null;
             ScopeTriggersSubConfigAttributes selectedTrigger = null;
             List<TriggerConditionAttributes> firstTriggerConditionList = new List<TriggerConditionAttributes>();
             String acqType = scopeInterfaceAttrs.ScopeConfig.SelectedScopeAttr.AsString();
-            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue(acqType, out getConf);
-            if (getConf != null)
+            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue(acqType, out selectedConfiguration);
+            if (selectedConfiguration != null)
             {
-                int channelsLength = getConf.ChannelsConfig.ChannelsArray.Length;
-                double confRate = getConf.SelectedRateAttr.Value;
+                int channelsLength = selectedConfiguration.ChannelsConfig.ChannelsArray.Length;
+                double confRate = selectedConfiguration.SelectedRateAttr.Value;
                 for (int i = 0; i < channelsLength; i++)
                 {
-                    ChannelAttributes channelAttr = getConf.ChannelsConfig.ChannelsArray[i];
+                    ChannelAttributes channelAttr = selectedConfiguration.ChannelsConfig.ChannelsArray[i];
                     if (channelAttr != null)
                     {
                         if (!string.IsNullOrEmpty(channelAttr.ParameterPath.Value))
                             channelCount++;
                     }
                 }
-                String Display = getConf.TriggersConfig.SelectedDisplayAttr.AsString();
-                getConf.TriggersConfig.TriggersSubConfigDic.TryGetValue(Display, out selectedTrigger);
+                String display = selectedConfiguration.TriggersConfig.SelectedDisplayAttr.AsString();
+                selectedConfiguration.TriggersConfig.TriggersSubConfigDic.TryGetValue(display, out selectedTrigger);
                 if (selectedTrigger != null)
                 {
                     int firstTriggerLength = selectedTrigger.ScopeTriggersArray[0].TriggerConditionsArray.Length;
@@ -665,7 +662,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                         bool firstTriggerConditionSelected = firstTriggerCondition.SelectedAttr.Value;
                         if (!firstTriggerConditionSelected)
                         {
-                            msgEnabledCode++;
+                            unselectedConditionCount++;
                         }
                     }
                     if (acqType.Equals("SlowScope"))
@@ -708,7 +705,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
                     {
                         // This fires only when every trigger condition that has a path is
                         // unselected. The message differs between one such condition and several.
-                        if (msgEnabledCode == firstTriggerConditionList.Count)
+                        if (unselectedConditionCount == firstTriggerConditionList.Count)
                         {
                             if (enabledTriggerParameter == 1)
                             {
@@ -740,12 +737,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Scope
         private String CheckForRateDurationCompatibility()
         {
             StringBuilder condition = new StringBuilder();
-            ScopeSubConfigAttributes getConf = null;
-            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue("SlowScope", out getConf);
-            if (getConf != null)
+            ScopeSubConfigAttributes slowScopeConfiguration = null;
+            scopeInterfaceAttrs.ScopeConfig.ScopeSubConfigDic.TryGetValue("SlowScope", out slowScopeConfiguration);
+            if (slowScopeConfiguration != null)
             {
-                string acqRate = getConf.SelectedRateAttr.AsString();
-                string acqDuration = getConf.SelectedDurationAttr.AsString();
+                string acqRate = slowScopeConfiguration.SelectedRateAttr.AsString();
+                string acqDuration = slowScopeConfiguration.SelectedDurationAttr.AsString();
                 if (acqRate != null && acqDuration != null)
                 {
                     double rate = double.Parse(acqRate);
