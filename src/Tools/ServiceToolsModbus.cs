@@ -1792,7 +1792,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         // one by one. The finally block clears the flag and, if needed, runs one
                         // UpdateActiveConfParameters at the end.
                         inhibateGPUpdate = true;
-                        this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                        this.confId = this.Ps2PM.ActiveGPId;
 
                         ushort[] uploadedParameters = null;
                         needToUpdateGP = true;
@@ -2100,7 +2100,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 if (done)
                                 {
                                     inhibateGPUpdate = true;
-                                    this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                                    this.confId = this.Ps2PM.ActiveGPId;
                                     ushort[] uploadedParameters = null;
                                     needToUpdateGP = true;
 
@@ -2720,7 +2720,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 {
                     int pos = 0;
                     inhibateGPUpdate = true;
-                    this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                    this.confId = this.Ps2PM.ActiveGPId;
 
                     foreach (IParameter p in block)
                     {
