@@ -406,7 +406,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     LinkedListNode<FunctionAddress> lastFunctionAddress = functionAddresses.Last;
 
                     // compute functions count
-                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + 1);
+                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + _IndexToCountOffset);
 
                     // upload functions
                     ushort[] values = serviceTools.ReadFunctionsWithAddress(firstFunctionAddress.Value, functionsCount);
@@ -529,7 +529,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     LinkedListNode<FunctionAddress> lastFunctionAddress = functionAddresses.Last;
 
                     // compute functions count
-                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + 1);
+                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + _IndexToCountOffset);
 
                     // create value range
                     ushort[] valueRange = new ushort[functionsCount];
@@ -1042,7 +1042,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     ushort[] uploadedValues = ReadFunctionsWithAddress(functionAddress, _ReadFunctionWithAddressArgumentsCount);
                     if (uploadedValues != null)
                     {
-                        uploadedValue = uploadedValues[0];
+                        uploadedValue = uploadedValues[_ReadFunctionServiceReturnValueIndex];
                     }
                 }
                 else
@@ -2453,7 +2453,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             {
                                 if (CommunicationDebugLogger.IsDebugEnabled)
                                 {
-                                    CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + 1));
+                                    CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + _IndexToCountOffset));
                                 }
 
                                 Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, resultDictionaryInSortedList);
@@ -2538,7 +2538,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 {
                     // The request spans from the first to the last position, gaps included.
                     // Positions 3 and 10 give 10 - 3 + 1 = 8 words.
-                    requestSize = (int)sortedParameterList[listIndexEnd].parameterPosition - (int)sortedParameterList[listIndexBegin].parameterPosition + 1;
+                    requestSize = (int)sortedParameterList[listIndexEnd].parameterPosition - (int)sortedParameterList[listIndexBegin].parameterPosition + _IndexToCountOffset;
 
                     // upload family byblocks
                     object[] responses = null;
@@ -2782,7 +2782,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     {
                         values = new ushort[nbOfRegisters];
 
-                        string valuesS = (string)responses[1];
+                        string valuesS = (string)responses[_ReadParameterServiceReturnDataIndex];
                         for (int i = 0; i < nbOfRegisters; i++)
                         {
                             // Register i is the four hexadecimal characters starting at 4 * i. A
@@ -3932,7 +3932,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     startFunctionIndex = currentFunctionAddress.FunctionIndex;
 
                                     // compute end function address index
-                                    int functionAddressRange = _FunctionMaximumIndex - startFunctionIndex + 1;
+                                    int functionAddressRange = _FunctionMaximumIndex - startFunctionIndex + _IndexToCountOffset;
                                     // Near the top of the index space (start at 65510 or above)
                                     // the window is clamped to _FunctionMaximumIndex. This keeps
                                     // the ushort end index from wrapping.
