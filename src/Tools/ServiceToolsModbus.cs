@@ -1037,9 +1037,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 FunctionAddress functionAddress = address as FunctionAddress;
                 if (functionAddress != null)
                 {
-                    // The count passed here is _ReadFunctionWithAddressArgumentsCount, which is 1.
+                    // The count passed here is _ReadFunctionWithAddressDataSendSize, which is 1.
                     // So exactly one word is read and element 0 is returned.
-                    ushort[] uploadedValues = ReadFunctionsWithAddress(functionAddress, _ReadFunctionWithAddressArgumentsCount);
+                    ushort[] uploadedValues = ReadFunctionsWithAddress(functionAddress, _ReadFunctionWithAddressDataSendSize);
                     if (uploadedValues != null)
                     {
                         uploadedValue = uploadedValues[_ReadFunctionServiceReturnValueIndex];
