@@ -866,15 +866,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         #region connection tools methods
         protected virtual ConnectionToolsModbus CreateConnectionTools()
         {
-            var storage = GetDtmDataWithCreate(ConnectionToolsId, new DataParameterLessCreatorDefault(CreatePersistentConnectionTools));
-            var dataTools = (ConnectionToolsModbus)storage;
-            return dataTools;
+            return (ConnectionToolsModbus)GetDtmDataWithCreate(ConnectionToolsId, new DataParameterLessCreatorDefault(CreatePersistentConnectionTools));
         }
 
         protected virtual ConnectionToolsModbus CreatePersistentConnectionTools()
         {
-            var dataTools = new ConnectionToolsModbus(Kernel, ProtocolsManager);
-            return dataTools;
+            return new ConnectionToolsModbus(Kernel, ProtocolsManager);
         }
 
         /// <summary>
@@ -2655,16 +2652,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             IAttribute p_attr = param.GetAttribute(ATTRIBUTE_MODBUS_ADDRESS);
 
-            ushort p_iVal = Convert.ToUInt16(p_attr.AsObject());
-            return p_iVal;
+            return Convert.ToUInt16(p_attr.AsObject());
         }
 
         public static ushort _GetParameterValue(IParameter param)
         {
             IAttribute p_attr = param.GetAttribute(ATTRIBUTE_VALUE);
 
-            ushort p_iVal = (ushort)Convert.ToInt32(p_attr.AsObject());
-            return p_iVal;
+            return (ushort)Convert.ToInt32(p_attr.AsObject());
         }
 
         private static int _CompareByMBAddress(IParameter param1, IParameter param2)
