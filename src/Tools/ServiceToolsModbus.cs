@@ -1537,8 +1537,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 // stops this group, and the position is not advanced past the bad word.
                 if (ushort.TryParse(response.Substring(indexInTheResponse, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out paramValue))
                 {
-                    IAttribute attr1 = param.GetAttribute(ATTRIBUTE_VALUE);
-                    attr1.ChangeFrom(this, paramValue);
+                    IAttribute attributeValue = param.GetAttribute(ATTRIBUTE_VALUE);
+                    attributeValue.ChangeFrom(this, paramValue);
                 }
                 else
                 {
@@ -2672,7 +2672,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
         public static List<List<IParameter>> _CreateBlocksOfParameters(IList<IParameter> parameters)
         {
-            List<List<IParameter>> res = new List<List<IParameter>>();
+            List<List<IParameter>> blocks = new List<List<IParameter>>();
             List<IParameter> currentSubList = null;
             IParameter prevParam = null;
             List<IParameter> sortedList = new List<IParameter>(parameters);
@@ -2688,7 +2688,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 if (prevParam == null || _GetMBAddress(p) != _GetMBAddress(prevParam) + 1 || currentSubList.Count >= _MAX_BLOCK_SIZE)
                 {
                     currentSubList = new List<IParameter>();
-                    res.Add(currentSubList);
+                    blocks.Add(currentSubList);
                 }
 
                 currentSubList.Add(p);
@@ -2696,7 +2696,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 prevParam = p;
             }
 
-            return res;
+            return blocks;
         }
 
         public override bool UploadOneBlockOfParameters(IList<IParameter> block)
