@@ -2375,20 +2375,20 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
             // Sort sames address parameters
             // create dictionary of  { param unique ID => {function number , function index}}
             // sort dictionary in a list : [(num1, ind1),(num2, ind2),...]
-            IList<SortedParameter> resultDictionaryInSortedList = new List<SortedParameter>();
+            IList<SortedParameter> sortedParameters = new List<SortedParameter>();
 
-            uint departure = 0;
+            uint position = 0;
             // Positions are the parameters' order in the family, not their Modbus addresses. The
             // list comes out ascending by position.
-            for (departure = 0; departure < familyGroup.GetParameters().Count; departure++)
+            for (position = 0; position < familyGroup.GetParameters().Count; position++)
             {
-                if (parameterIds.Contains(familyGroup.GetParameters()[(int)departure].Id))
+                if (parameterIds.Contains(familyGroup.GetParameters()[(int)position].Id))
                 {
-                    resultDictionaryInSortedList.Add(new SortedParameter(familyGroup.GetParameters()[(int)departure].Id, departure));
+                    sortedParameters.Add(new SortedParameter(familyGroup.GetParameters()[(int)position].Id, position));
                 }
             }
 
-                if (resultDictionaryInSortedList.Count != 0)
+                if (sortedParameters.Count != 0)
                 {
                     uint begin = 0;
                     uint end = 0;
@@ -2400,16 +2400,16 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                     try
                     {
-                        while ((begin < resultDictionaryInSortedList.Count) && (done == true) &&
+                        while ((begin < sortedParameters.Count) && (done == true) &&
                                 (HasToStopDataTransfer == false))
                         {
-                            param1_position = resultDictionaryInSortedList[(int)begin].parameterPosition;
+                            param1_position = sortedParameters[(int)begin].parameterPosition;
                             uint i = begin;
                             int deltaAddress = 0;
 
-                            for (i = begin; i < resultDictionaryInSortedList.Count; i++)
+                            for (i = begin; i < sortedParameters.Count; i++)
                             {
-                                param2_position = resultDictionaryInSortedList[(int)i].parameterPosition;
+                                param2_position = sortedParameters[(int)i].parameterPosition;
                                 deltaAddress = (int)(param2_position - param1_position);
 
 
@@ -2431,15 +2431,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             {
                                 if (CommunicationDebugLogger.IsDebugEnabled)
                                 {
-                                    CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, resultDictionaryInSortedList[(int)begin].parameterId);
+                                    CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, sortedParameters[(int)begin].parameterId);
                                 }
 
                                 object objParamValue = null;
-                                objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(resultDictionaryInSortedList[(int)begin].parameterId));
+                                objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(sortedParameters[(int)begin].parameterId));
 
                                 if (objParamValue != null)
                                 {
-                                    paramValues.Add(resultDictionaryInSortedList[(int)begin].parameterId, objParamValue);
+                                    paramValues.Add(sortedParameters[(int)begin].parameterId, objParamValue);
                                 }
                                 else
                                 {
@@ -2453,7 +2453,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + _IndexToCountOffset));
                                 }
 
-                                Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, resultDictionaryInSortedList);
+                                Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, sortedParameters);
                                 if (uploadedParameters != null)
                                 {
                                     foreach (var uploadedParameter in uploadedParameters)
@@ -2474,7 +2474,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             }
 
                             begin = end + 1;
-                            if (begin >= resultDictionaryInSortedList.Count)
+                            if (begin >= sortedParameters.Count)
                             {
                                 break;
                             }
@@ -2483,7 +2483,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             Thread.Sleep(_ReadParametersFromFamilySleepTime);
                         }
 
-                        if (begin < resultDictionaryInSortedList.Count)
+                        if (begin < sortedParameters.Count)
                         {
                             if (HasGlobalCommunicationLoss == true)
                             {
