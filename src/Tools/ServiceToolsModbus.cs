@@ -1795,7 +1795,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         needToUpdateGP = true;
                         do
                         {
-                            uint parameterIsReadAndCopied = 0;
+                            uint parametersReadCount = 0;
 
                             // compute step parameters count
                             stepParametersCount = (stepParametersCount > _FunctionsTransferMaximumCount) ? _FunctionsTransferMaximumCount : stepParametersCount;
@@ -1889,7 +1889,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     CommunicationDebugLogger.Debug("ServiceToolsModbus GetOneFamily : start PM replacement");
                                 }
 
-                                for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parameterIsReadAndCopied++, uploadedValueIndex++)
+                                for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parametersReadCount++, uploadedValueIndex++)
                                 {
                                     // replace editable parameters
                                     IParameter parameter = parameters[uploadedValueIndex];
@@ -1940,7 +1940,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 }
 
                                 // Update current family index
-                                currentParameterIndex += (int)parameterIsReadAndCopied;
+                                currentParameterIndex += (int)parametersReadCount;
 
                                 // Update step parameters count
                                 stepParametersCount = totalParametersCount - currentParameterIndex;
@@ -2118,7 +2118,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                         int stepParametersCountToSend = context.UploadCountStep - (currentParameterIndex - context.UploadStartIndex);
                                         stepParametersCount = (stepParametersCount > stepParametersCountToSend) ? stepParametersCountToSend : stepParametersCount;
 
-                                        uint parameterIsReadAndCopied = 0;
+                                        uint parametersReadCount = 0;
 
                                         // upload family byblocks (stepParametersCount values at a time)
                                         if (CommunicationDebugLogger.IsDebugEnabled)
@@ -2206,7 +2206,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                                 CommunicationDebugLogger.Debug("ServiceToolsModbus GetOneFamily : start PM replacement");
                                             }
 
-                                            for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parameterIsReadAndCopied++, uploadedValueIndex++)
+                                            for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parametersReadCount++, uploadedValueIndex++)
                                             {
                                                 // replace editable parameters
                                                 IParameter parameter = parameters[uploadedValueIndex];
@@ -2250,13 +2250,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                             }
 
                                             // Update current family index
-                                            currentParameterIndex += (int)parameterIsReadAndCopied;
+                                            currentParameterIndex += (int)parametersReadCount;
 
                                             // Update step parameters count
                                             stepParametersCount = totalParametersCount - currentParameterIndex;
 
                                             // Update incremental parameter count uploaded
-                                            parametersUploadedCount += (int)parameterIsReadAndCopied;
+                                            parametersUploadedCount += (int)parametersReadCount;
                                         }
 
                                         // Sleeping off
