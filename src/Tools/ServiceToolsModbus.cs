@@ -2595,13 +2595,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     }
 
                     // get uploaded parameters
-                    ushort[] ushortVector = null;
+                    ushort[] uploadedValues = null;
                     if (done == true && responses.Length > _ReadFunctionServiceReturnValuesIndex)
                     {
-                        ushortVector = (ushort[])responses[_ReadFunctionServiceReturnValuesIndex];
+                        uploadedValues = (ushort[])responses[_ReadFunctionServiceReturnValuesIndex];
                     }
 
-                    if (ushortVector != null)
+                    if (uploadedValues != null)
                     {
 
                         int i = 0;
@@ -2615,9 +2615,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             // position. Position 10 in a block starting at 3 reads word 7.
                             uint deltaPosition = sortedParameterList[listIndexBegin + i].parameterPosition - sortedParameterList[listIndexBegin].parameterPosition;
 
-                            ushort plcValue = ushortVector[(int)deltaPosition];
+                            ushort parameterValue = uploadedValues[(int)deltaPosition];
 
-                            uploadedParameters.Add(parameter.Id, plcValue);
+                            uploadedParameters.Add(parameter.Id, parameterValue);
                         }
                     }
 
