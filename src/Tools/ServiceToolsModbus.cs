@@ -2855,7 +2855,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 // the communication-loss and timeout checks.
                                 if ((HasGlobalCommunicationLoss == false) &&
                                     (ProtocolsManager.IsInTimeout() == false) &&
-                                    (lockId != 0))
+                                    (lockId != ConnectionToolsModbus._NullLockId))
                                 {
                                     // write functions
                                     responses = ProtocolsManager.ExecuteCommunicationService(_WriteFunctionServiceId,
@@ -3746,7 +3746,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             get
             {
-                ushort id = 0;
+                ushort id = ConnectionToolsModbus._NullLockId;
 
                 object objId = ConnectionTools.GetUntypedLockId(OwnerId);
                 if (objId != null)
