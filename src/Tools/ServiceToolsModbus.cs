@@ -2521,8 +2521,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
             Dictionary<string, object> uploadedParameters = new Dictionary<string, object>();
 
             //Read family rank
-            IGroup group = family;
-            IAttribute attributeFamilyRank = group.GetAttribute(ATTRIBUTE_RANK);
+            IAttribute attributeFamilyRank = family.GetAttribute(ATTRIBUTE_RANK);
             string valueFamilyRank = attributeFamilyRank.AsString();
             familyRank = ushort.Parse(valueFamilyRank);
 
@@ -2550,7 +2549,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                      _ReadFamilyServiceId,
                                      ConnectionId,
                                      LockId,
-                                     group.Id,
+                                     family.Id,
                                      sortedParameterList[listIndexBegin].parameterPosition,
                                      requestSize,
                                      _CommunicationRequestTimeOut);
@@ -2609,7 +2608,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                         for (i = 0; i <= listIndexEnd - listIndexBegin; i++)
                         {
-                            IParameter parameter = group.GetParameter(sortedParameterList[listIndexBegin + i].parameterId);
+                            IParameter parameter = family.GetParameter(sortedParameterList[listIndexBegin + i].parameterId);
 
                             // Each parameter's word is found by its offset from the block's first
                             // position. Position 10 in a block starting at 3 reads word 7.
