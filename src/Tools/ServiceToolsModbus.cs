@@ -3820,9 +3820,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         if (sortedFunctions.ContainsKey(currentFunction) == false)
                         {
                             // function not exists, create list
-                            LinkedList<FunctionAddress> function = new LinkedList<FunctionAddress>();
-                            function.AddFirst(functionAddress);
-                            sortedFunctions.Add(currentFunction, function);
+                            LinkedList<FunctionAddress> functionAddressList = new LinkedList<FunctionAddress>();
+                            functionAddressList.AddFirst(functionAddress);
+                            sortedFunctions.Add(currentFunction, functionAddressList);
                         }
                         else
                         {
