@@ -4036,29 +4036,29 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         #region debug display methods
         protected static string ConvertArrayToStringForDebug(Array arrayToConvert)
         {
-            StringBuilder stringToConvert = new StringBuilder(_DefaultDebugStringCapacity);
+            StringBuilder convertedString = new StringBuilder(_DefaultDebugStringCapacity);
 
             int arrayLength = arrayToConvert.Length;
             for (int arrayIndex = 0; arrayIndex < arrayLength; arrayIndex++)
             {
-                stringToConvert.AppendFormat(CultureInfo.InvariantCulture, _DebugStringArrayElementFormat,
+                convertedString.AppendFormat(CultureInfo.InvariantCulture, _DebugStringArrayElementFormat,
                     /*0*/ Convert.ToString(arrayToConvert.GetValue(arrayIndex), CultureInfo.InvariantCulture));
             }
 
-            return stringToConvert.ToString();
+            return convertedString.ToString();
         }
 
         protected static string ConvertEnumerableToStringForDebug(System.Collections.IEnumerable enumerableToConvert)
         {
-            StringBuilder stringToConvert = new StringBuilder(_DefaultDebugStringCapacity);
+            StringBuilder convertedString = new StringBuilder(_DefaultDebugStringCapacity);
 
             foreach (object element in enumerableToConvert)
             {
-                stringToConvert.AppendFormat(CultureInfo.InvariantCulture, _DebugStringEnumerableElementFormat,
+                convertedString.AppendFormat(CultureInfo.InvariantCulture, _DebugStringEnumerableElementFormat,
                     /*0*/ element.ToString());
             }
 
-            return stringToConvert.ToString();
+            return convertedString.ToString();
         }
         #endregion
 
