@@ -3841,14 +3841,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             else
                             {
                                 // insert function address sorted in list
-                                LinkedListNode<FunctionAddress> functionAddressIndex = functionAddressList.First;
+                                LinkedListNode<FunctionAddress> functionAddressNode = functionAddressList.First;
                                 do
                                 {
                                     // checking function index to add position
-                                    if (currentFunctionIndex < functionAddressIndex.Value.FunctionIndex)
+                                    if (currentFunctionIndex < functionAddressNode.Value.FunctionIndex)
                                     {
                                         // insert object
-                                        functionAddressList.AddBefore(functionAddressIndex, functionAddress);
+                                        functionAddressList.AddBefore(functionAddressNode, functionAddress);
 
                                         // force exit
                                         break;
@@ -3856,10 +3856,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     else
                                     {
                                         // get next function address
-                                        functionAddressIndex = functionAddressIndex.Next;
+                                        functionAddressNode = functionAddressNode.Next;
                                     }
                                 }
-                                while (functionAddressIndex != null);
+                                while (functionAddressNode != null);
                             }
                         }
                     }
