@@ -406,7 +406,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     LinkedListNode<FunctionAddress> lastFunctionAddress = functionAddresses.Last;
 
                     // compute functions count
-                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + 1);
+                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + _IndexToCountOffset);
 
                     // upload functions
                     ushort[] values = serviceTools.ReadFunctionsWithAddress(firstFunctionAddress.Value, functionsCount);
@@ -529,7 +529,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     LinkedListNode<FunctionAddress> lastFunctionAddress = functionAddresses.Last;
 
                     // compute functions count
-                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + 1);
+                    ushort functionsCount = (ushort)((lastFunctionAddress.Value.FunctionIndex - firstFunctionAddress.Value.FunctionIndex) + _IndexToCountOffset);
 
                     // create value range
                     ushort[] valueRange = new ushort[functionsCount];
@@ -866,15 +866,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         #region connection tools methods
         protected virtual ConnectionToolsModbus CreateConnectionTools()
         {
-            var storage = GetDtmDataWithCreate(ConnectionToolsId, new DataParameterLessCreatorDefault(CreatePersistentConnectionTools));
-            var dataTools = (ConnectionToolsModbus)storage;
-            return dataTools;
+            return (ConnectionToolsModbus)GetDtmDataWithCreate(ConnectionToolsId, new DataParameterLessCreatorDefault(CreatePersistentConnectionTools));
         }
 
         protected virtual ConnectionToolsModbus CreatePersistentConnectionTools()
         {
-            var dataTools = new ConnectionToolsModbus(Kernel, ProtocolsManager);
-            return dataTools;
+            return new ConnectionToolsModbus(Kernel, ProtocolsManager);
         }
 
         /// <summary>
@@ -1037,12 +1034,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 FunctionAddress functionAddress = address as FunctionAddress;
                 if (functionAddress != null)
                 {
-                    // The count passed here is _ReadFunctionWithAddressArgumentsCount, which is 1.
+                    // The count passed here is _ReadFunctionWithAddressDataSendSize, which is 1.
                     // So exactly one word is read and element 0 is returned.
-                    ushort[] uploadedValues = ReadFunctionsWithAddress(functionAddress, _ReadFunctionWithAddressArgumentsCount);
+                    ushort[] uploadedValues = ReadFunctionsWithAddress(functionAddress, _ReadFunctionWithAddressDataSendSize);
                     if (uploadedValues != null)
                     {
-                        uploadedValue = uploadedValues[0];
+                        uploadedValue = uploadedValues[_ReadFunctionServiceReturnValueIndex];
                     }
                 }
                 else
@@ -1540,8 +1537,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 // stops this group, and the position is not advanced past the bad word.
                 if (ushort.TryParse(response.Substring(indexInTheResponse, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out paramValue))
                 {
-                    IAttribute attr1 = param.GetAttribute(ATTRIBUTE_VALUE);
-                    attr1.ChangeFrom(this, paramValue);
+                    IAttribute attributeValue = param.GetAttribute(ATTRIBUTE_VALUE);
+                    attributeValue.ChangeFrom(this, paramValue);
                 }
                 else
                 {
@@ -1792,13 +1789,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         // one by one. The finally block clears the flag and, if needed, runs one
                         // UpdateActiveConfParameters at the end.
                         inhibateGPUpdate = true;
-                        this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                        this.confId = this.Ps2PM.ActiveGPId;
 
                         ushort[] uploadedParameters = null;
                         needToUpdateGP = true;
                         do
                         {
-                            uint parameterIsReadAndCopied = 0;
+                            uint parametersReadCount = 0;
 
                             // compute step parameters count
                             stepParametersCount = (stepParametersCount > _FunctionsTransferMaximumCount) ? _FunctionsTransferMaximumCount : stepParametersCount;
@@ -1892,7 +1889,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     CommunicationDebugLogger.Debug("ServiceToolsModbus GetOneFamily : start PM replacement");
                                 }
 
-                                for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parameterIsReadAndCopied++, uploadedValueIndex++)
+                                for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parametersReadCount++, uploadedValueIndex++)
                                 {
                                     // replace editable parameters
                                     IParameter parameter = parameters[uploadedValueIndex];
@@ -1943,7 +1940,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 }
 
                                 // Update current family index
-                                currentParameterIndex += (int)parameterIsReadAndCopied;
+                                currentParameterIndex += (int)parametersReadCount;
 
                                 // Update step parameters count
                                 stepParametersCount = totalParametersCount - currentParameterIndex;
@@ -2100,7 +2097,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 if (done)
                                 {
                                     inhibateGPUpdate = true;
-                                    this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                                    this.confId = this.Ps2PM.ActiveGPId;
                                     ushort[] uploadedParameters = null;
                                     needToUpdateGP = true;
 
@@ -2121,7 +2118,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                         int stepParametersCountToSend = context.UploadCountStep - (currentParameterIndex - context.UploadStartIndex);
                                         stepParametersCount = (stepParametersCount > stepParametersCountToSend) ? stepParametersCountToSend : stepParametersCount;
 
-                                        uint parameterIsReadAndCopied = 0;
+                                        uint parametersReadCount = 0;
 
                                         // upload family byblocks (stepParametersCount values at a time)
                                         if (CommunicationDebugLogger.IsDebugEnabled)
@@ -2209,7 +2206,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                                 CommunicationDebugLogger.Debug("ServiceToolsModbus GetOneFamily : start PM replacement");
                                             }
 
-                                            for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parameterIsReadAndCopied++, uploadedValueIndex++)
+                                            for (int uploadedValueIndex = currentParameterIndex; (uploadedValueIndex < currentParameterIndex + stepParametersCount); parametersReadCount++, uploadedValueIndex++)
                                             {
                                                 // replace editable parameters
                                                 IParameter parameter = parameters[uploadedValueIndex];
@@ -2253,13 +2250,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                             }
 
                                             // Update current family index
-                                            currentParameterIndex += (int)parameterIsReadAndCopied;
+                                            currentParameterIndex += (int)parametersReadCount;
 
                                             // Update step parameters count
                                             stepParametersCount = totalParametersCount - currentParameterIndex;
 
                                             // Update incremental parameter count uploaded
-                                            parametersUploadedCount += (int)parameterIsReadAndCopied;
+                                            parametersUploadedCount += (int)parametersReadCount;
                                         }
 
                                         // Sleeping off
@@ -2378,20 +2375,20 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
             // Sort sames address parameters
             // create dictionary of  { param unique ID => {function number , function index}}
             // sort dictionary in a list : [(num1, ind1),(num2, ind2),...]
-            IList<SortedParameter> resultDictionaryInSortedList = new List<SortedParameter>();
+            IList<SortedParameter> sortedParameters = new List<SortedParameter>();
 
-            uint departure = 0;
+            uint position = 0;
             // Positions are the parameters' order in the family, not their Modbus addresses. The
             // list comes out ascending by position.
-            for (departure = 0; departure < familyGroup.GetParameters().Count; departure++)
+            for (position = 0; position < familyGroup.GetParameters().Count; position++)
             {
-                if (parameterIds.Contains(familyGroup.GetParameters()[(int)departure].Id))
+                if (parameterIds.Contains(familyGroup.GetParameters()[(int)position].Id))
                 {
-                    resultDictionaryInSortedList.Add(new SortedParameter(familyGroup.GetParameters()[(int)departure].Id, departure));
+                    sortedParameters.Add(new SortedParameter(familyGroup.GetParameters()[(int)position].Id, position));
                 }
             }
 
-                if (resultDictionaryInSortedList.Count != 0)
+                if (sortedParameters.Count != 0)
                 {
                     uint begin = 0;
                     uint end = 0;
@@ -2403,16 +2400,16 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                     try
                     {
-                        while ((begin < resultDictionaryInSortedList.Count) && (done == true) &&
+                        while ((begin < sortedParameters.Count) && (done == true) &&
                                 (HasToStopDataTransfer == false))
                         {
-                            param1_position = resultDictionaryInSortedList[(int)begin].parameterPosition;
+                            param1_position = sortedParameters[(int)begin].parameterPosition;
                             uint i = begin;
                             int deltaAddress = 0;
 
-                            for (i = begin; i < resultDictionaryInSortedList.Count; i++)
+                            for (i = begin; i < sortedParameters.Count; i++)
                             {
-                                param2_position = resultDictionaryInSortedList[(int)i].parameterPosition;
+                                param2_position = sortedParameters[(int)i].parameterPosition;
                                 deltaAddress = (int)(param2_position - param1_position);
 
 
@@ -2434,15 +2431,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             {
                                 if (CommunicationDebugLogger.IsDebugEnabled)
                                 {
-                                    CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, resultDictionaryInSortedList[(int)begin].parameterId);
+                                    CommunicationDebugLogger.DebugFormat(_OneParameterToUpload, sortedParameters[(int)begin].parameterId);
                                 }
 
                                 object objParamValue = null;
-                                objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(resultDictionaryInSortedList[(int)begin].parameterId));
+                                objParamValue = UploadParameterValueAsObject(familyGroup.GetParameter(sortedParameters[(int)begin].parameterId));
 
                                 if (objParamValue != null)
                                 {
-                                    paramValues.Add(resultDictionaryInSortedList[(int)begin].parameterId, objParamValue);
+                                    paramValues.Add(sortedParameters[(int)begin].parameterId, objParamValue);
                                 }
                                 else
                                 {
@@ -2453,10 +2450,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             {
                                 if (CommunicationDebugLogger.IsDebugEnabled)
                                 {
-                                    CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + 1));
+                                    CommunicationDebugLogger.DebugFormat(_UploadAnOptimizedBlockParameter, begin, end, (end - begin + _IndexToCountOffset));
                                 }
 
-                                Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, resultDictionaryInSortedList);
+                                Dictionary<string, object> uploadedParameters = UserDefinedBlockUpload(familyGroup, (int)begin, (int)end, sortedParameters);
                                 if (uploadedParameters != null)
                                 {
                                     foreach (var uploadedParameter in uploadedParameters)
@@ -2477,7 +2474,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             }
 
                             begin = end + 1;
-                            if (begin >= resultDictionaryInSortedList.Count)
+                            if (begin >= sortedParameters.Count)
                             {
                                 break;
                             }
@@ -2486,7 +2483,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             Thread.Sleep(_ReadParametersFromFamilySleepTime);
                         }
 
-                        if (begin < resultDictionaryInSortedList.Count)
+                        if (begin < sortedParameters.Count)
                         {
                             if (HasGlobalCommunicationLoss == true)
                             {
@@ -2524,8 +2521,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
             Dictionary<string, object> uploadedParameters = new Dictionary<string, object>();
 
             //Read family rank
-            IGroup group = family;
-            IAttribute attributeFamilyRank = group.GetAttribute(ATTRIBUTE_RANK);
+            IAttribute attributeFamilyRank = family.GetAttribute(ATTRIBUTE_RANK);
             string valueFamilyRank = attributeFamilyRank.AsString();
             familyRank = ushort.Parse(valueFamilyRank);
 
@@ -2538,7 +2534,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 {
                     // The request spans from the first to the last position, gaps included.
                     // Positions 3 and 10 give 10 - 3 + 1 = 8 words.
-                    requestSize = (int)sortedParameterList[listIndexEnd].parameterPosition - (int)sortedParameterList[listIndexBegin].parameterPosition + 1;
+                    requestSize = (int)sortedParameterList[listIndexEnd].parameterPosition - (int)sortedParameterList[listIndexBegin].parameterPosition + _IndexToCountOffset;
 
                     // upload family byblocks
                     object[] responses = null;
@@ -2553,7 +2549,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                      _ReadFamilyServiceId,
                                      ConnectionId,
                                      LockId,
-                                     group.Id,
+                                     family.Id,
                                      sortedParameterList[listIndexBegin].parameterPosition,
                                      requestSize,
                                      _CommunicationRequestTimeOut);
@@ -2598,13 +2594,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     }
 
                     // get uploaded parameters
-                    ushort[] ushortVector = null;
+                    ushort[] uploadedValues = null;
                     if (done == true && responses.Length > _ReadFunctionServiceReturnValuesIndex)
                     {
-                        ushortVector = (ushort[])responses[_ReadFunctionServiceReturnValuesIndex];
+                        uploadedValues = (ushort[])responses[_ReadFunctionServiceReturnValuesIndex];
                     }
 
-                    if (ushortVector != null)
+                    if (uploadedValues != null)
                     {
 
                         int i = 0;
@@ -2612,15 +2608,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                         for (i = 0; i <= listIndexEnd - listIndexBegin; i++)
                         {
-                            IParameter parameter = group.GetParameter(sortedParameterList[listIndexBegin + i].parameterId);
+                            IParameter parameter = family.GetParameter(sortedParameterList[listIndexBegin + i].parameterId);
 
                             // Each parameter's word is found by its offset from the block's first
                             // position. Position 10 in a block starting at 3 reads word 7.
                             uint deltaPosition = sortedParameterList[listIndexBegin + i].parameterPosition - sortedParameterList[listIndexBegin].parameterPosition;
 
-                            ushort plcValue = ushortVector[(int)deltaPosition];
+                            ushort parameterValue = uploadedValues[(int)deltaPosition];
 
-                            uploadedParameters.Add(parameter.Id, plcValue);
+                            uploadedParameters.Add(parameter.Id, parameterValue);
                         }
                     }
 
@@ -2655,16 +2651,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             IAttribute p_attr = param.GetAttribute(ATTRIBUTE_MODBUS_ADDRESS);
 
-            ushort p_iVal = Convert.ToUInt16(p_attr.AsObject());
-            return p_iVal;
+            return Convert.ToUInt16(p_attr.AsObject());
         }
 
         public static ushort _GetParameterValue(IParameter param)
         {
             IAttribute p_attr = param.GetAttribute(ATTRIBUTE_VALUE);
 
-            ushort p_iVal = (ushort)Convert.ToInt32(p_attr.AsObject());
-            return p_iVal;
+            return (ushort)Convert.ToInt32(p_attr.AsObject());
         }
 
         private static int _CompareByMBAddress(IParameter param1, IParameter param2)
@@ -2677,7 +2671,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
         public static List<List<IParameter>> _CreateBlocksOfParameters(IList<IParameter> parameters)
         {
-            List<List<IParameter>> res = new List<List<IParameter>>();
+            List<List<IParameter>> blocks = new List<List<IParameter>>();
             List<IParameter> currentSubList = null;
             IParameter prevParam = null;
             List<IParameter> sortedList = new List<IParameter>(parameters);
@@ -2693,7 +2687,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 if (prevParam == null || _GetMBAddress(p) != _GetMBAddress(prevParam) + 1 || currentSubList.Count >= _MAX_BLOCK_SIZE)
                 {
                     currentSubList = new List<IParameter>();
-                    res.Add(currentSubList);
+                    blocks.Add(currentSubList);
                 }
 
                 currentSubList.Add(p);
@@ -2701,7 +2695,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 prevParam = p;
             }
 
-            return res;
+            return blocks;
         }
 
         public override bool UploadOneBlockOfParameters(IList<IParameter> block)
@@ -2720,7 +2714,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                 {
                     int pos = 0;
                     inhibateGPUpdate = true;
-                    this.confId = ((Ps2ParametersManager.Ps2ParametersManagerBrick)this.Ps2PM).ActiveGPId;
+                    this.confId = this.Ps2PM.ActiveGPId;
 
                     foreach (IParameter p in block)
                     {
@@ -2782,7 +2776,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                     {
                         values = new ushort[nbOfRegisters];
 
-                        string valuesS = (string)responses[1];
+                        string valuesS = (string)responses[_ReadParameterServiceReturnDataIndex];
                         for (int i = 0; i < nbOfRegisters; i++)
                         {
                             // Register i is the four hexadecimal characters starting at 4 * i. A
@@ -2860,7 +2854,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 // the communication-loss and timeout checks.
                                 if ((HasGlobalCommunicationLoss == false) &&
                                     (ProtocolsManager.IsInTimeout() == false) &&
-                                    (lockId != 0))
+                                    (lockId != ConnectionToolsModbus._NullLockId))
                                 {
                                     // write functions
                                     responses = ProtocolsManager.ExecuteCommunicationService(_WriteFunctionServiceId,
@@ -3751,7 +3745,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             get
             {
-                ushort id = 0;
+                ushort id = ConnectionToolsModbus._NullLockId;
 
                 object objId = ConnectionTools.GetUntypedLockId(OwnerId);
                 if (objId != null)
@@ -3826,9 +3820,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         if (sortedFunctions.ContainsKey(currentFunction) == false)
                         {
                             // function not exists, create list
-                            LinkedList<FunctionAddress> function = new LinkedList<FunctionAddress>();
-                            function.AddFirst(functionAddress);
-                            sortedFunctions.Add(currentFunction, function);
+                            LinkedList<FunctionAddress> functionAddressList = new LinkedList<FunctionAddress>();
+                            functionAddressList.AddFirst(functionAddress);
+                            sortedFunctions.Add(currentFunction, functionAddressList);
                         }
                         else
                         {
@@ -3847,14 +3841,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             else
                             {
                                 // insert function address sorted in list
-                                LinkedListNode<FunctionAddress> functionAddressIndex = functionAddressList.First;
+                                LinkedListNode<FunctionAddress> functionAddressNode = functionAddressList.First;
                                 do
                                 {
                                     // checking function index to add position
-                                    if (currentFunctionIndex < functionAddressIndex.Value.FunctionIndex)
+                                    if (currentFunctionIndex < functionAddressNode.Value.FunctionIndex)
                                     {
                                         // insert object
-                                        functionAddressList.AddBefore(functionAddressIndex, functionAddress);
+                                        functionAddressList.AddBefore(functionAddressNode, functionAddress);
 
                                         // force exit
                                         break;
@@ -3862,10 +3856,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     else
                                     {
                                         // get next function address
-                                        functionAddressIndex = functionAddressIndex.Next;
+                                        functionAddressNode = functionAddressNode.Next;
                                     }
                                 }
-                                while (functionAddressIndex != null);
+                                while (functionAddressNode != null);
                             }
                         }
                     }
@@ -3932,7 +3926,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     startFunctionIndex = currentFunctionAddress.FunctionIndex;
 
                                     // compute end function address index
-                                    int functionAddressRange = _FunctionMaximumIndex - startFunctionIndex + 1;
+                                    int functionAddressRange = _FunctionMaximumIndex - startFunctionIndex + _IndexToCountOffset;
                                     // Near the top of the index space (start at 65510 or above)
                                     // the window is clamped to _FunctionMaximumIndex. This keeps
                                     // the ushort end index from wrapping.
@@ -4042,29 +4036,29 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         #region debug display methods
         protected static string ConvertArrayToStringForDebug(Array arrayToConvert)
         {
-            StringBuilder stringToConvert = new StringBuilder(_DefaultDebugStringCapacity);
+            StringBuilder convertedString = new StringBuilder(_DefaultDebugStringCapacity);
 
             int arrayLength = arrayToConvert.Length;
             for (int arrayIndex = 0; arrayIndex < arrayLength; arrayIndex++)
             {
-                stringToConvert.AppendFormat(CultureInfo.InvariantCulture, _DebugStringArrayElementFormat,
+                convertedString.AppendFormat(CultureInfo.InvariantCulture, _DebugStringArrayElementFormat,
                     /*0*/ Convert.ToString(arrayToConvert.GetValue(arrayIndex), CultureInfo.InvariantCulture));
             }
 
-            return stringToConvert.ToString();
+            return convertedString.ToString();
         }
 
         protected static string ConvertEnumerableToStringForDebug(System.Collections.IEnumerable enumerableToConvert)
         {
-            StringBuilder stringToConvert = new StringBuilder(_DefaultDebugStringCapacity);
+            StringBuilder convertedString = new StringBuilder(_DefaultDebugStringCapacity);
 
             foreach (object element in enumerableToConvert)
             {
-                stringToConvert.AppendFormat(CultureInfo.InvariantCulture, _DebugStringEnumerableElementFormat,
+                convertedString.AppendFormat(CultureInfo.InvariantCulture, _DebugStringEnumerableElementFormat,
                     /*0*/ element.ToString());
             }
 
-            return stringToConvert.ToString();
+            return convertedString.ToString();
         }
         #endregion
 
