@@ -106,14 +106,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             {
                 // Only bit 0 is forced on and the other bits are kept. For example, 0x0002 becomes
                 // 0x0003.
-                ushort tempData1 = (ushort)ParametersManagerTools._GetAttributeUShortValue(AttributePS2KValue);
-                tempData1 = (ushort)(tempData1 | 0x0001);
+                ushort modifiedPS2K = (ushort)ParametersManagerTools._GetAttributeUShortValue(AttributePS2KValue);
+                modifiedPS2K = (ushort)(modifiedPS2K | 0x0001);
                 if (ServiceTools != null)
                 {
-                    retVal = ServiceTools.WriteFunction(ParameterPS2K, tempData1);
+                    retVal = ServiceTools.WriteFunction(ParameterPS2K, modifiedPS2K);
                     // Both the register write and the attribute change must succeed for
                     // commandResult to stay true; the attribute changes only after a successful write.
-                    retVal = retVal && AttributePS2KValue.ChangeFrom(this, tempData1);
+                    retVal = retVal && AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
                     commandResult &= retVal;
                 }
 
@@ -155,7 +155,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // Update the AttributePS2KValue attribute only if motor is running.
                 if (motorRunningStatus)
                 {
-                    retVal = AttributePS2KValue.ChangeFrom(this, tempData1);
+                    retVal = AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
                     commandResult &= retVal;
                 }
                 // Result
