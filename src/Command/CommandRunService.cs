@@ -107,7 +107,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // Only bit 0 is forced on and the other bits are kept. For example, 0x0002 becomes
                 // 0x0003.
                 ushort modifiedPS2K = ParametersManagerTools._GetAttributeUShortValue(AttributePS2KValue);
-                modifiedPS2K = (ushort)(modifiedPS2K | 0x0001);
+                modifiedPS2K = (ushort)(modifiedPS2K | _PS2KRunCommandSetMaskValue);
                 if (ServiceTools != null)
                 {
                     retVal = ServiceTools.WriteFunction(ParameterPS2K, modifiedPS2K);
