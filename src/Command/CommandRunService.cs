@@ -140,12 +140,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                         tick = System.Environment.TickCount - currentTick;
                     } while (motorInTransitionalState && tick <= _RunCommandResultWaitTime && !ServiceTools.HasGlobalCommunicationLoss);
 
-                    object readObject1 = ServiceTools.ReadFunction(ParameterLRS5);
+                    object lrs5ReadObject = ServiceTools.ReadFunction(ParameterLRS5);
                     // readObject holds the last ETI read. If that read or the LRS5 read is null,
                     // the motor counts as not running.
-                    if (readObject != null && readObject1 != null)
+                    if (readObject != null && lrs5ReadObject != null)
                     {
-                        ushort lrs5RegisterValue = (ushort)readObject1;
+                        ushort lrs5RegisterValue = (ushort)lrs5ReadObject;
 
                         // Process only if current not in transitional state.
                         motorRunningStatus = (etiRegisterValue & _ETIFlagMotorIsRunning) == _ETIFlagMotorIsRunning && (lrs5RegisterValue & _LRS5FlagMotorCurrentPresent) == _LRS5FlagMotorCurrentPresent;
