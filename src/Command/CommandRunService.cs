@@ -128,7 +128,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     // 2000 ms elapse, or communication is lost. The TickCount difference is
                     // computed unchecked, so it stays correct when the tick counter wraps.
                     int tick = 0;
-                    int currentTick = System.Environment.TickCount;
+                    int startTick = System.Environment.TickCount;
                     do
                     {
                         readObject = ServiceTools.ReadFunction(ParameterETI);
@@ -137,7 +137,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                             etiRegisterValue = (ushort)readObject;
                             motorInTransitionalState = (etiRegisterValue & _ETIFlagDriveIsInTransitionalState) == _ETIFlagDriveIsInTransitionalState;
                         }
-                        tick = System.Environment.TickCount - currentTick;
+                        tick = System.Environment.TickCount - startTick;
                     } while (motorInTransitionalState && tick <= _RunCommandResultWaitTime && !ServiceTools.HasGlobalCommunicationLoss);
 
                     object lrs5ReadObject = ServiceTools.ReadFunction(ParameterLRS5);
