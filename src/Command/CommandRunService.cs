@@ -177,13 +177,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     {
                         // load the function manager provider of drive system device
                         DD.FM.Architecture.IFunctionsProvider provider = functionManager;
-                        var headerText = new DD.FM.MsgConf(DD.FM.MsgIco.Warning,
+                        var messageConfig = new DD.FM.MsgConf(DD.FM.MsgIco.Warning,
                             DD.FM.MsgStyle.Warning,
                             DD.FM.MsgBt.OK,
                             ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER);
                         var contents = new List<string> { ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG };
 
-                        provider.DisplayMessageDialogBox(headerText, contents);
+                        provider.DisplayMessageDialogBox(messageConfig, contents);
 
                         // Set Command_Disconnect to true to avoid continous LocalMode messages.
                         if (envPmBrick != null)
