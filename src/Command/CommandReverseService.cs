@@ -86,7 +86,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
         protected override object[] DoExecute(params object[] arguments)
         {
             bool result = true;
-            bool resultTmp;
+            bool stepResult;
             ushort attributeValue;
             //message box parameter
 
@@ -103,12 +103,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             if (this.ServiceTools != null)
             {
                 // send the request
-                resultTmp = this.ServiceTools.WriteFunction(this.ParameterPS2K, attributeValue);
-                result = result && resultTmp;
+                stepResult = this.ServiceTools.WriteFunction(this.ParameterPS2K, attributeValue);
+                result = result && stepResult;
 
                 // change attribute value
-                resultTmp = result && this.AttributePS2KValue.ChangeFrom(this, attributeValue);
-                result = result && resultTmp;
+                stepResult = result && this.AttributePS2KValue.ChangeFrom(this, attributeValue);
+                result = result && stepResult;
             }
             else
             {
