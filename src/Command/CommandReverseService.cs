@@ -88,9 +88,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             bool result = true;
             bool stepResult;
             ushort attributeValue;
-            //message box parameter
-
-            System.Collections.Generic.List<string> lines;
             // The base call runs first because the PS2K parameter, its attribute and ServiceTools
             // used below are read after it.
             base.DoExecute(arguments);
@@ -131,7 +128,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     // disconnect command so the panel drops its connection.
                     this.functionManager.DisplayMessageDialogBox(
                            new MsgConf(MsgIco.NoIco, MsgStyle.LeftAlign, MsgBt.Ok, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
-                           lines = new List<string>() { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
+                           new List<string>() { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
 
                     if(envPmBrick != null)
                         commandDisconnect = (BooleanAttribute)envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_COMMAND_DISCONNECT_PATH);
