@@ -20,7 +20,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
     /// </summary>
     public class CommandReverseService : CommandBaseService
     {
-        public new const string _ServiceId = "ReverseCommandService";
+        public const string _ServiceId = "ReverseCommandService";
         /// <summary>
         /// Bit 2 of the command word; OR-ed in so the other bits already held in PS2K stay as they
         /// are.
