@@ -113,7 +113,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
         protected override object[] DoExecute(params object[] arguments)
         {
             // Overall outcome; stays true only if both drive writes and the model update succeed.
-            bool prm = true;
+            bool commandResult = true;
 
             // Check arguments
             base.DoExecute(arguments);
@@ -132,7 +132,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 
             // Records the first write separately from result, since result is chained into the
             // next steps.
-            prm &= result;
+            commandResult &= result;
 
             // Reset the Extra Reset Bit to the PS2K value
             ps2KValue &= _ResetCommandResetMaskValue;
@@ -141,18 +141,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             // With result already false, the write still runs but the outcome stays false.
             result &= ServiceTools.WriteFunction(ParameterPS2K, ps2KValue);
 
-            prm &= result;
+            commandResult &= result;
 
             // The model keeps the final value with both bit 0 and bit 1 cleared, e.g. 0x0004 from
             // the example above.
             result &= this.AttributePS2KValue.ChangeFrom(this, ps2KValue);
 
-            prm &= result;
+            commandResult &= result;
 
             #region ReleaseRunningMode
             // Any failed write or model update is read as the drive being held by another channel,
             // which leads to the warning and disconnect request below.
-            if (!prm)
+            if (!commandResult)
             {
 
                 if (this.envPmBrick == null)
@@ -192,7 +192,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
 
             // A single boolean is returned: true only when every write and the model update
             // succeeded.
-            return new object[] { prm };
+            return new object[] { commandResult };
         }
 
         #endregion CommandBaseService implementation
