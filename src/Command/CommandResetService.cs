@@ -88,15 +88,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
         protected IDeviceBrick GetRootDevice(DeviceBrick deviceBrick)
         {
 
-            IDeviceBrick IDeviceBrickTmp = deviceBrick;
+            IDeviceBrick rootDevice = deviceBrick;
 
             // Stops at a device that is its own parent, so a self-referencing root cannot loop
             // forever.
-            while (IDeviceBrickTmp.ParentDevice != null && IDeviceBrickTmp.ParentDevice != IDeviceBrickTmp)
-                IDeviceBrickTmp = IDeviceBrickTmp.ParentDevice;
+            while (rootDevice.ParentDevice != null && rootDevice.ParentDevice != rootDevice)
+                rootDevice = rootDevice.ParentDevice;
 
             // Get the Root device
-            return IDeviceBrickTmp;
+            return rootDevice;
         }
 
 
