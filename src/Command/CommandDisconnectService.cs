@@ -90,11 +90,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 bool disconnectSuccess = false;
 
                 // Check whether drive is physically connected.
-                disconnectSuccess = ServiceTools.CheckCommunicationLoss();
+                bool communicationLost = ServiceTools.CheckCommunicationLoss();
 
                 // true here means communication was lost. The method returns after removing the
                 // command data and clearing ServiceTools.
-                if (disconnectSuccess)
+                if (communicationLost)
                 {
                     // There was some communication loss so just disconnect and return.
                     if (ServiceTools.DeviceIsLocked)
