@@ -37,7 +37,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
         private const string _FunctionNameGetSpeed = "GetSpeed";
         
         private const string _ErrorMsgCanNotEvaluateServiceExecutionResult = "{0}-{1} : can not evaluate service \"{2}\" execution result : type \"{3}\" is expected, type \"{4}\" has been found.";
-        private const string _ErrorMsgNoNoServiceReturnedData = "{0}-{1} : service \"{2}\" has no return data.";
+        private const string _ErrorMsgNoServiceReturnedData = "{0}-{1} : service \"{2}\" has no return data.";
         private const string _ErrorMsgCanNotRetrieveCommandDataFromServiceArguments = "{0}-{1} : can not retrieve command data from the service arguments.";
         private const string _ErrorMsgCanNotRetrieveSpeedDataFromCommandData = "{0}-{1} : can not retrieve speed data from the command data.";
 
@@ -217,7 +217,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 {
                     string errorMessage = string.Format(
                         CultureInfo.InvariantCulture,
-                        _ErrorMsgNoNoServiceReturnedData,
+                        _ErrorMsgNoServiceReturnedData,
                         this.GetType().FullName,
                         _FunctionNameCheckServiceExecutionResult,
                         serviceId);
@@ -227,7 +227,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             {
                 string errorMessage = string.Format(
                     CultureInfo.InvariantCulture,
-                    _ErrorMsgNoNoServiceReturnedData,
+                    _ErrorMsgNoServiceReturnedData,
                     this.GetType().FullName,
                     _FunctionNameCheckServiceExecutionResult,
                     serviceId);
