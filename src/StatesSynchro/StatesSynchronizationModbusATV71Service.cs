@@ -810,9 +810,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.StatesSynchro
             if ((cmdIsFault) && (LRS1Value != null) && (LRS1Value.AsString() == "0"))
             {
                 // The fault state attribute is written directly, through the parameters manager.
-                IAttribute attFault = ElementPath.GetExistingAttribute(_StateFullPathFault, kernel);
+                IAttribute faultAttribute = ElementPath.GetExistingAttribute(_StateFullPathFault, kernel);
                 // Set new value through the parameter manager.
-                success = attFault.ChangeFrom(this, "True");
+                success = faultAttribute.ChangeFrom(this, "True");
             }
 
             return success;
