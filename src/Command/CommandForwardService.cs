@@ -114,8 +114,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // the failure is reported without the warning.
                 if (this.DeviceControledByPS3 != null && !this.DeviceControledByPS3.AsBoolean())
                 {
-                    IFunctionsProvider myFunctionsProvider = this.functionManager;
-                    myFunctionsProvider.DisplayMessageDialogBox(
+                    this.functionManager.DisplayMessageDialogBox(
                         new MsgConf(MsgIco.Info, MsgStyle.OK, MsgBt.Default, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
                         new List<string> { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG }
                     );
