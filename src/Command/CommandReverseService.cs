@@ -20,7 +20,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
     /// </summary>
     public class CommandReverseService : CommandBaseService
     {
-        public new const string _ServiceId = "ReverseCommandService";
+        public const string _ServiceId = "ReverseCommandService";
         /// <summary>
         /// Bit 2 of the command word; OR-ed in so the other bits already held in PS2K stay as they
         /// are.
@@ -86,11 +86,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
         protected override object[] DoExecute(params object[] arguments)
         {
             bool result = true;
-            bool resultTmp;
+            bool stepResult;
             ushort attributeValue;
-            //message box parameter
-
-            System.Collections.Generic.List<string> lines;
             // The base call runs first because the PS2K parameter, its attribute and ServiceTools
             // used below are read after it.
             base.DoExecute(arguments);
@@ -103,12 +100,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             if (this.ServiceTools != null)
             {
                 // send the request
-                resultTmp = this.ServiceTools.WriteFunction(this.ParameterPS2K, attributeValue);
-                result = result && resultTmp;
+                stepResult = this.ServiceTools.WriteFunction(this.ParameterPS2K, attributeValue);
+                result = result && stepResult;
 
                 // change attribute value
-                resultTmp = result && this.AttributePS2KValue.ChangeFrom(this, attributeValue);
-                result = result && resultTmp;
+                stepResult = result && this.AttributePS2KValue.ChangeFrom(this, attributeValue);
+                result = result && stepResult;
             }
             else
             {
@@ -131,7 +128,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     // disconnect command so the panel drops its connection.
                     this.functionManager.DisplayMessageDialogBox(
                            new MsgConf(MsgIco.NoIco, MsgStyle.LeftAlign, MsgBt.Ok, Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER),
-                           lines = new List<string>() { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
+                           new List<string>() { Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG });
 
                     if(envPmBrick != null)
                         commandDisconnect = (BooleanAttribute)envPmBrick.parameterManagerPort.GetAttribute(COMMAND_PANEL_COMMAND_DISCONNECT_PATH);

@@ -106,14 +106,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
             {
                 // Only bit 0 is forced on and the other bits are kept. For example, 0x0002 becomes
                 // 0x0003.
-                ushort tempData1 = (ushort)ParametersManagerTools._GetAttributeUShortValue(AttributePS2KValue);
-                tempData1 = (ushort)(tempData1 | 0x0001);
+                ushort modifiedPS2K = ParametersManagerTools._GetAttributeUShortValue(AttributePS2KValue);
+                modifiedPS2K = (ushort)(modifiedPS2K | _PS2KRunCommandSetMaskValue);
                 if (ServiceTools != null)
                 {
-                    retVal = ServiceTools.WriteFunction(ParameterPS2K, tempData1);
+                    retVal = ServiceTools.WriteFunction(ParameterPS2K, modifiedPS2K);
                     // Both the register write and the attribute change must succeed for
                     // commandResult to stay true; the attribute changes only after a successful write.
-                    retVal = retVal && AttributePS2KValue.ChangeFrom(this, tempData1);
+                    retVal = retVal && AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
                     commandResult &= retVal;
                 }
 
@@ -128,7 +128,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     // 2000 ms elapse, or communication is lost. The TickCount difference is
                     // computed unchecked, so it stays correct when the tick counter wraps.
                     int tick = 0;
-                    int currentTick = System.Environment.TickCount;
+                    int startTick = System.Environment.TickCount;
                     do
                     {
                         readObject = ServiceTools.ReadFunction(ParameterETI);
@@ -137,15 +137,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                             etiRegisterValue = (ushort)readObject;
                             motorInTransitionalState = (etiRegisterValue & _ETIFlagDriveIsInTransitionalState) == _ETIFlagDriveIsInTransitionalState;
                         }
-                        tick = System.Environment.TickCount - currentTick;
+                        tick = System.Environment.TickCount - startTick;
                     } while (motorInTransitionalState && tick <= _RunCommandResultWaitTime && !ServiceTools.HasGlobalCommunicationLoss);
 
-                    object readObject1 = ServiceTools.ReadFunction(ParameterLRS5);
+                    object lrs5ReadObject = ServiceTools.ReadFunction(ParameterLRS5);
                     // readObject holds the last ETI read. If that read or the LRS5 read is null,
                     // the motor counts as not running.
-                    if (readObject != null && readObject1 != null)
+                    if (readObject != null && lrs5ReadObject != null)
                     {
-                        ushort lrs5RegisterValue = (ushort)readObject1;
+                        ushort lrs5RegisterValue = (ushort)lrs5ReadObject;
 
                         // Process only if current not in transitional state.
                         motorRunningStatus = (etiRegisterValue & _ETIFlagMotorIsRunning) == _ETIFlagMotorIsRunning && (lrs5RegisterValue & _LRS5FlagMotorCurrentPresent) == _LRS5FlagMotorCurrentPresent;
@@ -155,7 +155,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                 // Update the AttributePS2KValue attribute only if motor is running.
                 if (motorRunningStatus)
                 {
-                    retVal = AttributePS2KValue.ChangeFrom(this, tempData1);
+                    retVal = AttributePS2KValue.ChangeFrom(this, modifiedPS2K);
                     commandResult &= retVal;
                 }
                 // Result
@@ -177,13 +177,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Command
                     {
                         // load the function manager provider of drive system device
                         DD.FM.Architecture.IFunctionsProvider provider = functionManager;
-                        var headerText = new DD.FM.MsgConf(DD.FM.MsgIco.Warning,
+                        var messageConfig = new DD.FM.MsgConf(DD.FM.MsgIco.Warning,
                             DD.FM.MsgStyle.Warning,
                             DD.FM.MsgBt.OK,
                             ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_CONFIG_HEADER);
                         var contents = new List<string> { ATV71Dtm.Drive.DeviceServices.Common.Modbus.Properties.Resources.DEVICE_CONTROLLED_OTHER_CHANNEL_MSG };
 
-                        provider.DisplayMessageDialogBox(headerText, contents);
+                        provider.DisplayMessageDialogBox(messageConfig, contents);
 
                         // Set Command_Disconnect to true to avoid continous LocalMode messages.
                         if (envPmBrick != null)
