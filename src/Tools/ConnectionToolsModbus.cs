@@ -674,7 +674,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
                                 object[] connectionDatas = null;
@@ -684,7 +684,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     // and the null result below marks it lost again.
                                     if (!HasGlobalCommunicationLost)
                                     {
-                                        connectionDatas = ProtocolsManager.Connect((byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        connectionDatas = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
@@ -731,7 +731,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
                                 object[] connectionDatas1 = null;
@@ -778,7 +778,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
                                 object[] connectionDatas2 = null;
@@ -786,7 +786,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                 {
                                     if (!HasGlobalCommunicationLost)
                                     {
-                                        connectionDatas2 = ProtocolsManager.Connect((byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        connectionDatas2 = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
