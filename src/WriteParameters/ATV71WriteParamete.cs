@@ -250,7 +250,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.WriteParameters
                                     {
                                         // The first failed write stops the list; earlier writes in
                                         // the list stay on the drive.
-                                        writeSucceeded = this.WriteParameter(eepromAccessAvailable,(param as IParameter));
+                                        writeSucceeded = this.WriteParameter(eepromAccessAvailable,param);
                                         if (!writeSucceeded)
                                         {
                                             break;
