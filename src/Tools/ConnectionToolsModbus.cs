@@ -953,9 +953,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             {
                                 if (disconnectWithDevice)
                                 {
-                                    bool locked = false;
-                                    locked = ownerConnectionData.IsLocked;
-                                    if (locked) // flag locked is true and lock is active
+                                    if (ownerConnectionData.IsLocked) // flag locked is true and lock is active
                                     {
                                         disconnectWithDevice = UnlockDevice(ownerId); // this function is used with flag value at 1
                                         disconnectWithDevice = false;
@@ -1045,8 +1043,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                             if (disconnection != null)
                             {
-                                var protocolId = currentProtocolId;
-                                switch (protocolId)
+                                switch (currentProtocolId)
                                 {
                                     case _ModbusId:
                                     case _ModbusTCPId:
