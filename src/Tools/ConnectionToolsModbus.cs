@@ -1688,7 +1688,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         /// <returns>Id to pass to service read/write requests.</returns>
         protected ushort GetLockId(ushort configurationIndex)
         {
-            ushort lockId = 0;
+            ushort lockId = _NullLockId;
 
             // Indexes 1 to 3 map to table slots 0 to 2; index 0 shares slot 0 with configuration
             // 1; any larger index yields 0.
@@ -1769,7 +1769,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             // Owners whose lock is on a different configuration are ignored, so locks on separate
             // configurations never combine.
-            int lockStatesInt = 0;
+            int lockStatesInt = _NullLockStatesValue;
 
             bool found = false;
             foreach (KeyValuePair<string, OwnerConnectionData> ownerConnection in OwnerConnectionDatas)
