@@ -373,9 +373,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         private long connectionCounter = 0;
 
         /// <summary>
-        /// General use flag
+        /// Set to 1 so that Disconnect unlocks an owner locked on its last connection
         /// </summary>
-        private int flag = 0;
+        private int unlockOnDisconnect = 0;
 
         /// <summary>
         /// Table for lock/configuration
@@ -494,10 +494,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         bool success = true;
                         while (success && OwnerConnectionDatas.ContainsKey(ownerId))
                         {
-                            flag = 1;
+                            unlockOnDisconnect = 1;
                             success = Disconnect(ownerId);
                         }
-                        flag = 0;
+                        unlockOnDisconnect = 0;
                         closed &= success;
                     }
                 }
@@ -949,7 +949,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             // With the flag at 1, an owner holding its last connection while
                             // locked is unlocked first and then counted down, whatever the unlock
                             // result; without the flag such a disconnect is refused.
-                            if (flag == 1) // case where disconnect is automatically make by owner when connections remaining and still owner locked
+                            if (unlockOnDisconnect == 1) // case where disconnect is automatically make by owner when connections remaining and still owner locked
                             {
                                 if (disconnectWithDevice)
                                 {
@@ -957,7 +957,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     {
                                         disconnectWithDevice = UnlockDevice(ownerId); // this function is used with flag value at 1
                                         disconnectWithDevice = false;
-                                        flag = 0;
+                                        unlockOnDisconnect = 0;
                                     }
                                 }   
                             }
