@@ -734,38 +734,38 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
-                                object[] connectionDatas1 = null;
+                                object[] tcpConnectionDatas = null;
                                 lock (communicationLockObject)
                                 {
                                     if (!HasGlobalCommunicationLost && !string.IsNullOrEmpty(tcpIPServerIP))
                                     {
-                                        connectionDatas1 = ProtocolsManager.Connect(tcpIPServerIP, tcpIPServerPort, modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        tcpConnectionDatas = ProtocolsManager.Connect(tcpIPServerIP, tcpIPServerPort, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    if (connectionDatas1 != null)
+                                    if (tcpConnectionDatas != null)
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas1[_ModbusConnectionResultConnectionIdIndex]);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, tcpConnectionDatas[_ModbusConnectionResultConnectionIdIndex]);
                                     }
                                     else
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas1);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, tcpConnectionDatas);
                                     }
                                 }
 
-                                if (connectionDatas1 != null && connectionDatas1.Length > 0)
+                                if (tcpConnectionDatas != null && tcpConnectionDatas.Length > 0)
                                 {
-                                    ConnectionId = (String)connectionDatas1[_ModbusConnectionResultConnectionIdIndex];
+                                    ConnectionId = (String)tcpConnectionDatas[_ModbusConnectionResultConnectionIdIndex];
 
                                     alreadyConnected = true;
                                     connected = ConnectionId;
                                 }
 
-                                bool timeOut1 = ProtocolsManager.IsInTimeout();
+                                bool tcpTimeOut = ProtocolsManager.IsInTimeout();
 
-                                if (connectionDatas1 == null || timeOut1)
+                                if (tcpConnectionDatas == null || tcpTimeOut)
                                 {
                                     SetCommunicationLost();
                                 }
@@ -781,38 +781,38 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
-                                object[] connectionDatas2 = null;
+                                object[] otherConnectionDatas = null;
                                 lock (communicationLockObject)
                                 {
                                     if (!HasGlobalCommunicationLost)
                                     {
-                                        connectionDatas2 = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        otherConnectionDatas = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    if (connectionDatas2 != null)
+                                    if (otherConnectionDatas != null)
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas2[_ModbusConnectionResultConnectionIdIndex]);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, otherConnectionDatas[_ModbusConnectionResultConnectionIdIndex]);
                                     }
                                     else
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas2);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, otherConnectionDatas);
                                     }
                                 }
 
-                                if (connectionDatas2 != null && connectionDatas2.Length > 0)
+                                if (otherConnectionDatas != null && otherConnectionDatas.Length > 0)
                                 {
-                                    ConnectionId = (String)connectionDatas2[_ModbusConnectionResultConnectionIdIndex];
+                                    ConnectionId = (String)otherConnectionDatas[_ModbusConnectionResultConnectionIdIndex];
 
                                     alreadyConnected = true;
                                     connected = ConnectionId;
                                 }
 
-                                bool timeOut2 = ProtocolsManager.IsInTimeout();
+                                bool otherTimeOut = ProtocolsManager.IsInTimeout();
 
-                                if (connectionDatas2 == null || timeOut2)
+                                if (otherConnectionDatas == null || otherTimeOut)
                                 {
                                     SetCommunicationLost();
                                 }
