@@ -191,12 +191,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         /// <summary>
         /// First and last configuration index of the lock id table.
         /// </summary>
-        const ushort _ConfigurationLockIdIndex1 = 1;
+        const ushort _FirstConfigurationLockIdIndex = 1;
         /// <summary>
         /// Configuration indexes accepted by the lock id table; index 0 is mapped onto the first
         /// slot.
         /// </summary>
-        const ushort _ConfigurationLockIdIndex3 = 3;
+        const ushort _LastConfigurationLockIdIndex = 3;
 
         #endregion
 
@@ -1692,7 +1692,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
             // Indexes 1 to 3 map to table slots 0 to 2; index 0 shares slot 0 with configuration
             // 1; any larger index yields 0.
-            if (configurationIndex >= _ConfigurationLockIdIndex1 && configurationIndex <= _ConfigurationLockIdIndex3)
+            if (configurationIndex >= _FirstConfigurationLockIdIndex && configurationIndex <= _LastConfigurationLockIdIndex)
             {
                 lockId = _ConfigurationLockIds[configurationIndex - 1];
             }
@@ -1744,7 +1744,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             bool ok = false;
 
-            if (configurationIndex >= _ConfigurationLockIdIndex1 && configurationIndex <= _ConfigurationLockIdIndex3)
+            if (configurationIndex >= _FirstConfigurationLockIdIndex && configurationIndex <= _LastConfigurationLockIdIndex)
             {
                 // Index 0 and index 1 write the same slot, so locking with index 0 overwrites the
                 // id of configuration 1.
