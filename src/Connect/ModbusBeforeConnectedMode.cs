@@ -136,11 +136,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
                 // Connect is only called when not already connected, so an open link is reused.
                 if (!this.SynchronizedModeServiceTools.IsConnected)
                 {
-                    bool res = this.SynchronizedModeServiceTools.Connect();
+                    bool connected = this.SynchronizedModeServiceTools.Connect();
                     // A failed connect turns the result false, but a connect success never clears
                     // an earlier failure.
-                    result = result ? res : false;
-                    if (!res)
+                    result = result ? connected : false;
+                    if (!connected)
                     {
                         CurrentActionFlagAttb.ChangeFrom(this, 0u);
                     }
