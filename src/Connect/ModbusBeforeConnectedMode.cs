@@ -77,7 +77,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             // and current use case.
             string ParamDefinitionModuleName = $"{kernel.DomainId}#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
 
-            string currentActionPath = $"MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
+            string connectionStatusPath = $"MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
 
             string currentUc = $"MDL#Environment|CFG#States|CFG#ApplicativeStates|ATB#CurrentUC";
 
@@ -86,11 +86,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             var currentUCAttb = (IAttribute)currentProjectPmb.GetElement(currentUc);
 
 
-            var CurrentActionFlagAttb = (IAttribute)currentProjectPmb.GetElement(currentActionPath);
+            var connectionStatusAttb = (IAttribute)currentProjectPmb.GetElement(connectionStatusPath);
             
             // Connection status is set to 2 while the checks run, then to 1 on success or 0 on
             // failure.
-            CurrentActionFlagAttb.ChangeFrom(this, 2u);
+            connectionStatusAttb.ChangeFrom(this, 2u);
 
             var stringUc = currentUCAttb.AsString();
             // The unlock is skipped for an empty use case or one ending in the connect or
@@ -130,7 +130,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             {
               
                 // Status 1 is written before connecting, and set to 0 if Connect then fails.
-                CurrentActionFlagAttb.ChangeFrom(this, 1u);
+                connectionStatusAttb.ChangeFrom(this, 1u);
 
 
                 // Connect is only called when not already connected, so an open link is reused.
@@ -142,13 +142,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
                     result = result ? connected : false;
                     if (!connected)
                     {
-                        CurrentActionFlagAttb.ChangeFrom(this, 0u);
+                        connectionStatusAttb.ChangeFrom(this, 0u);
                     }
                 }
 
             }else {
 
-                CurrentActionFlagAttb.ChangeFrom(this, 0u);
+                connectionStatusAttb.ChangeFrom(this, 0u);
             }
 
 
