@@ -102,18 +102,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
             }
 
             // state communication ok
-            string dssPath = kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
+            string extraDataPMPath = kernel.DomainId + "#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel";
             // The element is used without a null check, so a missing extra-data model makes the
             // next line throw.
-            ParametersManagerBrick messagerpm = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(dssPath);
+            ParametersManagerBrick extraDataPM = kernel.ElementsProvider.GetElement<ParametersManagerBrick>(extraDataPMPath);
 
-            string messagerPath = "MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
-            IAttribute messagerAttribut = (IAttribute)messagerpm.GetElement(messagerPath);
+            string connectionStatusPath = "MDL#Environment|CFG#ApplicativeStates|PRM#ConnexionStatus|ATB#value";
+            IAttribute connectionStatusAttribute = (IAttribute)extraDataPM.GetElement(connectionStatusPath);
 
             // The status moves to ConnectingOperate first and to Operate only after the protection
             // check below, so the status never reads Operate while protection is still being
             // handled.
-            messagerAttribut.ChangeFrom(this, (uint)DTMModbusPortStateEnum.ConnectingOperate);
+            connectionStatusAttribute.ChangeFrom(this, (uint)DTMModbusPortStateEnum.ConnectingOperate);
 
             // Reads the first element as a bool; a missing protection service counts as protected,
             // since ProtectionState then returns true.
@@ -131,7 +131,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
                 ProtectionRelock(currentDevice);
             }
 
-            messagerAttribut.ChangeFrom(this, (uint)DTMModbusPortStateEnum.Operate);
+            connectionStatusAttribute.ChangeFrom(this, (uint)DTMModbusPortStateEnum.Operate);
 
             // Runs after the status is set to Operate, so every state flag starts false on each
             // new connection.
