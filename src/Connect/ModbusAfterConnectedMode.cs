@@ -191,17 +191,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
         }
 
         /// <summary>
-        /// Returns the relock result when ATV71ProtectionRelock exists, else a single true; the
-        /// service result is cast straight to object[].
+        /// Returns the relock result when ATV71ProtectionRelock exists, else a single true.
         /// </summary>
         private object[] ProtectionRelock(IDeviceBrick device)
         {
             object[] result = new object[] { true };
-            object o;
             if (device.SynchronousServiceExists("ATV71ProtectionRelock"))
             {
-                o = device.ExecuteSynchronousDeviceService("ATV71ProtectionRelock", null);
-                result = (object[])o;
+                result = device.ExecuteSynchronousDeviceService("ATV71ProtectionRelock", null);
             }
             return result;
         }
