@@ -64,7 +64,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
         /// constructor
         /// </summary>
         public ModbusAfterConnectedMode(IServiceOwner serviceOwner)
-            : base("AfterConnectedMode", serviceOwner)
+            : base(_AFTER_MB_CONNECTED_ID, serviceOwner)
         {
             currentDevice = (IDeviceBrick)serviceOwner;            
             synchronizedModeServiceToolsAccessor = new SynchronizedModeServiceToolsAccessor(((IDeviceBrick)serviceOwner).Kernel, ((IDeviceBrick)serviceOwner));
