@@ -71,8 +71,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Connect
         protected override object[] DoExecute(params object[] arguments)
         {
             object[] returned = new object[] { false };
-            EnumAttribute<uint> param = (EnumAttribute<uint>)systemDevice.ExtraDataParametersManager.GetAttribute(SYNCHRONIZED_PARAM_PATH);
-            if (param.AsString() == SYNCHRO_ON)
+            EnumAttribute<uint> synchronizedAttribute = (EnumAttribute<uint>)systemDevice.ExtraDataParametersManager.GetAttribute(SYNCHRONIZED_PARAM_PATH);
+            if (synchronizedAttribute.AsString() == SYNCHRO_ON)
             {
             try
             {
