@@ -80,7 +80,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
         {
             // Locked so the count is read consistently with Fill, which changes the dictionary
             // under the same lock.
-            get { int count_ = 0; lock (this) { count_ = dicoAddresses.Count; } return count_; }
+            get { int count = 0; lock (this) { count = dicoAddresses.Count; } return count; }
         }
 
         public IParameter[] Parameters
@@ -179,8 +179,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
             bool editing = attrEditing.AsBoolean();
             if (!editing)
             {
-                ParametersManager.Valorizations.Attributes.IAttribute att = paramToChange.GetAttribute("Value");
-                att.ChangeFrom(changeOwner, newValue);
+                ParametersManager.Valorizations.Attributes.IAttribute valueAttribute = paramToChange.GetAttribute("Value");
+                valueAttribute.ChangeFrom(changeOwner, newValue);
             }
         }
 
@@ -192,7 +192,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
         public int Fill(IEnumerator<IParameter> paramsToAdd)
         {
             ParametersManager.Valorizations.Attributes.UInt16Attribute addrDescAtt = null;
-            IParameter previousParam = null;
+            IParameter currentParam = null;
             int currentIndex = 0;
             UInt16 mbaddress = 0;
 
@@ -200,12 +200,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
             {
                 do
                 {
-                    previousParam = paramsToAdd.Current;
-                    addrDescAtt = (ParametersManager.Valorizations.Attributes.UInt16Attribute)previousParam.GetAttribute("mbAddress");
+                    currentParam = paramsToAdd.Current;
+                    addrDescAtt = (ParametersManager.Valorizations.Attributes.UInt16Attribute)currentParam.GetAttribute("mbAddress");
                     mbaddress = addrDescAtt.Value;
                     // Entries already in the group count against maxSize; a duplicate parameter
                     // makes Add throw.
-                    dicoAddresses.Add(previousParam, mbaddress);
+                    dicoAddresses.Add(currentParam, mbaddress);
                     currentIndex++;
                 } while (dicoAddresses.Count < maxSize && paramsToAdd.MoveNext());
 
