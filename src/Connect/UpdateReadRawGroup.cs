@@ -164,7 +164,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
         {
             // Set to 1 once this method has taken the lock itself, so the finally block releases
             // only a lock it acquired.
-            var unlockDone = 0;
+            var lockTaken = 0;
             // By default, return TimeOut.
             RefreshResult returnValue = RefreshResult.TimeOut;
             // While the protocol manager is in timeout no request is sent at all.
@@ -190,7 +190,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
                         // reused and left in place.
                         if (!serviceTools.DeviceIsLocked)
                         {
-                            unlockDone = 1;
+                            lockTaken = 1;
                             serviceTools.LockDevice(LockStates.LockSynchronous);
                         }
                         
@@ -215,14 +215,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Connect
                     }
                     finally
                     {
-                        // unlockDone is cleared after each read, so a lock taken elsewhere before a
+                        // lockTaken is cleared after each read, so a lock taken elsewhere before a
                         // later read is left in place.
-                        if (serviceTools.DeviceIsLocked && unlockDone == 1)
+                        if (serviceTools.DeviceIsLocked && lockTaken == 1)
                         {
                             // If the function Read Write is out we unlock the drive
                             serviceTools.UnlockDevice();
                         }
-                        unlockDone = 0;
+                        lockTaken = 0;
                     }
                 }
             }
