@@ -191,12 +191,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         /// <summary>
         /// First and last configuration index of the lock id table.
         /// </summary>
-        const ushort _ConfigurationLockIdIndex1 = 1;
+        const ushort _FirstConfigurationLockIdIndex = 1;
         /// <summary>
         /// Configuration indexes accepted by the lock id table; index 0 is mapped onto the first
         /// slot.
         /// </summary>
-        const ushort _ConfigurationLockIdIndex3 = 3;
+        const ushort _LastConfigurationLockIdIndex = 3;
 
         #endregion
 
@@ -373,9 +373,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         private long connectionCounter = 0;
 
         /// <summary>
-        /// General use flag
+        /// Set to 1 so that Disconnect unlocks an owner locked on its last connection
         /// </summary>
-        private int flag = 0;
+        private int unlockOnDisconnect = 0;
 
         /// <summary>
         /// Table for lock/configuration
@@ -494,10 +494,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                         bool success = true;
                         while (success && OwnerConnectionDatas.ContainsKey(ownerId))
                         {
-                            flag = 1;
+                            unlockOnDisconnect = 1;
                             success = Disconnect(ownerId);
                         }
-                        flag = 0;
+                        unlockOnDisconnect = 0;
                         closed &= success;
                     }
                 }
@@ -674,7 +674,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
                                 object[] connectionDatas = null;
@@ -684,7 +684,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                                     // and the null result below marks it lost again.
                                     if (!HasGlobalCommunicationLost)
                                     {
-                                        connectionDatas = ProtocolsManager.Connect((byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        connectionDatas = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
@@ -731,41 +731,41 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
-                                object[] connectionDatas1 = null;
+                                object[] tcpConnectionDatas = null;
                                 lock (communicationLockObject)
                                 {
                                     if (!HasGlobalCommunicationLost && !string.IsNullOrEmpty(tcpIPServerIP))
                                     {
-                                        connectionDatas1 = ProtocolsManager.Connect(tcpIPServerIP, tcpIPServerPort, modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        tcpConnectionDatas = ProtocolsManager.Connect(tcpIPServerIP, tcpIPServerPort, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    if (connectionDatas1 != null)
+                                    if (tcpConnectionDatas != null)
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas1[_ModbusConnectionResultConnectionIdIndex]);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, tcpConnectionDatas[_ModbusConnectionResultConnectionIdIndex]);
                                     }
                                     else
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas1);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, tcpConnectionDatas);
                                     }
                                 }
 
-                                if (connectionDatas1 != null && connectionDatas1.Length > 0)
+                                if (tcpConnectionDatas != null && tcpConnectionDatas.Length > 0)
                                 {
-                                    ConnectionId = (String)connectionDatas1[_ModbusConnectionResultConnectionIdIndex];
+                                    ConnectionId = (String)tcpConnectionDatas[_ModbusConnectionResultConnectionIdIndex];
 
                                     alreadyConnected = true;
                                     connected = ConnectionId;
                                 }
 
-                                bool timeOut1 = ProtocolsManager.IsInTimeout();
+                                bool tcpTimeOut = ProtocolsManager.IsInTimeout();
 
-                                if (connectionDatas1 == null || timeOut1)
+                                if (tcpConnectionDatas == null || tcpTimeOut)
                                 {
                                     SetCommunicationLost();
                                 }
@@ -778,41 +778,41 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, (byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                    ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectArgumentsDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, modbusSlaveAddress, _CommunicationRequestTimeOut);
                                 }
 
-                                object[] connectionDatas2 = null;
+                                object[] otherConnectionDatas = null;
                                 lock (communicationLockObject)
                                 {
                                     if (!HasGlobalCommunicationLost)
                                     {
-                                        connectionDatas2 = ProtocolsManager.Connect((byte)modbusSlaveAddress, _CommunicationRequestTimeOut);
+                                        otherConnectionDatas = ProtocolsManager.Connect(modbusSlaveAddress, _CommunicationRequestTimeOut);
                                     }
                                 }
 
                                 if (ConnectionDebugLogger.IsDebugEnabled)
                                 {
-                                    if (connectionDatas2 != null)
+                                    if (otherConnectionDatas != null)
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas2[_ModbusConnectionResultConnectionIdIndex]);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, otherConnectionDatas[_ModbusConnectionResultConnectionIdIndex]);
                                     }
                                     else
                                     {
-                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, connectionDatas2);
+                                        ConnectionDebugLogger.DebugFormat(_InformationMsgProtocolManagerConnectReturnDebugFormat, GetType().FullName, _FunctionNameConnect, ownerId, otherConnectionDatas);
                                     }
                                 }
 
-                                if (connectionDatas2 != null && connectionDatas2.Length > 0)
+                                if (otherConnectionDatas != null && otherConnectionDatas.Length > 0)
                                 {
-                                    ConnectionId = (String)connectionDatas2[_ModbusConnectionResultConnectionIdIndex];
+                                    ConnectionId = (String)otherConnectionDatas[_ModbusConnectionResultConnectionIdIndex];
 
                                     alreadyConnected = true;
                                     connected = ConnectionId;
                                 }
 
-                                bool timeOut2 = ProtocolsManager.IsInTimeout();
+                                bool otherTimeOut = ProtocolsManager.IsInTimeout();
 
-                                if (connectionDatas2 == null || timeOut2)
+                                if (otherConnectionDatas == null || otherTimeOut)
                                 {
                                     SetCommunicationLost();
                                 }
@@ -949,17 +949,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             // With the flag at 1, an owner holding its last connection while
                             // locked is unlocked first and then counted down, whatever the unlock
                             // result; without the flag such a disconnect is refused.
-                            if (flag == 1) // case where disconnect is automatically make by owner when connections remaining and still owner locked
+                            if (unlockOnDisconnect == 1) // case where disconnect is automatically make by owner when connections remaining and still owner locked
                             {
                                 if (disconnectWithDevice)
                                 {
-                                    bool locked = false;
-                                    locked = ownerConnectionData.IsLocked;
-                                    if (locked) // flag locked is true and lock is active
+                                    if (ownerConnectionData.IsLocked) // flag locked is true and lock is active
                                     {
                                         disconnectWithDevice = UnlockDevice(ownerId); // this function is used with flag value at 1
                                         disconnectWithDevice = false;
-                                        flag = 0;
+                                        unlockOnDisconnect = 0;
                                     }
                                 }   
                             }
@@ -1045,8 +1043,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
                             if (disconnection != null)
                             {
-                                var protocolId = currentProtocolId;
-                                switch (protocolId)
+                                switch (currentProtocolId)
                                 {
                                     case _ModbusId:
                                     case _ModbusTCPId:
@@ -1691,11 +1688,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         /// <returns>Id to pass to service read/write requests.</returns>
         protected ushort GetLockId(ushort configurationIndex)
         {
-            ushort lockId = 0;
+            ushort lockId = _NullLockId;
 
             // Indexes 1 to 3 map to table slots 0 to 2; index 0 shares slot 0 with configuration
             // 1; any larger index yields 0.
-            if (configurationIndex >= _ConfigurationLockIdIndex1 && configurationIndex <= _ConfigurationLockIdIndex3)
+            if (configurationIndex >= _FirstConfigurationLockIdIndex && configurationIndex <= _LastConfigurationLockIdIndex)
             {
                 lockId = _ConfigurationLockIds[configurationIndex - 1];
             }
@@ -1747,7 +1744,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             bool ok = false;
 
-            if (configurationIndex >= _ConfigurationLockIdIndex1 && configurationIndex <= _ConfigurationLockIdIndex3)
+            if (configurationIndex >= _FirstConfigurationLockIdIndex && configurationIndex <= _LastConfigurationLockIdIndex)
             {
                 // Index 0 and index 1 write the same slot, so locking with index 0 overwrites the
                 // id of configuration 1.
@@ -1772,7 +1769,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
         {
             // Owners whose lock is on a different configuration are ignored, so locks on separate
             // configurations never combine.
-            int lockStatesInt = 0;
+            int lockStatesInt = _NullLockStatesValue;
 
             bool found = false;
             foreach (KeyValuePair<string, OwnerConnectionData> ownerConnection in OwnerConnectionDatas)
