@@ -143,7 +143,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
 
         // protocol identifiers
         private const string _ModbusId = "59629a40-285f-11db-a98b-0800200c9a66";
-        private const string _ModbusTCPId = "59629a41-285f-11db-a98b-0800200c9a66";
+        public const string _ModbusTCPId = "59629a41-285f-11db-a98b-0800200c9a66";
 
         /// <summary>
         /// Positions of fields in the object arrays returned by GetUserConnectionInfoAsObjects for

@@ -3563,10 +3563,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Tools
                             hostedConfiguration = newConfiguration;
 
                             string protocol = base.ProtocolsManager.GetActiveProtocol();
-                            // For the protocol with this identifier, the earlier lock state is
-                            // restored right away with the new configuration number, and there is
-                            // no wait for the drive to finish switching.
-                            if (protocol == "59629a41-285f-11db-a98b-0800200c9a66")
+                            // Over Modbus/TCP, the earlier lock state is restored right away with the
+                            // new configuration number, and there is no wait for the drive to finish
+                            // switching.
+                            if (protocol == ConnectionToolsModbus._ModbusTCPId)
                             {
                                 // retrieve number configuration
                                 numberConfiguration = (ushort)ConfigurationTools._ConvertDriveToNumberConfiguration(hostedConfiguration);
