@@ -1371,20 +1371,19 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       /// </summary>
       private double TransformRawValueToDisplayedValue(IParameter param, uint nbOfDecimal, int rawValue)
       {
-         int tmp = 0;
+         int value = 0;
          IExtendedAttribute att = param.GetAttribute(VALUE);
          
          if ((att is Int16EnumAttribute) || (att is Int16MixedAttribute) || (att is Int16Attribute))
          {
-            short temp = (short)rawValue;
-            tmp = temp;
+            value = (short)rawValue;
          }
          else
          {
-            tmp = rawValue;
+            value = rawValue;
          }
 
-         double result = Convert.ToDouble(tmp);
+         double result = Convert.ToDouble(value);
 
          if (nbOfDecimal > 0)
          {
