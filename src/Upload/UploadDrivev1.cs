@@ -1235,10 +1235,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             GetParameterNumberOfDecimal(cmTrigger);
             cmfpValue = fvl1Value;
             cmunValue = fvl2Value;
-            IExtendedAttribute att = cmTrigger.GetAttribute("UnitLabel");
-            if (att != null)
+            IExtendedAttribute unitLabelAtb = cmTrigger.GetAttribute("UnitLabel");
+            if (unitLabelAtb != null)
             {
-               cmunLabel = ((IAttribute)att).AsDisplayedValue();
+               cmunLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
             }
          }
 
@@ -1313,17 +1313,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                   uint nbOfDecimal = GetParameterNumberOfDecimal(param);
                   int scrv = 0;
                   double unVal = 0;
-                  IExtendedAttribute att = param.GetAttribute(VALUE);
-                  if (att != null && (int.TryParse(((IAttribute)att).AsObject().ToString(), out scrv)))
+                  IExtendedAttribute valueAtb = param.GetAttribute(VALUE);
+                  if (valueAtb != null && (int.TryParse(((IAttribute)valueAtb).AsObject().ToString(), out scrv)))
                   {
                      unVal = TransformRawValueToDisplayedValue(param, nbOfDecimal, scrv);
                   }
 
-                  IExtendedAttribute attr = param.GetAttribute("UnitLabel");
+                  IExtendedAttribute unitLabelAtb = param.GetAttribute("UnitLabel");
                   string unLabel = string.Empty;
-                  if (attr != null)
+                  if (unitLabelAtb != null)
                   {
-                     unLabel = ((IAttribute)attr).AsDisplayedValue();
+                     unLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
                   }
                   string strTemp = unVal + " " + unLabel;
                   values4GUI.Add(strTemp);
@@ -1372,9 +1372,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       private double TransformRawValueToDisplayedValue(IParameter param, uint nbOfDecimal, int rawValue)
       {
          int value = 0;
-         IExtendedAttribute att = param.GetAttribute(VALUE);
+         IExtendedAttribute valueAtb = param.GetAttribute(VALUE);
          
-         if ((att is Int16EnumAttribute) || (att is Int16MixedAttribute) || (att is Int16Attribute))
+         if ((valueAtb is Int16EnumAttribute) || (valueAtb is Int16MixedAttribute) || (valueAtb is Int16Attribute))
          {
             value = (short)rawValue;
          }
@@ -1401,10 +1401,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       private uint GetParameterNumberOfDecimal(IParameter prm)
       {
          uint result = 0;
-         StringAttribute attr = prm.GetAttribute("UnitLabel") as StringAttribute;
-         if (attr != null)
+         StringAttribute unitLabelAtb = prm.GetAttribute("UnitLabel") as StringAttribute;
+         if (unitLabelAtb != null)
          {
-            string label = attr.AsString();
+            string label = unitLabelAtb.AsString();
             if (!label.Equals(string.Empty))
             {
                if (unitConfiguration != null)
