@@ -1311,12 +1311,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                if (param != null)
                {
                   uint nbOfDecimal = GetParameterNumberOfDecimal(param);
-                  int scrv = 0;
-                  double unVal = 0;
+                  int rawValue = 0;
+                  double displayedValue = 0;
                   IExtendedAttribute valueAtb = param.GetAttribute(VALUE);
-                  if (valueAtb != null && (int.TryParse(((IAttribute)valueAtb).AsObject().ToString(), out scrv)))
+                  if (valueAtb != null && (int.TryParse(((IAttribute)valueAtb).AsObject().ToString(), out rawValue)))
                   {
-                     unVal = TransformRawValueToDisplayedValue(param, nbOfDecimal, scrv);
+                     displayedValue = TransformRawValueToDisplayedValue(param, nbOfDecimal, rawValue);
                   }
 
                   IExtendedAttribute unitLabelAtb = param.GetAttribute("UnitLabel");
@@ -1325,7 +1325,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                   {
                      unLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
                   }
-                  string strTemp = unVal + " " + unLabel;
+                  string strTemp = displayedValue + " " + unLabel;
                   values4GUI.Add(strTemp);
                }
             }
