@@ -1325,8 +1325,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                   {
                      unLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
                   }
-                  string strTemp = displayedValue + " " + unLabel;
-                  values4GUI.Add(strTemp);
+                  values4GUI.Add(displayedValue + " " + unLabel);
                }
             }
          }
