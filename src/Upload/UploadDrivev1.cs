@@ -1072,8 +1072,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
 
 
          //Fcmd
-         IParameter cmdTemp = null;
-         IAttribute triggered = null;
+         IParameter triggerCondition = null;
+         IAttribute selectedFilterAtb = null;
          IAttribute type = null;
          IAttribute value1 = null;
          IAttribute value2 = null;
@@ -1121,8 +1121,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             IAttribute delayAtb = oneTriggerconf.GetAttribute("SelectedDelay");
             delayAtb.ChangeFrom(this, delay);
 
-            cmdTemp = oneTriggerconf.GetParameter("Condition1");
-            triggered = oneTriggerconf.GetAttribute("SelectedFilter");
+            triggerCondition = oneTriggerconf.GetParameter("Condition1");
+            selectedFilterAtb = oneTriggerconf.GetAttribute("SelectedFilter");
 
 
          }
@@ -1135,17 +1135,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             modeAtb.ChangeFrom(this, mode.ToString());
             IAttribute delayAtb = expertTrigger1Conf.GetAttribute("SelectedDelay");
             delayAtb.ChangeFrom(this, delay);
-            cmdTemp = expertTrigger1Conf.GetParameter("Condition1");
-            triggered = expertTrigger1Conf.GetAttribute("SelectedFilter");
+            triggerCondition = expertTrigger1Conf.GetParameter("Condition1");
+            selectedFilterAtb = expertTrigger1Conf.GetAttribute("SelectedFilter");
          }
 
-         IAttribute cmName = cmdTemp.GetAttribute("ParameterDeviceName");
-         IAttribute cmPath = cmdTemp.GetAttribute("ParameterPath");
-         IAttribute cmTriggered = cmdTemp.GetAttribute("Selected");
-         type = cmdTemp.GetAttribute("Type");
-         IAttribute cmValue = cmdTemp.GetAttribute("Triggered");
-         value1 = cmdTemp.GetAttribute("Value1");
-         value2 = cmdTemp.GetAttribute("Value2");
+         IAttribute cmName = triggerCondition.GetAttribute("ParameterDeviceName");
+         IAttribute cmPath = triggerCondition.GetAttribute("ParameterPath");
+         IAttribute cmSelected = triggerCondition.GetAttribute("Selected");
+         type = triggerCondition.GetAttribute("Type");
+         IAttribute cmTriggered = triggerCondition.GetAttribute("Triggered");
+         value1 = triggerCondition.GetAttribute("Value1");
+         value2 = triggerCondition.GetAttribute("Value2");
 
          
          // The trigger source comes from FCTL. Unlike the channels, only exact id matches are
@@ -1187,8 +1187,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             }
          }
 
-         cmTriggered.ChangeFrom(this, true);
-         cmValue.ChangeFrom(this, false);
+         cmSelected.ChangeFrom(this, true);
+         cmTriggered.ChangeFrom(this, false);
          type.ChangeFrom(this, conditionType);
 
 
@@ -1208,9 +1208,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                filterValue= samplingFilterValues[FTFL];
             }
 
-            if (triggered != null)
+            if (selectedFilterAtb != null)
             {
-               triggered.ChangeFrom(this, filterValue);
+               selectedFilterAtb.ChangeFrom(this, filterValue);
             }
          }
 
