@@ -967,15 +967,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          * COMMAND
          * ************************************************
          */
-         IAttribute optTObj = foptParameter.GetAttribute(VALUE);
-         short foptTemp = -1;
-         if (optTObj != null)
+         IAttribute foptAtb = foptParameter.GetAttribute(VALUE);
+         short foptValue = -1;
+         if (foptAtb != null)
          {
-             foptTemp = short.Parse(optTObj.AsObject().ToString());
+             foptValue = short.Parse(foptAtb.AsObject().ToString());
          }
          else
          {
-             foptTemp = -1;
+             foptValue = -1;
          }
 
          TriggerConditionsTypes conditionType = TriggerConditionsTypes.GrowingEdge;
@@ -1012,8 +1012,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             fms2Value = (short)Convert.ToInt32(fms2Atb.AsObject(), CultureInfo.InvariantCulture);
          }
 
-         //Foptemp
-         switch (foptTemp)
+         //foptValue
+         switch (foptValue)
          {
             case (short)EnumFOPT.PSL:
                conditionType = TriggerConditionsTypes.GrowingEdge;
