@@ -806,7 +806,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          UpdateLogicalAddressOfScopeParameters();
 
          IList<IParameter> supportedParameters = null;
-         IAttribute ScopePath = null;
+         IAttribute mbAddressAtb = null;
 
          IConfiguration ramConfiguration = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM") as IConfiguration;
          IGroup group = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
@@ -834,17 +834,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                scopeParameter = Ps2ParametersManager.GetElement(scopeParameterPath + splitedName[0]) as IParameter;
                if (scopeParameter != null)
                {
-                  ScopePath = scopeParameter.GetAttribute("mbAddress");
+                  mbAddressAtb = scopeParameter.GetAttribute("mbAddress");
                }
             }
             else
             {
-               ScopePath = parameter.GetAttribute("mbAddress");
+               mbAddressAtb = parameter.GetAttribute("mbAddress");
             }
 
-            if (ScopePath != null)
+            if (mbAddressAtb != null)
             {
-               ushort value = ushort.Parse(ScopePath.AsString());
+               ushort value = ushort.Parse(mbAddressAtb.AsString());
                // Address 0 is never given a name, so slots that hold 0 resolve to the empty string
                // and get cleared. The first supported parameter with an address does not win: a
                // later one with the same address overwrites it.
