@@ -1273,7 +1273,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             value1.ChangeFrom(this, value1Str);
          }
 
-         List<string> pathUpdated = new List<string>();
+         List<string> deviceNames = new List<string>();
          List<string> values4GUI = new List<string>();
          List<string> nameList = new List<string>();
          string scopeParameterPathForCC = string.Empty;
@@ -1330,11 +1330,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             }
          }
          
-         // There is one device name per displayed value, so pathUpdated always has the same length
+         // There is one device name per displayed value, so deviceNames always has the same length
          // as values4GUI.
          for (int i = 0; i < values4GUI.Count; i++)
          {
-            pathUpdated.Add("DEV#Drive");
+            deviceNames.Add("DEV#Drive");
          }
          
          if (scopemConfiguration != null)
@@ -1344,9 +1344,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             {
                IAttribute enable = captureData.GetAttribute("CaptureDataEnable");
                enable.ChangeFrom(this, true);
-               ListOfStringsAttribute paths4GUI = captureData.GetAttribute("ParameterDeviceNamesList") as ListOfStringsAttribute;
+               ListOfStringsAttribute deviceNames4GUI = captureData.GetAttribute("ParameterDeviceNamesList") as ListOfStringsAttribute;
 
-               paths4GUI.ChangeFrom(this, pathUpdated);
+               deviceNames4GUI.ChangeFrom(this, deviceNames);
                ListOfStringsAttribute params4GUI = captureData.GetAttribute("ParametersList") as ListOfStringsAttribute;
                params4GUI.ChangeFrom(this, nameList);
 
