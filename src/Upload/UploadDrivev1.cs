@@ -434,7 +434,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       {
          const string pathSIU = "SIU";
          string path = _scopeParameterPath;
-         object mbAddress = null;
+         object readValue = null;
          IParameter siuParameter = null;
          if (Ps2ParametersManager != null)
          {
@@ -443,10 +443,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             if (Ps2ParametersManager.GetElement(path + pathSIU) != null)
             {
                siuParameter = Ps2ParametersManager.GetElement(path + pathSIU) as IParameter;
-               mbAddress = ServiceTools.ReadFunction(siuParameter);
-               if (mbAddress != null)
+               readValue = ServiceTools.ReadFunction(siuParameter);
+               if (readValue != null)
                {
-                  siuParameter.GetAttribute(VALUE).ChangeFrom(this, mbAddress);
+                  siuParameter.GetAttribute(VALUE).ChangeFrom(this, readValue);
                }
 
                //Reset all configurations
@@ -462,10 +462,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          foreach (string parameter in FLTKparamList)
          {
             FLTKparam = Ps2ParametersManager.GetElement(path + parameter) as IParameter;
-            mbAddress = ServiceTools.ReadFunction(FLTKparam);
-            if (mbAddress != null)
+            readValue = ServiceTools.ReadFunction(FLTKparam);
+            if (readValue != null)
             {
-               FLTKparam.GetAttribute(VALUE).ChangeFrom(this, mbAddress);
+               FLTKparam.GetAttribute(VALUE).ChangeFrom(this, readValue);
             }
          }
       }
