@@ -139,7 +139,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          connectionManagerTool = new ConnectionManagerTool(ServiceTools, LockStates.Unlocked);
 
          // environment path
-         string environmentDataPath = string.Format("{0}#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel", kernel.DomainId);
+         string environmentDataPath = string.Format(_PMID_SYSTEMDEVICEMODULE_EXTRADATAPM, kernel.DomainId);
 
          envPm = kernel.ElementsProvider.GetElement<ParametersManager.Architecture.ParametersManagerBrick>(environmentDataPath); 
          unitConfiguration = Ps2ParametersManager.GetElement(_deviceModelConfPath + "UNITS") as IConfiguration;
