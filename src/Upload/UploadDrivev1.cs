@@ -375,8 +375,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
 
                if (!result && TransfertDebugLogger.IsErrorEnabled)
                {
-                  string msgPattern = _ErrorMsgChmValueHasNotBeenBackupedBeforeConfigurationTransfer;
-                  string msg = string.Format(CultureInfo.InvariantCulture, msgPattern, GetType().FullName, _FunctionNameAfterConnect);
+                  string msg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgChmValueHasNotBeenBackupedBeforeConfigurationTransfer, GetType().FullName, _FunctionNameAfterConnect);
                   TransfertDebugLogger.Error(msg);
                }
             }
@@ -598,7 +597,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       protected override bool BeforeDisconnect()
       {
          bool result = false;
-         const string ChmMsgPattern = _WarningMsgCanNotGetEepromAccess;
          object[] lockResult = { true};
 
          if (!(HasCommunicationFailure))
@@ -610,8 +608,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                {
                   if (TransfertDebugLogger.IsWarnEnabled)
                   {
-                     string msgPattern = _WarningMsgCanNotEnableParametersManagerConsistency;
-                     string msg = string.Format(CultureInfo.InvariantCulture, msgPattern, GetType().FullName, _FunctionNameBeforeDisconnect);
+                     string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, GetType().FullName, _FunctionNameBeforeDisconnect);
                      TransfertDebugLogger.Warn(msg);
                   }
                }
@@ -702,7 +699,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                         {
                            if (TransfertDebugLogger.IsWarnEnabled)
                            {
-                              TransfertDebugLogger.WarnFormat(CultureInfo.InvariantCulture, ChmMsgPattern, GetType().FullName, _FunctionNameBeforeDisconnect);
+                              TransfertDebugLogger.WarnFormat(CultureInfo.InvariantCulture, _WarningMsgCanNotGetEepromAccess, GetType().FullName, _FunctionNameBeforeDisconnect);
                            }
                            result = false;
                         }
