@@ -1218,8 +1218,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
           * Trigger Level & Threshold
           * **********************************
           */
-         double cmfpValue = 0;
-         double cmunValue = 0;
+         double cmLevel1Value = 0;
+         double cmLevel2Value = 0;
          string cmunLabel = string.Empty;
 
          // paramName still holds the FCTL result here. An empty name or an unknown id returns
@@ -1230,8 +1230,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             // The returned decimal count is ignored, so trigger levels are shown as raw FVL1/FVL2
             // values without scaling.
             GetParameterNumberOfDecimal(cmTrigger);
-            cmfpValue = fvl1Value;
-            cmunValue = fvl2Value;
+            cmLevel1Value = fvl1Value;
+            cmLevel2Value = fvl2Value;
             IExtendedAttribute unitLabelAtb = cmTrigger.GetAttribute("UnitLabel");
             if (unitLabelAtb != null)
             {
@@ -1245,8 +1245,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          //value1Str
          if (conditionType == TriggerConditionsTypes.WindowsIn || conditionType == TriggerConditionsTypes.WindowsOut)
          {
-            value1Str = cmfpValue.ToString();
-            value2Str = cmunValue.ToString();
+            value1Str = cmLevel1Value.ToString();
+            value2Str = cmLevel2Value.ToString();
             value1.ChangeFrom(this, value1Str);
             value2.ChangeFrom(this, value2Str);
          }
@@ -1266,7 +1266,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          }
          else
          {
-            value1Str = cmfpValue.ToString();
+            value1Str = cmLevel1Value.ToString();
             value1.ChangeFrom(this, value1Str);
          }
 
