@@ -673,18 +673,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                            IParameter param = Ps2ParametersManager.GetElement(_ChmParametersManagerPath) as IParameter;
                            // CHM is written back only when the drive value differs from the
                            // backup, or cannot be read.
-                           bool chmNeedsToBeRestarted = true;
+                           bool chmNeedsToBeRestored = true;
                            object paramCurrentValue = ServiceTools.ReadFunction(param);
                            if (paramCurrentValue != null)
                            {
                               ushort currentParamValue = (ushort)paramCurrentValue;
                               if (currentParamValue == chmValueBackup)
                               {
-                                 chmNeedsToBeRestarted = false;
+                                 chmNeedsToBeRestored = false;
                               }
                            }
 
-                           if (chmNeedsToBeRestarted)
+                           if (chmNeedsToBeRestored)
                            {
                               result = ServiceTools.WriteFunction(param, chmValueBackup);
                               if (!result)
@@ -715,9 +715,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                         DriveStatesTools._ReleaseEepromAccess(kernel);
                      }
 
-                     bool disonnected = ConnectionManagerTool.Disconnect();
+                     bool disconnected = ConnectionManagerTool.Disconnect();
                      Ps2ParametersManager.DisableConfigurationUpdate(false);
-                     result = (result == false) ? false : disonnected;
+                     result = (result == false) ? false : disconnected;
                   }
                }
                else
