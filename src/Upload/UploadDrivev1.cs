@@ -388,8 +388,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       {
          CurrentAction action = CurrentAction.Upload;
          
-         IAttribute _currentUCatb = (IAttribute)envPm.GetElement(currentUCPath);
-         string currentUCValue = _currentUCatb.AsString();
+         IAttribute currentUCatb = (IAttribute)envPm.GetElement(currentUCPath);
+         string currentUCValue = currentUCatb.AsString();
          
          // On connect or online project creation, the unlock service is asked for Connect instead
          // of Upload.
