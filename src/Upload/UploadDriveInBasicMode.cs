@@ -1491,8 +1491,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             IExtendedAttribute attribute = param.GetAttribute(VALUE);
             if (attribute is Int16EnumAttribute || attribute is Int16MixedAttribute || attribute is Int16Attribute)
             {
-                var shortTemp = (short)rawValue;
-                value = shortTemp;
+                value = (short)rawValue;
             }
             else
             {
