@@ -1498,13 +1498,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 value = rawValue;
             }
 
-            double res = System.Convert.ToDouble(value);
+            double result = System.Convert.ToDouble(value);
             if (nbOfDecimal > 0)
             {
-                res /= Math.Pow(10, nbOfDecimal);
+                result /= Math.Pow(10, nbOfDecimal);
             }
 
-            return res;
+            return result;
         }
 
         /// <summary>
