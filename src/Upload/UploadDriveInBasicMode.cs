@@ -681,8 +681,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             IAttribute currentActionSrc = envPm.GetElement(currentUCPath) as IAttribute;
             string currentAction_SourceIP = currentActionSrc.AsString();
 
-            if (currentAction_SourceIP.EndsWith("ConnectToDevice")
-                || currentAction_SourceIP.EndsWith("CreateProjectOnlineAction"))
+            if (currentAction_SourceIP.EndsWith(CONNECT_ACTION)
+                || currentAction_SourceIP.EndsWith(CREATE_ONLINE_ACTION))
             {
                 currentAction = CurrentAction.Connect;
             }
@@ -875,8 +875,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 string currentAction_SourceIP = currentActionSrc.AsString();
                 // The drive is relocked only for uploads. Connect and online-creation actions keep
                 // it unlocked, and an empty use case skips the relock.
-                if (!string.IsNullOrEmpty(currentAction_SourceIP) && !currentAction_SourceIP.EndsWith("ConnectToDevice")
-                    && !currentAction_SourceIP.EndsWith("CreateProjectOnlineAction"))
+                if (!string.IsNullOrEmpty(currentAction_SourceIP) && !currentAction_SourceIP.EndsWith(CONNECT_ACTION)
+                    && !currentAction_SourceIP.EndsWith(CREATE_ONLINE_ACTION))
                 {
                     ret = _ProtectionRelock(Device);
                     if (ret != null)
