@@ -678,11 +678,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
         protected override object[] _ProtectionUnlock(DD.SysDev.Architecture.IDeviceBrick device)
         {
             CurrentAction currentAction = CurrentAction.Upload;
-            IAttribute currentActionSrc = envPm.GetElement(currentUCPath) as IAttribute;
-            string currentAction_SourceIP = currentActionSrc.AsString();
+            IAttribute currentUCatb = envPm.GetElement(currentUCPath) as IAttribute;
+            string currentUCValue = currentUCatb.AsString();
 
-            if (currentAction_SourceIP.EndsWith(CONNECT_ACTION)
-                || currentAction_SourceIP.EndsWith(CREATE_ONLINE_ACTION))
+            if (currentUCValue.EndsWith(CONNECT_ACTION)
+                || currentUCValue.EndsWith(CREATE_ONLINE_ACTION))
             {
                 currentAction = CurrentAction.Connect;
             }
@@ -871,12 +871,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                     opSucceeded = opSucceeded ? enableConsitencyResult : false;
                 }  
 
-                IAttribute currentActionSrc = envPm.GetElement(currentUCPath) as IAttribute;
-                string currentAction_SourceIP = currentActionSrc.AsString();
+                IAttribute currentUCatb = envPm.GetElement(currentUCPath) as IAttribute;
+                string currentUCValue = currentUCatb.AsString();
                 // The drive is relocked only for uploads. Connect and online-creation actions keep
                 // it unlocked, and an empty use case skips the relock.
-                if (!string.IsNullOrEmpty(currentAction_SourceIP) && !currentAction_SourceIP.EndsWith(CONNECT_ACTION)
-                    && !currentAction_SourceIP.EndsWith(CREATE_ONLINE_ACTION))
+                if (!string.IsNullOrEmpty(currentUCValue) && !currentUCValue.EndsWith(CONNECT_ACTION)
+                    && !currentUCValue.EndsWith(CREATE_ONLINE_ACTION))
                 {
                     ret = _ProtectionRelock(Device);
                     if (ret != null)
