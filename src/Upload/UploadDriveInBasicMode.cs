@@ -1200,13 +1200,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 // is never produced here.
                 switch (scopeTriggerModeValue)
                 {
-                    case 0:
+                    case (ushort)DeviceTriggerMode.STOP:
                         triggerMode = TriggerMode.Single;
                         break;
-                    case 1:
+                    case (ushort)DeviceTriggerMode.SGL:
                         triggerMode = TriggerMode.Single;
                         break;
-                    case 2:
+                    case (ushort)DeviceTriggerMode.AUTO:
                         triggerMode = TriggerMode.Auto;
                         break;
                     default:
