@@ -1744,7 +1744,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
         {
             bool compatible = true;
             // With no connection tools registered, the connection is treated as closed.
-            ConnectionToolsModbus connectionTools = _GetDtmData(kernel, "DriveConnectionTools") as ConnectionToolsModbus;
+            ConnectionToolsModbus connectionTools = _GetDtmData(kernel, ServiceToolsModbus._DriveConnectionToolsId) as ConnectionToolsModbus;
             if (connectionTools != null)
             {
                 compatible = connectionTools.CheckConnectionClosed();
