@@ -1742,14 +1742,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
 
         protected override bool CheckConnectionClosed()
         {
-            bool compatible = true;
+            bool closed = true;
             // With no connection tools registered, the connection is treated as closed.
             ConnectionToolsModbus connectionTools = _GetDtmData(kernel, ServiceToolsModbus._DriveConnectionToolsId) as ConnectionToolsModbus;
             if (connectionTools != null)
             {
-                compatible = connectionTools.CheckConnectionClosed();
+                closed = connectionTools.CheckConnectionClosed();
             }
-            return compatible;
+            return closed;
         }
 
         protected override bool LockDevice()
