@@ -654,13 +654,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                         IConfiguration faultsConfigConfiguration =
                             modelDeviceParameters.GetConfiguration(_ConfigurationParametersOwnerConfigurationId);
                         IConfiguration faultsConfigurationHF = modelDeviceParameters.GetConfiguration(string.Format(_FaultsConfigurationIdFormat, i));
-                        IParameter dp1Parameter = faultsConfigConfiguration.GetParameter(string.Format(historyParam, i));
-                        IParameter dp1ParameterHF = faultsConfigurationHF.GetParameter(string.Format(historyParam, i)+"_HF");
-                        readResult = ServiceTools.ReadFunction(dp1Parameter);
+                        IParameter historyParameter = faultsConfigConfiguration.GetParameter(string.Format(historyParam, i));
+                        IParameter historyParameterHF = faultsConfigurationHF.GetParameter(string.Format(historyParam, i)+"_HF");
+                        readResult = ServiceTools.ReadFunction(historyParameter);
                         if (readResult != null)
                         {
-                            dp1Parameter.GetAttribute(VALUE).ChangeFrom(this, readResult);
-                            dp1ParameterHF.GetAttribute(VALUE).ChangeFrom(this, readResult);
+                            historyParameter.GetAttribute(VALUE).ChangeFrom(this, readResult);
+                            historyParameterHF.GetAttribute(VALUE).ChangeFrom(this, readResult);
                             // The method reports success if at least one history value was read,
                             // not only when all of them were.
                             opSucceeded = true;
