@@ -928,11 +928,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             IAttribute mbAddress = null;
 
             IConfiguration rAMConf = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM") as IConfiguration;
-            IGroup giTChanConfig = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
+            IGroup supportedChannelsGroup = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
 
-            if (giTChanConfig != null)
+            if (supportedChannelsGroup != null)
             {
-                listeFC = giTChanConfig.GetParameters();
+                listeFC = supportedChannelsGroup.GetParameters();
             }
 
             string prefix = _scopeParameterPath;
