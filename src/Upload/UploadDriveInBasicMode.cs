@@ -532,8 +532,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 // The block is read from the address of its first parameter, one register per
                 // parameter. For example, 3 parameters at 8001 read 8001 to 8003.
                 ushort mbAddress = _GetMBAddress(block[0]);
-                ushort nbOfBytesToBeRead = (ushort)block.Count;
-                ushort[] registers = ServiceTools.ReadMultipleParameters(mbAddress, nbOfBytesToBeRead);
+                ushort nbOfRegistersToBeRead = (ushort)block.Count;
+                ushort[] registers = ServiceTools.ReadMultipleParameters(mbAddress, nbOfRegistersToBeRead);
 
                 if (registers != null)
                 {
