@@ -1377,8 +1377,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             }
             else
             {
-                string displayedThreshold = displayedThreshold1.ToString();
-                value1Attribute.ChangeFrom(this, displayedThreshold);
+                value1Attribute.ChangeFrom(this, displayedThreshold1);
             }
 
             #endregion END condition1light
