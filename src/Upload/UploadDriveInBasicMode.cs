@@ -1178,7 +1178,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 }
             }
 
-            IParameter condition2light = null;
+            IParameter triggerCondition = null;
 
             IAttribute parameterStandardDevNameAttribute, parameterStandardPathAttribute;
             IAttribute selectedAttribute, typeAttribute, triggeredAttribute, value1Attribute, value2Attribute;
@@ -1235,7 +1235,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 IAttribute standardTriggerDelayAttrib1 = standardTrigger1.GetAttribute("SelectedDelay");
                 standardTriggerDelayAttrib1.ChangeFrom(this, triggerDelay);
 
-                condition2light = standardTrigger1.GetParameter("Condition1");
+                triggerCondition = standardTrigger1.GetParameter("Condition1");
                 standardTriggerFilterAttrib = standardTrigger1.GetAttribute("SelectedFilter");
                 
             }
@@ -1254,17 +1254,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 IAttribute expertTriggerDelayAttrib1 = expertTrigger1.GetAttribute("SelectedDelay");
                 expertTriggerDelayAttrib1.ChangeFrom(this, triggerDelay);
 
-                condition2light = expertTrigger1.GetParameter("Condition1");
+                triggerCondition = expertTrigger1.GetParameter("Condition1");
                 expertTriggerFilterAttrib = expertTrigger1.GetAttribute("SelectedFilter");
             }
 
-            parameterStandardDevNameAttribute = condition2light.GetAttribute("ParameterDeviceName");
-            parameterStandardPathAttribute = condition2light.GetAttribute("ParameterPath");
-            selectedAttribute = condition2light.GetAttribute("Selected");
-            typeAttribute = condition2light.GetAttribute("Type");
-            triggeredAttribute = condition2light.GetAttribute("Triggered");
-            value1Attribute = condition2light.GetAttribute("Value1");
-            value2Attribute = condition2light.GetAttribute("Value2");
+            parameterStandardDevNameAttribute = triggerCondition.GetAttribute("ParameterDeviceName");
+            parameterStandardPathAttribute = triggerCondition.GetAttribute("ParameterPath");
+            selectedAttribute = triggerCondition.GetAttribute("Selected");
+            typeAttribute = triggerCondition.GetAttribute("Type");
+            triggeredAttribute = triggerCondition.GetAttribute("Triggered");
+            value1Attribute = triggerCondition.GetAttribute("Value1");
+            value2Attribute = triggerCondition.GetAttribute("Value2");
 
             // The trigger source comes from FCTL. It stays empty if the selector is missing or its
             // address resolved to no parameter.
