@@ -731,8 +731,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 if (Ps2ParametersManager != null)
                 {
                     // Enable consistency
-                    bool enableConsitencyResult = Ps2ParametersManager.EnableConsistency();
-                    if (!enableConsitencyResult && TransfertDebugLogger.IsWarnEnabled)
+                    bool enableConsistencyResult = Ps2ParametersManager.EnableConsistency();
+                    if (!enableConsistencyResult && TransfertDebugLogger.IsWarnEnabled)
                     {
                         string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, this.GetType().FullName, _FunctionNameBeforeDisconnect);
                         TransfertDebugLogger.Warn(msg);
@@ -868,7 +868,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                     }
                     // Failing to re-enable consistency also fails the whole method, even though it
                     // was only logged earlier.
-                    opSucceeded = opSucceeded ? enableConsitencyResult : false;
+                    opSucceeded = opSucceeded ? enableConsistencyResult : false;
                 }  
 
                 IAttribute currentUCatb = envPm.GetElement(currentUCPath) as IAttribute;
