@@ -1405,10 +1405,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             {
                if (unitConfiguration != null)
                {
-                  IParameter nbDec = unitConfiguration.GetParameter(label);
-                  if (nbDec != null)
+                  IParameter unitParameter = unitConfiguration.GetParameter(label);
+                  if (unitParameter != null)
                   {
-                     UInt16Attribute nbDecAttribute = nbDec.GetAttribute("DecimalNb") as UInt16Attribute;
+                     UInt16Attribute nbDecAttribute = unitParameter.GetAttribute("DecimalNb") as UInt16Attribute;
                      if (nbDecAttribute != null)
                      {
                         result = nbDecAttribute.Value;
