@@ -899,7 +899,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          * CHANNELS
          * ************************************************
          */
-         string sModbusAdd;
+         string scopeParamKey;
          ushort modAdd;
          string paramName;
 
@@ -912,8 +912,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             const string dev = "DEV#Drive";
             string path = scopeParameterPath;
 
-            sModbusAdd = "FC" + channel + "L";
-            modAdd = scopeParamAndLoicalAddressDic[sModbusAdd];
+            scopeParamKey = "FC" + channel + "L";
+            modAdd = scopeParamAndLoicalAddressDic[scopeParamKey];
             paramName = logicalAddressAndParamDic[modAdd];
 
             // An empty name means no supported parameter matched this address, or the address is
@@ -1147,8 +1147,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          
          // The trigger source comes from FCTL. Unlike the channels, only exact id matches are
          // accepted here, so a "NAME:xx" trigger id never matches.
-         sModbusAdd = "FCTL";
-         modAdd = scopeParamAndLoicalAddressDic[sModbusAdd];
+         scopeParamKey = "FCTL";
+         modAdd = scopeParamAndLoicalAddressDic[scopeParamKey];
          paramName = logicalAddressAndParamDic[modAdd];
 
          //We cannot create a format path if the value is "null"
@@ -1279,8 +1279,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          // captured-data group are listed, so nameList can hold fewer than three paths.
          for (int i = 1; i < 4; i++)
          {
-            string sModbusAddForCC = "FV" + i + "L";
-            ushort modAddForCC = scopeParamAndLoicalAddressDic[sModbusAddForCC];
+            string scopeParamKeyForCC = "FV" + i + "L";
+            ushort modAddForCC = scopeParamAndLoicalAddressDic[scopeParamKeyForCC];
             string paramNameForCC = logicalAddressAndParamDic[modAddForCC];
 
             bool contains = false;
