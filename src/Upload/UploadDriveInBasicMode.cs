@@ -532,8 +532,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 // The block is read from the address of its first parameter, one register per
                 // parameter. For example, 3 parameters at 8001 read 8001 to 8003.
                 ushort mbAddress = _GetMBAddress(block[0]);
-                ushort nbOfBytesToBeRead = (ushort)block.Count;
-                ushort[] registers = ServiceTools.ReadMultipleParameters(mbAddress, nbOfBytesToBeRead);
+                ushort nbOfRegistersToBeRead = (ushort)block.Count;
+                ushort[] registers = ServiceTools.ReadMultipleParameters(mbAddress, nbOfRegistersToBeRead);
 
                 if (registers != null)
                 {
@@ -654,13 +654,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                         IConfiguration faultsConfigConfiguration =
                             modelDeviceParameters.GetConfiguration(_ConfigurationParametersOwnerConfigurationId);
                         IConfiguration faultsConfigurationHF = modelDeviceParameters.GetConfiguration(string.Format(_FaultsConfigurationIdFormat, i));
-                        IParameter dp1Parameter = faultsConfigConfiguration.GetParameter(string.Format(historyParam, i));
-                        IParameter dp1ParameterHF = faultsConfigurationHF.GetParameter(string.Format(historyParam, i)+"_HF");
-                        readResult = ServiceTools.ReadFunction(dp1Parameter);
+                        IParameter historyParameter = faultsConfigConfiguration.GetParameter(string.Format(historyParam, i));
+                        IParameter historyParameterHF = faultsConfigurationHF.GetParameter(string.Format(historyParam, i)+"_HF");
+                        readResult = ServiceTools.ReadFunction(historyParameter);
                         if (readResult != null)
                         {
-                            dp1Parameter.GetAttribute(VALUE).ChangeFrom(this, readResult);
-                            dp1ParameterHF.GetAttribute(VALUE).ChangeFrom(this, readResult);
+                            historyParameter.GetAttribute(VALUE).ChangeFrom(this, readResult);
+                            historyParameterHF.GetAttribute(VALUE).ChangeFrom(this, readResult);
                             // The method reports success if at least one history value was read,
                             // not only when all of them were.
                             opSucceeded = true;
@@ -678,11 +678,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
         protected override object[] _ProtectionUnlock(DD.SysDev.Architecture.IDeviceBrick device)
         {
             CurrentAction currentAction = CurrentAction.Upload;
-            IAttribute currentActionSrc = envPm.GetElement(currentUCPath) as IAttribute;
-            string currentAction_SourceIP = currentActionSrc.AsString();
+            IAttribute currentUCatb = envPm.GetElement(currentUCPath) as IAttribute;
+            string currentUCValue = currentUCatb.AsString();
 
-            if (currentAction_SourceIP.EndsWith("ConnectToDevice")
-                || currentAction_SourceIP.EndsWith("CreateProjectOnlineAction"))
+            if (currentUCValue.EndsWith(CONNECT_ACTION)
+                || currentUCValue.EndsWith(CREATE_ONLINE_ACTION))
             {
                 currentAction = CurrentAction.Connect;
             }
@@ -731,8 +731,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 if (Ps2ParametersManager != null)
                 {
                     // Enable consistency
-                    bool enableConsitencyResult = Ps2ParametersManager.EnableConsistency();
-                    if (!enableConsitencyResult && TransfertDebugLogger.IsWarnEnabled)
+                    bool enableConsistencyResult = Ps2ParametersManager.EnableConsistency();
+                    if (!enableConsistencyResult && TransfertDebugLogger.IsWarnEnabled)
                     {
                         string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, this.GetType().FullName, _FunctionNameBeforeDisconnect);
                         TransfertDebugLogger.Warn(msg);
@@ -868,15 +868,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                     }
                     // Failing to re-enable consistency also fails the whole method, even though it
                     // was only logged earlier.
-                    opSucceeded = opSucceeded ? enableConsitencyResult : false;
+                    opSucceeded = opSucceeded ? enableConsistencyResult : false;
                 }  
 
-                IAttribute currentActionSrc = envPm.GetElement(currentUCPath) as IAttribute;
-                string currentAction_SourceIP = currentActionSrc.AsString();
+                IAttribute currentUCatb = envPm.GetElement(currentUCPath) as IAttribute;
+                string currentUCValue = currentUCatb.AsString();
                 // The drive is relocked only for uploads. Connect and online-creation actions keep
                 // it unlocked, and an empty use case skips the relock.
-                if (!string.IsNullOrEmpty(currentAction_SourceIP) && !currentAction_SourceIP.EndsWith("ConnectToDevice")
-                    && !currentAction_SourceIP.EndsWith("CreateProjectOnlineAction"))
+                if (!string.IsNullOrEmpty(currentUCValue) && !currentUCValue.EndsWith(CONNECT_ACTION)
+                    && !currentUCValue.EndsWith(CREATE_ONLINE_ACTION))
                 {
                     ret = _ProtectionRelock(Device);
                     if (ret != null)
@@ -928,11 +928,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             IAttribute mbAddress = null;
 
             IConfiguration rAMConf = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM") as IConfiguration;
-            IGroup giTChanConfig = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
+            IGroup supportedChannelsGroup = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
 
-            if (giTChanConfig != null)
+            if (supportedChannelsGroup != null)
             {
-                listeFC = giTChanConfig.GetParameters();
+                listeFC = supportedChannelsGroup.GetParameters();
             }
 
             string prefix = _scopeParameterPath;
@@ -1178,7 +1178,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 }
             }
 
-            IParameter condition2light = null;
+            IParameter triggerCondition = null;
 
             IAttribute parameterStandardDevNameAttribute, parameterStandardPathAttribute;
             IAttribute selectedAttribute, typeAttribute, triggeredAttribute, value1Attribute, value2Attribute;
@@ -1200,13 +1200,13 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 // is never produced here.
                 switch (scopeTriggerModeValue)
                 {
-                    case 0:
+                    case (ushort)DeviceTriggerMode.STOP:
                         triggerMode = TriggerMode.Single;
                         break;
-                    case 1:
+                    case (ushort)DeviceTriggerMode.SGL:
                         triggerMode = TriggerMode.Single;
                         break;
-                    case 2:
+                    case (ushort)DeviceTriggerMode.AUTO:
                         triggerMode = TriggerMode.Auto;
                         break;
                     default:
@@ -1235,7 +1235,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 IAttribute standardTriggerDelayAttrib1 = standardTrigger1.GetAttribute("SelectedDelay");
                 standardTriggerDelayAttrib1.ChangeFrom(this, triggerDelay);
 
-                condition2light = standardTrigger1.GetParameter("Condition1");
+                triggerCondition = standardTrigger1.GetParameter("Condition1");
                 standardTriggerFilterAttrib = standardTrigger1.GetAttribute("SelectedFilter");
                 
             }
@@ -1254,17 +1254,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
                 IAttribute expertTriggerDelayAttrib1 = expertTrigger1.GetAttribute("SelectedDelay");
                 expertTriggerDelayAttrib1.ChangeFrom(this, triggerDelay);
 
-                condition2light = expertTrigger1.GetParameter("Condition1");
+                triggerCondition = expertTrigger1.GetParameter("Condition1");
                 expertTriggerFilterAttrib = expertTrigger1.GetAttribute("SelectedFilter");
             }
 
-            parameterStandardDevNameAttribute = condition2light.GetAttribute("ParameterDeviceName");
-            parameterStandardPathAttribute = condition2light.GetAttribute("ParameterPath");
-            selectedAttribute = condition2light.GetAttribute("Selected");
-            typeAttribute = condition2light.GetAttribute("Type");
-            triggeredAttribute = condition2light.GetAttribute("Triggered");
-            value1Attribute = condition2light.GetAttribute("Value1");
-            value2Attribute = condition2light.GetAttribute("Value2");
+            parameterStandardDevNameAttribute = triggerCondition.GetAttribute("ParameterDeviceName");
+            parameterStandardPathAttribute = triggerCondition.GetAttribute("ParameterPath");
+            selectedAttribute = triggerCondition.GetAttribute("Selected");
+            typeAttribute = triggerCondition.GetAttribute("Type");
+            triggeredAttribute = triggerCondition.GetAttribute("Triggered");
+            value1Attribute = triggerCondition.GetAttribute("Value1");
+            value2Attribute = triggerCondition.GetAttribute("Value2");
 
             // The trigger source comes from FCTL. It stays empty if the selector is missing or its
             // address resolved to no parameter.
@@ -1377,8 +1377,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             }
             else
             {
-                string displayedThreshold = displayedThreshold1.ToString();
-                value1Attribute.ChangeFrom(this, displayedThreshold);
+                value1Attribute.ChangeFrom(this, displayedThreshold1);
             }
 
             #endregion END condition1light
@@ -1491,21 +1490,20 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
             IExtendedAttribute attribute = param.GetAttribute(VALUE);
             if (attribute is Int16EnumAttribute || attribute is Int16MixedAttribute || attribute is Int16Attribute)
             {
-                var shortTemp = (short)rawValue;
-                value = shortTemp;
+                value = (short)rawValue;
             }
             else
             {
                 value = rawValue;
             }
 
-            double res = System.Convert.ToDouble(value);
+            double result = System.Convert.ToDouble(value);
             if (nbOfDecimal > 0)
             {
-                res /= Math.Pow(10, nbOfDecimal);
+                result /= Math.Pow(10, nbOfDecimal);
             }
 
-            return res;
+            return result;
         }
 
         /// <summary>
@@ -1743,14 +1741,14 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.src.Upload
 
         protected override bool CheckConnectionClosed()
         {
-            bool compatible = true;
+            bool closed = true;
             // With no connection tools registered, the connection is treated as closed.
-            ConnectionToolsModbus connectionTools = _GetDtmData(kernel, "DriveConnectionTools") as ConnectionToolsModbus;
+            ConnectionToolsModbus connectionTools = _GetDtmData(kernel, ServiceToolsModbus._DriveConnectionToolsId) as ConnectionToolsModbus;
             if (connectionTools != null)
             {
-                compatible = connectionTools.CheckConnectionClosed();
+                closed = connectionTools.CheckConnectionClosed();
             }
-            return compatible;
+            return closed;
         }
 
         protected override bool LockDevice()

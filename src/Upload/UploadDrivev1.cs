@@ -139,7 +139,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          connectionManagerTool = new ConnectionManagerTool(ServiceTools, LockStates.Unlocked);
 
          // environment path
-         string environmentDataPath = string.Format("{0}#SystemDeviceModule#SystemDeviceModule.CD.ExtraData.ParameterModel", kernel.DomainId);
+         string environmentDataPath = string.Format(_PMID_SYSTEMDEVICEMODULE_EXTRADATAPM, kernel.DomainId);
 
          envPm = kernel.ElementsProvider.GetElement<ParametersManager.Architecture.ParametersManagerBrick>(environmentDataPath); 
          unitConfiguration = Ps2ParametersManager.GetElement(_deviceModelConfPath + "UNITS") as IConfiguration;
@@ -375,8 +375,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
 
                if (!result && TransfertDebugLogger.IsErrorEnabled)
                {
-                  string msgPattern = _ErrorMsgChmValueHasNotBeenBackupedBeforeConfigurationTransfer;
-                  string msg = string.Format(CultureInfo.InvariantCulture, msgPattern, GetType().FullName, _FunctionNameAfterConnect);
+                  string msg = string.Format(CultureInfo.InvariantCulture, _ErrorMsgChmValueHasNotBeenBackupedBeforeConfigurationTransfer, GetType().FullName, _FunctionNameAfterConnect);
                   TransfertDebugLogger.Error(msg);
                }
             }
@@ -389,8 +388,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       {
          CurrentAction action = CurrentAction.Upload;
          
-         IAttribute _currentUCatb = (IAttribute)envPm.GetElement(currentUCPath);
-         string currentUCValue = _currentUCatb.AsString();
+         IAttribute currentUCatb = (IAttribute)envPm.GetElement(currentUCPath);
+         string currentUCValue = currentUCatb.AsString();
          
          // On connect or online project creation, the unlock service is asked for Connect instead
          // of Upload.
@@ -434,7 +433,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       {
          const string pathSIU = "SIU";
          string path = _scopeParameterPath;
-         object mbAddress = null;
+         object readValue = null;
          IParameter siuParameter = null;
          if (Ps2ParametersManager != null)
          {
@@ -443,10 +442,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             if (Ps2ParametersManager.GetElement(path + pathSIU) != null)
             {
                siuParameter = Ps2ParametersManager.GetElement(path + pathSIU) as IParameter;
-               mbAddress = ServiceTools.ReadFunction(siuParameter);
-               if (mbAddress != null)
+               readValue = ServiceTools.ReadFunction(siuParameter);
+               if (readValue != null)
                {
-                  siuParameter.GetAttribute(VALUE).ChangeFrom(this, mbAddress);
+                  siuParameter.GetAttribute(VALUE).ChangeFrom(this, readValue);
                }
 
                //Reset all configurations
@@ -462,10 +461,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          foreach (string parameter in FLTKparamList)
          {
             FLTKparam = Ps2ParametersManager.GetElement(path + parameter) as IParameter;
-            mbAddress = ServiceTools.ReadFunction(FLTKparam);
-            if (mbAddress != null)
+            readValue = ServiceTools.ReadFunction(FLTKparam);
+            if (readValue != null)
             {
-               FLTKparam.GetAttribute(VALUE).ChangeFrom(this, mbAddress);
+               FLTKparam.GetAttribute(VALUE).ChangeFrom(this, readValue);
             }
          }
       }
@@ -598,7 +597,6 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       protected override bool BeforeDisconnect()
       {
          bool result = false;
-         const string ChmMsgPattern = _WarningMsgCanNotGetEepromAccess;
          object[] lockResult = { true};
 
          if (!(HasCommunicationFailure))
@@ -610,8 +608,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                {
                   if (TransfertDebugLogger.IsWarnEnabled)
                   {
-                     string msgPattern = _WarningMsgCanNotEnableParametersManagerConsistency;
-                     string msg = string.Format(CultureInfo.InvariantCulture, msgPattern, GetType().FullName, _FunctionNameBeforeDisconnect);
+                     string msg = string.Format(CultureInfo.InvariantCulture, _WarningMsgCanNotEnableParametersManagerConsistency, GetType().FullName, _FunctionNameBeforeDisconnect);
                      TransfertDebugLogger.Warn(msg);
                   }
                }
@@ -676,18 +673,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                            IParameter param = Ps2ParametersManager.GetElement(_ChmParametersManagerPath) as IParameter;
                            // CHM is written back only when the drive value differs from the
                            // backup, or cannot be read.
-                           bool chmNeedsToBeRestarted = true;
+                           bool chmNeedsToBeRestored = true;
                            object paramCurrentValue = ServiceTools.ReadFunction(param);
                            if (paramCurrentValue != null)
                            {
                               ushort currentParamValue = (ushort)paramCurrentValue;
                               if (currentParamValue == chmValueBackup)
                               {
-                                 chmNeedsToBeRestarted = false;
+                                 chmNeedsToBeRestored = false;
                               }
                            }
 
-                           if (chmNeedsToBeRestarted)
+                           if (chmNeedsToBeRestored)
                            {
                               result = ServiceTools.WriteFunction(param, chmValueBackup);
                               if (!result)
@@ -702,7 +699,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                         {
                            if (TransfertDebugLogger.IsWarnEnabled)
                            {
-                              TransfertDebugLogger.WarnFormat(CultureInfo.InvariantCulture, ChmMsgPattern, GetType().FullName, _FunctionNameBeforeDisconnect);
+                              TransfertDebugLogger.WarnFormat(CultureInfo.InvariantCulture, _WarningMsgCanNotGetEepromAccess, GetType().FullName, _FunctionNameBeforeDisconnect);
                            }
                            result = false;
                         }
@@ -718,9 +715,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                         DriveStatesTools._ReleaseEepromAccess(kernel);
                      }
 
-                     bool disonnected = ConnectionManagerTool.Disconnect();
+                     bool disconnected = ConnectionManagerTool.Disconnect();
                      Ps2ParametersManager.DisableConfigurationUpdate(false);
-                     result = (result == false) ? false : disonnected;
+                     result = (result == false) ? false : disconnected;
                   }
                }
                else
@@ -806,7 +803,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          UpdateLogicalAddressOfScopeParameters();
 
          IList<IParameter> supportedParameters = null;
-         IAttribute ScopePath = null;
+         IAttribute mbAddressAtb = null;
 
          IConfiguration ramConfiguration = Ps2ParametersManager.GetElement("MDL#DeviceParameters|CFG#RAM") as IConfiguration;
          IGroup group = Ps2ParametersManager.GetElement("MDL#DeviceParameters|GRP#FastSupportedChannelParameters") as IGroup;
@@ -834,17 +831,17 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                scopeParameter = Ps2ParametersManager.GetElement(scopeParameterPath + splitedName[0]) as IParameter;
                if (scopeParameter != null)
                {
-                  ScopePath = scopeParameter.GetAttribute("mbAddress");
+                  mbAddressAtb = scopeParameter.GetAttribute("mbAddress");
                }
             }
             else
             {
-               ScopePath = parameter.GetAttribute("mbAddress");
+               mbAddressAtb = parameter.GetAttribute("mbAddress");
             }
 
-            if (ScopePath != null)
+            if (mbAddressAtb != null)
             {
-               ushort value = ushort.Parse(ScopePath.AsString());
+               ushort value = ushort.Parse(mbAddressAtb.AsString());
                // Address 0 is never given a name, so slots that hold 0 resolve to the empty string
                // and get cleared. The first supported parameter with an address does not win: a
                // later one with the same address overwrites it.
@@ -902,7 +899,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          * CHANNELS
          * ************************************************
          */
-         string sModbusAdd;
+         string scopeParamKey;
          ushort modAdd;
          string paramName;
 
@@ -915,8 +912,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             const string dev = "DEV#Drive";
             string path = scopeParameterPath;
 
-            sModbusAdd = "FC" + channel + "L";
-            modAdd = scopeParamAndLoicalAddressDic[sModbusAdd];
+            scopeParamKey = "FC" + channel + "L";
+            modAdd = scopeParamAndLoicalAddressDic[scopeParamKey];
             paramName = logicalAddressAndParamDic[modAdd];
 
             // An empty name means no supported parameter matched this address, or the address is
@@ -967,15 +964,15 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          * COMMAND
          * ************************************************
          */
-         IAttribute optTObj = foptParameter.GetAttribute(VALUE);
-         short foptTemp = -1;
-         if (optTObj != null)
+         IAttribute foptAtb = foptParameter.GetAttribute(VALUE);
+         short foptValue = -1;
+         if (foptAtb != null)
          {
-             foptTemp = short.Parse(optTObj.AsObject().ToString());
+             foptValue = short.Parse(foptAtb.AsObject().ToString());
          }
          else
          {
-             foptTemp = -1;
+             foptValue = -1;
          }
 
          TriggerConditionsTypes conditionType = TriggerConditionsTypes.GrowingEdge;
@@ -1012,8 +1009,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             fms2Value = (short)Convert.ToInt32(fms2Atb.AsObject(), CultureInfo.InvariantCulture);
          }
 
-         //Foptemp
-         switch (foptTemp)
+         //foptValue
+         switch (foptValue)
          {
             case (short)EnumFOPT.PSL:
                conditionType = TriggerConditionsTypes.GrowingEdge;
@@ -1072,8 +1069,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
 
 
          //Fcmd
-         IParameter cmdTemp = null;
-         IAttribute triggered = null;
+         IParameter triggerCondition = null;
+         IAttribute selectedFilterAtb = null;
          IAttribute type = null;
          IAttribute value1 = null;
          IAttribute value2 = null;
@@ -1121,8 +1118,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             IAttribute delayAtb = oneTriggerconf.GetAttribute("SelectedDelay");
             delayAtb.ChangeFrom(this, delay);
 
-            cmdTemp = oneTriggerconf.GetParameter("Condition1");
-            triggered = oneTriggerconf.GetAttribute("SelectedFilter");
+            triggerCondition = oneTriggerconf.GetParameter("Condition1");
+            selectedFilterAtb = oneTriggerconf.GetAttribute("SelectedFilter");
 
 
          }
@@ -1135,23 +1132,23 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             modeAtb.ChangeFrom(this, mode.ToString());
             IAttribute delayAtb = expertTrigger1Conf.GetAttribute("SelectedDelay");
             delayAtb.ChangeFrom(this, delay);
-            cmdTemp = expertTrigger1Conf.GetParameter("Condition1");
-            triggered = expertTrigger1Conf.GetAttribute("SelectedFilter");
+            triggerCondition = expertTrigger1Conf.GetParameter("Condition1");
+            selectedFilterAtb = expertTrigger1Conf.GetAttribute("SelectedFilter");
          }
 
-         IAttribute cmName = cmdTemp.GetAttribute("ParameterDeviceName");
-         IAttribute cmPath = cmdTemp.GetAttribute("ParameterPath");
-         IAttribute cmTriggered = cmdTemp.GetAttribute("Selected");
-         type = cmdTemp.GetAttribute("Type");
-         IAttribute cmValue = cmdTemp.GetAttribute("Triggered");
-         value1 = cmdTemp.GetAttribute("Value1");
-         value2 = cmdTemp.GetAttribute("Value2");
+         IAttribute cmName = triggerCondition.GetAttribute("ParameterDeviceName");
+         IAttribute cmPath = triggerCondition.GetAttribute("ParameterPath");
+         IAttribute cmSelected = triggerCondition.GetAttribute("Selected");
+         type = triggerCondition.GetAttribute("Type");
+         IAttribute cmTriggered = triggerCondition.GetAttribute("Triggered");
+         value1 = triggerCondition.GetAttribute("Value1");
+         value2 = triggerCondition.GetAttribute("Value2");
 
          
          // The trigger source comes from FCTL. Unlike the channels, only exact id matches are
          // accepted here, so a "NAME:xx" trigger id never matches.
-         sModbusAdd = "FCTL";
-         modAdd = scopeParamAndLoicalAddressDic[sModbusAdd];
+         scopeParamKey = "FCTL";
+         modAdd = scopeParamAndLoicalAddressDic[scopeParamKey];
          paramName = logicalAddressAndParamDic[modAdd];
 
          //We cannot create a format path if the value is "null"
@@ -1187,8 +1184,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             }
          }
 
-         cmTriggered.ChangeFrom(this, true);
-         cmValue.ChangeFrom(this, false);
+         cmSelected.ChangeFrom(this, true);
+         cmTriggered.ChangeFrom(this, false);
          type.ChangeFrom(this, conditionType);
 
 
@@ -1208,9 +1205,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                filterValue= samplingFilterValues[FTFL];
             }
 
-            if (triggered != null)
+            if (selectedFilterAtb != null)
             {
-               triggered.ChangeFrom(this, filterValue);
+               selectedFilterAtb.ChangeFrom(this, filterValue);
             }
          }
 
@@ -1221,8 +1218,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
           * Trigger Level & Threshold
           * **********************************
           */
-         double cmfpValue = 0;
-         double cmunValue = 0;
+         double cmLevel1Value = 0;
+         double cmLevel2Value = 0;
          string cmunLabel = string.Empty;
 
          // paramName still holds the FCTL result here. An empty name or an unknown id returns
@@ -1233,12 +1230,12 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             // The returned decimal count is ignored, so trigger levels are shown as raw FVL1/FVL2
             // values without scaling.
             GetParameterNumberOfDecimal(cmTrigger);
-            cmfpValue = fvl1Value;
-            cmunValue = fvl2Value;
-            IExtendedAttribute att = cmTrigger.GetAttribute("UnitLabel");
-            if (att != null)
+            cmLevel1Value = fvl1Value;
+            cmLevel2Value = fvl2Value;
+            IExtendedAttribute unitLabelAtb = cmTrigger.GetAttribute("UnitLabel");
+            if (unitLabelAtb != null)
             {
-               cmunLabel = ((IAttribute)att).AsDisplayedValue();
+               cmunLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
             }
          }
 
@@ -1248,8 +1245,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          //value1Str
          if (conditionType == TriggerConditionsTypes.WindowsIn || conditionType == TriggerConditionsTypes.WindowsOut)
          {
-            value1Str = cmfpValue.ToString();
-            value2Str = cmunValue.ToString();
+            value1Str = cmLevel1Value.ToString();
+            value2Str = cmLevel2Value.ToString();
             value1.ChangeFrom(this, value1Str);
             value2.ChangeFrom(this, value2Str);
          }
@@ -1269,11 +1266,11 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          }
          else
          {
-            value1Str = cmfpValue.ToString();
+            value1Str = cmLevel1Value.ToString();
             value1.ChangeFrom(this, value1Str);
          }
 
-         List<string> pathUpdated = new List<string>();
+         List<string> deviceNames = new List<string>();
          List<string> values4GUI = new List<string>();
          List<string> nameList = new List<string>();
          string scopeParameterPathForCC = string.Empty;
@@ -1282,8 +1279,8 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
          // captured-data group are listed, so nameList can hold fewer than three paths.
          for (int i = 1; i < 4; i++)
          {
-            string sModbusAddForCC = "FV" + i + "L";
-            ushort modAddForCC = scopeParamAndLoicalAddressDic[sModbusAddForCC];
+            string scopeParamKeyForCC = "FV" + i + "L";
+            ushort modAddForCC = scopeParamAndLoicalAddressDic[scopeParamKeyForCC];
             string paramNameForCC = logicalAddressAndParamDic[modAddForCC];
 
             bool contains = false;
@@ -1311,31 +1308,30 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
                if (param != null)
                {
                   uint nbOfDecimal = GetParameterNumberOfDecimal(param);
-                  int scrv = 0;
-                  double unVal = 0;
-                  IExtendedAttribute att = param.GetAttribute(VALUE);
-                  if (att != null && (int.TryParse(((IAttribute)att).AsObject().ToString(), out scrv)))
+                  int rawValue = 0;
+                  double displayedValue = 0;
+                  IExtendedAttribute valueAtb = param.GetAttribute(VALUE);
+                  if (valueAtb != null && (int.TryParse(((IAttribute)valueAtb).AsObject().ToString(), out rawValue)))
                   {
-                     unVal = TransformRawValueToDisplayedValue(param, nbOfDecimal, scrv);
+                     displayedValue = TransformRawValueToDisplayedValue(param, nbOfDecimal, rawValue);
                   }
 
-                  IExtendedAttribute attr = param.GetAttribute("UnitLabel");
+                  IExtendedAttribute unitLabelAtb = param.GetAttribute("UnitLabel");
                   string unLabel = string.Empty;
-                  if (attr != null)
+                  if (unitLabelAtb != null)
                   {
-                     unLabel = ((IAttribute)attr).AsDisplayedValue();
+                     unLabel = ((IAttribute)unitLabelAtb).AsDisplayedValue();
                   }
-                  string strTemp = unVal + " " + unLabel;
-                  values4GUI.Add(strTemp);
+                  values4GUI.Add(displayedValue + " " + unLabel);
                }
             }
          }
          
-         // There is one device name per displayed value, so pathUpdated always has the same length
+         // There is one device name per displayed value, so deviceNames always has the same length
          // as values4GUI.
          for (int i = 0; i < values4GUI.Count; i++)
          {
-            pathUpdated.Add("DEV#Drive");
+            deviceNames.Add("DEV#Drive");
          }
          
          if (scopemConfiguration != null)
@@ -1345,9 +1341,9 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
             {
                IAttribute enable = captureData.GetAttribute("CaptureDataEnable");
                enable.ChangeFrom(this, true);
-               ListOfStringsAttribute paths4GUI = captureData.GetAttribute("ParameterDeviceNamesList") as ListOfStringsAttribute;
+               ListOfStringsAttribute deviceNames4GUI = captureData.GetAttribute("ParameterDeviceNamesList") as ListOfStringsAttribute;
 
-               paths4GUI.ChangeFrom(this, pathUpdated);
+               deviceNames4GUI.ChangeFrom(this, deviceNames);
                ListOfStringsAttribute params4GUI = captureData.GetAttribute("ParametersList") as ListOfStringsAttribute;
                params4GUI.ChangeFrom(this, nameList);
 
@@ -1371,20 +1367,19 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       /// </summary>
       private double TransformRawValueToDisplayedValue(IParameter param, uint nbOfDecimal, int rawValue)
       {
-         int tmp = 0;
-         IExtendedAttribute att = param.GetAttribute(VALUE);
+         int value = 0;
+         IExtendedAttribute valueAtb = param.GetAttribute(VALUE);
          
-         if ((att is Int16EnumAttribute) || (att is Int16MixedAttribute) || (att is Int16Attribute))
+         if ((valueAtb is Int16EnumAttribute) || (valueAtb is Int16MixedAttribute) || (valueAtb is Int16Attribute))
          {
-            short temp = (short)rawValue;
-            tmp = temp;
+            value = (short)rawValue;
          }
          else
          {
-            tmp = rawValue;
+            value = rawValue;
          }
 
-         double result = Convert.ToDouble(tmp);
+         double result = Convert.ToDouble(value);
 
          if (nbOfDecimal > 0)
          {
@@ -1402,18 +1397,18 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.Upload
       private uint GetParameterNumberOfDecimal(IParameter prm)
       {
          uint result = 0;
-         StringAttribute attr = prm.GetAttribute("UnitLabel") as StringAttribute;
-         if (attr != null)
+         StringAttribute unitLabelAtb = prm.GetAttribute("UnitLabel") as StringAttribute;
+         if (unitLabelAtb != null)
          {
-            string label = attr.AsString();
+            string label = unitLabelAtb.AsString();
             if (!label.Equals(string.Empty))
             {
                if (unitConfiguration != null)
                {
-                  IParameter nbDec = unitConfiguration.GetParameter(label);
-                  if (nbDec != null)
+                  IParameter unitParameter = unitConfiguration.GetParameter(label);
+                  if (unitParameter != null)
                   {
-                     UInt16Attribute nbDecAttribute = nbDec.GetAttribute("DecimalNb") as UInt16Attribute;
+                     UInt16Attribute nbDecAttribute = unitParameter.GetAttribute("DecimalNb") as UInt16Attribute;
                      if (nbDecAttribute != null)
                      {
                         result = nbDecAttribute.Value;
