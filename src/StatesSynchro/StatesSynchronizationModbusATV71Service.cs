@@ -296,10 +296,10 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.StatesSynchro
             // These attributes are resolved once here and reused on every update. Later
             // replacement of the parameters would not be seen.
             currentFault = serviceOwner.ParametersManager.GetModel(_CommandPanelParametersModelId).GetConfiguration(_CommandPanelParametersConfigurationId).GetParameter("CurrentFault").GetAttribute(_ValueAttributeDefaultId);
-            lftValue = serviceOwner.ParametersManager.GetModel(_CommandPanelParametersModelId).GetConfiguration(_CommandPanelParametersConfigurationId).GetParameter("LFT").GetAttribute(_ValueAttributeDefaultId);
+            lftValue = serviceOwner.ParametersManager.GetModel(_CommandPanelParametersModelId).GetConfiguration(_CommandPanelParametersConfigurationId).GetParameter(_CommandPanelFaultParameterId).GetAttribute(_ValueAttributeDefaultId);
             tunValue = serviceOwner.ParametersManager.GetModel(_SourceParametersModelId).GetConfiguration(_SourceParametersConfigurationId).GetParameter("TUN").GetAttribute(_ValueAttributeDefaultId);
             adcValue = serviceOwner.ParametersManager.GetModel(_SourceParametersModelId).GetConfiguration(_SourceParametersConfigurationId).GetParameter("ADC").GetAttribute(_ValueAttributeDefaultId); // ADC-Adaptation-I-R
-            hmisValue = serviceOwner.ParametersManager.GetModel(_CommandPanelParametersModelId).GetConfiguration(_CommandPanelParametersConfigurationId).GetParameter("HMIS").GetAttribute(_ValueAttributeDefaultId);
+            hmisValue = serviceOwner.ParametersManager.GetModel(_CommandPanelParametersModelId).GetConfiguration(_CommandPanelParametersConfigurationId).GetParameter(_CommandPanelStateParameterId).GetAttribute(_ValueAttributeDefaultId);
 
             // Set the service tools parameters manager reference to the parameters manager declared in the service owner.
             ServiceTools.ParametersManager = serviceOwner.ParametersManager;
@@ -826,7 +826,7 @@ namespace ATV71Dtm.Drive.DeviceServices.Common.Modbus.StatesSynchro
             {
                 // Only changes on parameters named LFT or CurrentFault count as fault changes. Any
                 // other attribute routed here is ignored.
-                if (attribute.Parent.Id == "LFT" || attribute.Parent.Id == "CurrentFault")
+                if (attribute.Parent.Id == _CommandPanelFaultParameterId || attribute.Parent.Id == "CurrentFault")
                 {
                     lftChanged = true;
                 }
